@@ -1,0 +1,17 @@
+using UnityEngine;
+using HeadPoper.Audio;
+using HeadPoper.Enemies;
+
+namespace HeadPoper.Bosses
+{
+    /// <summary>
+    /// Numbers are explicit; names and order match BossVoice.
+    /// </summary>
+    public enum BossModelKind
+    {
+        Bloater = 0,
+        Hurler = 1,
+        Shrieker = 2,
+        Warden = 3,
+    }
+}
