@@ -98,7 +98,7 @@ namespace HeadPoper.Audio
         /// <summary>
         /// Cue-only effects shared by all voices, cached by cue·4 + take.
         /// </summary>
-        public static AudioClip BossSfx(BossSfxCue cue, int variation)
+        public static AudioClip BossSfx(BossSfxCue cue, int variation = 0)
         {
             int v = Mathf.Abs(variation) % BossVariations;
             // One take only for these.

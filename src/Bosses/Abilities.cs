@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using HeadPoper.Audio;
-using HeadPoper.PvE;
 using HeadPoper.Targets;
-using HeadPoper.Worlds;
 using UnityEngine;
 using UnityEngine.AI;
 using Object = UnityEngine.Object;

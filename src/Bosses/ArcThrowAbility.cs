@@ -295,7 +295,7 @@ namespace HeadPoper.Bosses
             if (_ring != null) _ring.End(0.1f);
             float radius = Def.RadiusFor(Phase);
             HazardZone.Spawn(World, Feet, radius, Def.hazardDuration,
-                Def.hazardDps * Boss.Scaling.Damage, 3f, Boss.Definition.Glow, poison: true, Started.Seed);
+                Def.hazardDps * Boss.Scaling.Damage, 3f, Boss.Definition.Glow, cloud: true, Started.Seed);
             Color c = Boss.Definition.Glow;
             c.a = 0.7f;
             World.GroundBurst(BossFxKind.Poison, Feet, radius * 0.6f, 80, c);

@@ -235,7 +235,7 @@ namespace HeadPoper.Bosses
                 // WeakSpotMultiplier 2.5 deals 100, plus WeakSpotBurstBonus on the hit that breaks
                 // the part. A WeakSpotHealth of zero or less skips Absorb, so the part never
                 // breaks and no bonus is paid.
-                if (part != null && part.Kind == BossPartKind.Weak)
+                if (part != null && part.Kind == BossPartKind.WeakSpot)
                 {
                     float amount = bodyDamage * Definition.WeakSpotMultiplier;
                     var kind = BossHitKind.WeakSpot;
@@ -250,7 +250,7 @@ namespace HeadPoper.Bosses
                 damage = bodyDamage * headMult;
                 // The hit kind only labels feedback. A multiplier under 0.5 is reported as Immune,
                 // yet its scaled damage is still returned.
-                var hk = headMult < 0.5f ? BossHitKind.Immune : HeadExposed ? BossHitKind.Headshot : BossHitKind.Head;
+                var hk = headMult < 0.5f ? BossHitKind.Immune : HeadExposed ? BossHitKind.HeadExposed : BossHitKind.Head;
                 BossEvents.RaiseHit(this, damage, hk, point);
                 return damage;
             }

@@ -1,5 +1,4 @@
 using HeadPoper.Audio;
-using HeadPoper.PvE;
 using HeadPoper.Targets;
 using UnityEngine;
 
@@ -93,7 +92,7 @@ namespace HeadPoper.Bosses
 			BossEvents.Hit -= OnHit;
 		}
 
-		public void Voice(BossSfxCue cue, float volume)
+		public void Voice(BossSfxCue cue, float volume = 1f)
 		{
 			var clip = ProceduralSfx.BossVoiceClip(_voiceKind, cue, _variation++);
 			if (clip == null)
@@ -138,8 +137,8 @@ namespace HeadPoper.Bosses
 			var t = Time.time;
 			switch (kind)
 			{
-				case BossHitKind.ArmorAbsorbed:
-				case BossHitKind.ShieldBlocked:
+				case BossHitKind.Armored:
+				case BossHitKind.Immune:
 					if (t - _lastHitSound > 0.06f)
 					{
 						_lastHitSound = t;
@@ -147,9 +146,8 @@ namespace HeadPoper.Bosses
 						BossWorld.Play2D(ProceduralSfx.BossSfx(BossSfxCue.ArmorPing, _variation++), 0.55f);
 					}
 					break;
-				case BossHitKind.Exposed:
 				case BossHitKind.HeadExposed:
-				case BossHitKind.PartHit:
+				case BossHitKind.WeakSpot:
 					if (t - _lastHitSound > 0.05f)
 					{
 						_lastHitSound = t;

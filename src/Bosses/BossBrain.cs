@@ -627,8 +627,7 @@ namespace HeadPoper.Bosses
             // at 0.6 Hz.
             _gait = Mathf.Repeat(_gait + Mathf.PI * 2f * gaitRate * Mathf.Lerp(0.25f, 1f, run) * dt, Mathf.PI * 2f);
 
-            float stridePitch = (_boss.Definition.Model == BossModelKind.ThornCrown ? 5f : 3f)
-                                * Mathf.Sin(_gait) * Mathf.Lerp(0.3f, 1f, run);
+            float stridePitch = 3f * Mathf.Sin(_gait) * Mathf.Lerp(0.3f, 1f, run);
             // Bobs twice per stride cycle, peaking at 0.06 m at full run.
             float bob = 0.06f * run * (0.5f - 0.5f * Mathf.Cos(2f * _gait));
             float breathe = 1f + 0.012f * Mathf.Sin(Time.time * 2.1f);

@@ -3,7 +3,6 @@ using UnityEngine;
 using Unity.Netcode;
 using HeadPoper.Core;
 using HeadPoper.Player;
-using HeadPoper.World;
 namespace HeadPoper.Bosses
 {
     // ---------------------------------------------------------------

@@ -626,7 +626,7 @@ namespace HeadPoper.Bosses
         private void OnPartBroken(BossPart part)
         {
             var pos = part.transform.position;
-            if (part.Kind == BossPartKind.Weakpoint)
+            if (part.Kind == BossPartKind.WeakSpot)
             {
                 BossWorld.PlayAt(ProceduralSfx.BossSfx(BossSfxCue.PustulePop, 0), pos);
                 var b = part.GetComponentInParent<Boss>();

@@ -1,6 +1,5 @@
 using UnityEngine;
 using HeadPoper.Audio;
-using HeadPoper.Enemies;
 
 namespace HeadPoper.Bosses
 {

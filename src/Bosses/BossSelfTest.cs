@@ -59,8 +59,8 @@ namespace HeadPoper.Bosses
         void OnDecision(BossAbilityEvent e)
         {
             _decisions++;
-            // Every step counts as a decision. Only Start steps count as an ability use.
-            if (e.Step != BossAbilityStep.Start) return;
+            // Every step counts as a decision. Only step 0, which begins an ability, counts as a use.
+            if (e.Step != 0) return;
             _abilityUses.TryGetValue(e.AbilityId, out int n);
             _abilityUses[e.AbilityId] = n + 1;
         }

@@ -1,5 +1,4 @@
 using UnityEngine;
-using HeadPoper.Enemies;
 using HeadPoper.Player;
 
 namespace HeadPoper.Bosses

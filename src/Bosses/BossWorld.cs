@@ -11,11 +11,6 @@ namespace HeadPoper.Bosses
     /// Each value keys one pooled emitter built in Configure. Burst does nothing for a kind that
     /// has no emitter.
     /// </summary>
-    public enum BossFxKind
-    {
-        Dust, Chunks, Poison, Sparks, Fire, Flash, Embers, Smoke
-    }
-
     /// <summary>
     /// Boss effects world: boss particle materials, pooled burst emitters,
     /// short-lived flash lights, the telegraph renderers and the hazard layer.
@@ -321,7 +316,7 @@ namespace HeadPoper.Bosses
 
         /// <summary>Cue playback is cosmetic and is skipped silently when there
         /// is no clip or no shared player.</summary>
-        public static void PlayAt(AudioClip clip, Vector3 position, float volume, float spatial = .85f)
+        public static void PlayAt(AudioClip clip, Vector3 position, float volume = 1f, float spatial = .85f)
         {
             if (clip == null || SfxPlayer.Shared == null) return;
             SfxPlayer.Shared.Play(clip, volume, spatial, position);

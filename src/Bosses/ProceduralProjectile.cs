@@ -3,8 +3,6 @@ using UnityEngine;
 
 namespace HeadPoper.Bosses
 {
-    public enum ProjectileLook { Glob, Debris }
-
     /// <summary>
     /// Footprint shapes available for telegraphing where a projectile will land.
     /// </summary>

@@ -1,4 +1,3 @@
-using HeadPoper.Combat;
 using HeadPoper.Core.Arena;
 using HeadPoper.Core.Flow;
 using HeadPoper.Core.Input;

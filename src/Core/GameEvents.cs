@@ -1,10 +1,8 @@
 using System;
-using HeadPoper.Combat;
 using HeadPoper.Core.Flow;
 using HeadPoper.Player;
 using HeadPoper.Targets;
 using HeadPoper.Weapons;
-using HeadPoper.Weapons.Ballistics;
 using UnityEngine;
 
 namespace HeadPoper.Core

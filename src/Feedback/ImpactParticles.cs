@@ -44,9 +44,9 @@ namespace HeadPoper.Feedback
             _softTexture = CreateSoftDot(32);
             // Both materials use the same blend mode. The soft one differs only by the radial dot
             // texture.
-            _hardMaterial = materials.CreateParticle(alphaBlend: false, null);
+            _hardMaterial = materials.CreateParticle(additive: true, null);
             _hardMaterial.name = "Particles_Hard";
-            _softMaterial = materials.CreateParticle(alphaBlend: false, _softTexture);
+            _softMaterial = materials.CreateParticle(additive: true, _softTexture);
             _softMaterial.name = "Particles_Soft";
 
             // Lifts the accent 25% toward white. For example, accent (0.8, 0.2, 0) becomes (0.85,

@@ -23,8 +23,8 @@ namespace HeadPoper.Net
         public static readonly NetModeInfo ModeInfo = new NetModeInfo(
             ModeIdValue, "Co-op Waves",
             "Hold out together against the husks and bosses. Revive downed teammates.",
-            cooperative: true, hasTeams: true,
-            factory: () => new CoopWavesMode(), abbrev: "WAVE");
+            available: true, teamBased: true,
+            create: () => new CoopWavesMode(), scoreLabel: "WAVE");
 
         // Boss max-HP scale, recomputed from the player count each wave start.
         public float BossHealthScale { get; private set; } = 1f;
@@ -274,7 +274,7 @@ namespace HeadPoper.Net
             // Downed players are not Alive, so the run ends when every in-world player is down or
             // dead, even if revives were still possible. Requiring active > 0 keeps an empty world
             // from ending it.
-            if (active > 0 && alive == 0 && _waves.Phase != WavePhase.Over)
+            if (active > 0 && alive == 0 && _waves.Phase != WavePhase.GameOver)
             {
                 _over = true;
                 _waves.EndCoop(_waves.Wave);

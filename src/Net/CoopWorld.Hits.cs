@@ -208,7 +208,7 @@ namespace HeadPoper.Net
             {
                 e.PredictedDead = true; // hide the puppet until the host confirms
                 var bot = e.Husk.Bot;
-                GameEvents.RaiseTargetKilledRemote(target, headshot: true); // count it now, once (confirm skips presented kills)
+                GameEvents.RaiseTargetKilledRemote(target, wasHeadshot: true); // count it now, once (confirm skips presented kills)
                 bot.DeathPresented = true;
             }
             NetLog.Test("coop-predict shot=" + source.ShotId + " entity=" + e.Id + " zone=" + hitbox.Zone + " lethal=" + lethal + " renderDelayMs=" + Mathf.RoundToInt(NetClock.RenderDelay * 1000f));

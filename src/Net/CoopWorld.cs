@@ -171,7 +171,7 @@ namespace HeadPoper.Net
                 position = floor.point;
             }
 
-            var drop = ammo
+            PickupBase drop = ammo
                 ? provider.SpawnAmmo(position, 0.25f)
                 : provider.SpawnWeapon(weapon, position);
             if (drop == null)

@@ -172,7 +172,7 @@ namespace HeadPoper.Net
                 yield return Shot("mp-02-join-code");
                 fe.Join.PressJoinCode();
                 // Once the status leaves Idle, the short settle catches the spinner mid-handshake.
-                yield return Until(() => session.Status != NetSessionStatus.Idle, 5f);
+                yield return Until(() => session.Status != NetStatus.Offline, 5f);
                 yield return Shot("mp-02b-joining", 0.4f);   // the spinner, mid-handshake
             }
             else
@@ -729,7 +729,7 @@ namespace HeadPoper.Net
             else
             {
                 bool left = fe.Lobby.ClickButton("Leave");
-                yield return Until(() => session.Status == NetSessionStatus.Idle
+                yield return Until(() => session.Status == NetStatus.Offline
                                       && fe.Top == fe.Multiplayer, 15f);
                 NetLog.Test("rounds leave clicked=" + left + " top=" + (fe.Top != null ? fe.Top.name : "-")
                             + " status=" + session.Status);

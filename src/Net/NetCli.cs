@@ -187,23 +187,23 @@ namespace HeadPoper.Net
             LogLobby(m);
             // _lobbySince holds when the current lobby was entered and is reset on leaving it.
             // Both the lobby-set wait and the later-round delay count from it.
-            if (m.CurrentPhase != MatchPhase.Lobby) _lobbySince = -1f;
+            if (m.CurrentPhase != NetPhase.Lobby) _lobbySince = -1f;
             else if (_lobbySince < 0f) _lobbySince = Time.unscaledTime;
 
             // Bots ready themselves in the lobby (resending until it sticks); the host starts the match.
-            if (!session.IsHost && NetCli.Bot != null && m.CurrentPhase == MatchPhase.Lobby && NetPlayer.Local != null && !NetPlayer.Local.Ready.Value)
+            if (!session.IsHost && NetCli.Bot != null && m.CurrentPhase == NetPhase.Lobby && NetPlayer.Local != null && !NetPlayer.Local.Ready.Value)
             { if (!_sentReady || Time.unscaledTime >= _nextReady) { _sentReady = true; _nextReady = Time.unscaledTime + 1.5f; NetPlayer.Local.SendReady(true); } }
-            else if (m.CurrentPhase != MatchPhase.Lobby) _sentReady = false;
+            else if (m.CurrentPhase != NetPhase.Lobby) _sentReady = false;
 
             // Lobby settings are applied once, only in a lobby after the first round, after Min(4,
             // LobbyDelay/2) seconds there. The default 8 gives 4s and LobbyDelay=6 gives 3s, so
             // they land before the later round auto-starts.
-            if (session.IsHost && m.CurrentPhase == MatchPhase.Lobby && _matchesStarted > 0
+            if (session.IsHost && m.CurrentPhase == NetPhase.Lobby && _matchesStarted > 0
                 && !_lobbySetApplied && !string.IsNullOrEmpty(NetCli.LobbySet)
                 && Time.unscaledTime - _lobbySince >= Mathf.Min(4f, NetCli.LobbyDelay * 0.5f))
             { _lobbySetApplied = true; ApplyLobbySet(session.Host, NetCli.LobbySet); }
 
-            if (session.IsHost && NetCli.AutoStart > 0 && !_autoStarted && m.CurrentPhase == MatchPhase.Lobby && NetPlayer.All.Count >= NetCli.AutoStart
+            if (session.IsHost && NetCli.AutoStart > 0 && !_autoStarted && m.CurrentPhase == NetPhase.Lobby && NetPlayer.All.Count >= NetCli.AutoStart
                 && session.Host.CanStart(out string why))
                 // Round one starts at once; later rounds wait out the lobby delay.
                 if (_matchesStarted == 0 || Time.unscaledTime - _lobbySince >= NetCli.LobbyDelay)

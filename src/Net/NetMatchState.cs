@@ -13,7 +13,7 @@ namespace HeadPoper.Net
         public static NetMatchState Current { get; private set; }
 
         public readonly NetworkVariable<NetPhase> Phase =
-            new NetworkVariable<NetPhase>(NetPhase.Boot);
+            new NetworkVariable<NetPhase>(NetPhase.Lobby);
         public readonly NetworkVariable<FixedString32Bytes> ModeId =
             new NetworkVariable<FixedString32Bytes>("mp_ffa");
         public readonly NetworkVariable<FixedString32Bytes> ArenaId =

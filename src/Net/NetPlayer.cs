@@ -221,7 +221,7 @@ namespace HeadPoper.Net
             if (p.Receive.SenderClientId != OwnerClientId) return;
             // Readiness only changes during the lobby phase. With no match state the request is
             // ignored.
-            if (NetMatchState.Current != null && NetMatchState.Current.CurrentPhase == MatchPhase.Lobby) Ready.Value = ready;
+            if (NetMatchState.Current != null && NetMatchState.Current.CurrentPhase == NetPhase.Lobby) Ready.Value = ready;
         }
 
         /// <summary>Tells the host the player is ready in the world of match <paramref name="matchId"/>.</summary>

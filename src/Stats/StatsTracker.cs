@@ -1,6 +1,7 @@
 using HeadPoper.Core;
 using HeadPoper.Modes;
 using HeadPoper.Player;
+using HeadPoper.Progression;
 using HeadPoper.Targets;
 using HeadPoper.Weapons;
 using UnityEngine;

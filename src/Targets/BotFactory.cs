@@ -27,12 +27,12 @@ namespace HeadPoper.Targets
             // Index order is the material slot order the mannequin mesh renders with.
             _figureMaterials = new[]
             {
-                materials.Get(palette.botBody, matte: 0.30f),
-                materials.Get(new Color(0.15f, 0.16f, 0.19f), matte: 0.35f, metallic: 0.2f),
-                materials.Get(Color.Lerp(palette.botBody, Color.white, 0.45f), matte: 0.40f),
+                materials.Get(palette.botBody, smoothness: 0.30f),
+                materials.Get(new Color(0.15f, 0.16f, 0.19f), smoothness: 0.35f, metallic: 0.2f),
+                materials.Get(Color.Lerp(palette.botBody, Color.white, 0.45f), smoothness: 0.40f),
             };
-            _headMaterial   = materials.GetEmissive(palette.botHead, matte: 0.45f, emission: 0.35f);
-            _visorMaterial  = materials.Get(new Color(0.06f, 0.07f, 0.09f), matte: 0.85f);
+            _headMaterial   = materials.GetEmissive(palette.botHead, smoothness: 0.45f, intensity: 0.35f);
+            _visorMaterial  = materials.Get(new Color(0.06f, 0.07f, 0.09f), smoothness: 0.85f);
         }
 
         public BotBlueprint Blueprint => _blueprint;

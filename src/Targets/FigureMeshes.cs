@@ -126,7 +126,7 @@ namespace HeadPoper.Targets
         {
             var b = new MeshBuilder();
             // A flattened, scaled sphere forward of the face.
-            b.Sphere(new Vector3(0f, 0.06f, 0.2f), 1f, 14, 8, flattenZ: true,
+            b.Sphere(new Vector3(0f, 0.06f, 0.2f), 1f, 14, 8,
                 scale: new Vector3(0.4f, 0.13f, 0.32f));
             return b.ToMesh("Visor");
         }
@@ -205,7 +205,7 @@ namespace HeadPoper.Targets
             float neckTopY = h - 0.03f;
             b.Submesh(SkinSlot).Frustum(new Vector3(0f, (neckBaseY + neckTopY) * 0.5f, 0f),
                 new Vector2(0.24f, 0.17f) * r, new Vector2(0.42f, 0.22f) * r,
-                neckTopY - neckBaseY, offset: new Vector2(0f, 0.06f));
+                neckTopY - neckBaseY, topShift: new Vector2(0f, 0.06f));
             // Ridges across the front and knobs down the back (bone slot).
             b.Submesh(BoneSlot);
             for (int i = 0; i < 4; i++)

@@ -217,8 +217,8 @@ namespace HeadPoper.UI
             _cone = cone;
             var cfg = GameSettings.Crosshair;
             bool arms = cfg.Style != CrosshairStyle.Dot;
-            // Dot style hides the arms and CantedArms hides the dot; any other style shows both.
-            bool dot = cfg.Style != CrosshairStyle.CantedArms;
+            // Dot style hides the arms and Cross hides the dot; any other style shows both.
+            bool dot = cfg.Style != CrosshairStyle.Cross;
             float outline = cfg.Outline ? cfg.OutlineThickness : 0f;
             float inner = cfg.Dynamic ? Mathf.Max(cfg.Gap, cone) : cfg.Gap;
             float length = cfg.Size;

@@ -1,5 +1,4 @@
 using HeadPoper.Core;
-using HeadPoper.Menu;
 using HeadPoper.Modes;
 using UnityEngine;
 using UnityEngine.UI;

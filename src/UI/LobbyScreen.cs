@@ -264,7 +264,7 @@ namespace HeadPoper.UI
 
             NetSession session = NetSession.Current;
             NetMatchState match = session != null ? session.Match : null;
-            if (session == null || session.Status == NetSessionStatus.Idle)
+            if (session == null || session.Status == NetStatus.Offline)
             {
                 // Torn down out from under the lobby — kicked, or the host closed it.
                 if (Nav.Top == (MenuScreen)this)

@@ -1,7 +1,6 @@
 using System;
 using HeadPoper.Core;
 using HeadPoper.Progression;
-using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;

@@ -606,7 +606,7 @@ namespace HeadPoper.UI
             RowLabel(fps, "FPS detail", "Add frame time and 1% low", 2);
             UiSegmented fpsDetail = new UiSegmented(fps, new string[] { "FPS only", "FPS + ms + 1% low" }, 420f, 44f, "FpsDetail");
             ControlAt(fps, fpsDetail.Root, 2, 364f, 420f, 44f);
-            fpsDetail.Picked += delegate(int i) { GameSettings.FpsDetail = i == 1 ? FpsDetail.Full : FpsDetail.Minimal; };
+            fpsDetail.Picked += delegate(int i) { GameSettings.FpsDetail = i == 1 ? FpsDetail.Full : FpsDetail.FpsOnly; };
 
             _refreshers.Add(delegate
             {

@@ -1,5 +1,4 @@
 using HeadPoper.Core;
-using HeadPoper.Core.Savings;
 using UnityEngine;
 
 namespace HeadPoper.Weapons

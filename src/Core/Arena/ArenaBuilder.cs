@@ -304,7 +304,7 @@ namespace HeadPoper.Core.Arena
                 kit.AddBox($"{block.style}_{i}", center, size, Quaternion.identity);
 
                 // Thin, tall cover gets a blocker cap on top.
-                if (block.style == BlockStyle.Aggregate &&
+                if (block.style == BlockStyle.Cover &&
                     Mathf.Min(size.x, size.z) <= ThinCover && size.y >= ThinCoverMinHeight)
                 {
                     // The cap starts exactly at the block top, is 0.03 wider on each side and goes

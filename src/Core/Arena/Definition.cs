@@ -1,19 +1,18 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using HeadPoper.Templates;
 using HeadPoper.Targets;
 
 namespace HeadPoper.Core.Arena
 {
     /// <summary>
-    /// Chooses the visuals ArenaBuilder adds over a block's collider. Aggregate gets cover styling
+    /// Chooses the visuals ArenaBuilder adds over a block's collider. Cover gets cover styling
     /// and may get a perch cap, Platform gets a trim band and skirt, and Accent gets an accent
     /// slab.
     /// </summary>
     public enum BlockStyle
     {
-        Aggregate,
+        Cover,
         Platform,
         Accent,
     }

@@ -2,8 +2,6 @@ using UnityEngine;
 
 namespace HeadPoper.Core.Arena
 {
-    public enum BlockStyle { Cover, Platform, Accent }
-
     public enum KitSlot
     {
         Floor, FloorBorder, Wall, Trim, Cover, Platform, Accent, Metal, Lamp, Sign, Foliage, Dark,

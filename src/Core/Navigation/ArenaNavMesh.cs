@@ -3,6 +3,7 @@ using System.Diagnostics;
 using Unity.AI.Navigation;
 using UnityEngine;
 using UnityEngine.AI;
+using Debug = UnityEngine.Debug;
 
 namespace HeadPoper.Core.Navigation
 {

@@ -68,7 +68,7 @@ namespace HeadPoper.Modes.Challenges
                 "15 headshot kills at 85%+ accuracy. Scored by your accuracy.",
                 BotRules.Mixed(4, BotPreset.Easy), ScoreMetric.AccuracyPercent, new[] { 85f, 93f, 100f}, PrecisionXp, unit: "%")
                 .Add(new KillCountObjective(15, true))
-                .Add(new MinAccuracyObjective(85f, minShots: 8))
+                .Add(new MinAccuracyObjective(85f, graceShots: 8))
                 .Add(new TimeLimitObjective(90f));
             Aim(8, "judge_trial", "Judge's Trial", Precision, "yard", "revolver",
                 "Prove yourself with the Judge: 10 headshot kills, no misses, no body shots.",
@@ -105,7 +105,7 @@ namespace HeadPoper.Modes.Challenges
                 "10 kills with the Hornet while keeping 80%+ accuracy. Scored by your accuracy.",
                 BotRules.Mixed(4, BotPreset.Easy), ScoreMetric.AccuracyPercent, new[] { 80f, 88f, 95f}, ArsenalXp, unit: "%")
                 .Add(new KillCountObjective(10))
-                .Add(new MinAccuracyObjective(80f, minShots: 10))
+                .Add(new MinAccuracyObjective(80f, graceShots: 10))
                 .Add(new TimeLimitObjective(60f));
             Aim(14, "c14_triplet_tempo", "Triplet Tempo", Arsenal, "yard", "burst",
                 "12 headshot kills with the Triplet. The first round of each burst is the pinpoint one.",

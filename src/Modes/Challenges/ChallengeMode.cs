@@ -21,8 +21,7 @@ namespace HeadPoper.Modes.Challenges
             id: "challenge",
             displayName: "Challenges",
             description: "Ordered challenges with star ratings and unlocks.",
-            order: 90,
-            isDefaultForProfile: true);
+            order: 90);
 
         private const float CountdownSeconds = 3f;
 
@@ -372,8 +371,8 @@ namespace HeadPoper.Modes.Challenges
                     {
                         _waves.Tick(_waveHost);
                         // Wave challenges have no countdown: the run starts as soon as the wave
-                        // run leaves NotStarted.
-                        if (_waves.Phase != WavesPhase.NotStarted)
+                        // run leaves Waiting.
+                        if (_waves.Phase != WavePhase.Waiting)
                         {
                             BeginRunning(now);
                         }

@@ -51,7 +51,7 @@ namespace HeadPoper.Modes.Defense {
             husk.Bot.Target.Filter = Filter;
             // The basic kinds have no enemy key, and every other kind gets "def_" plus its
             // lowercased name.
-            husk.Bot.Target.EnemyKey = kind == DefenseKind.Grunt || kind == DefenseKind.Runner || kind == DefenseKind.Brute
+            husk.Bot.Target.EnemyKey = kind == DefenseKind.Walker || kind == DefenseKind.Runner || kind == DefenseKind.Brute
                 ? null : "def_" + kind.ToString().ToLowerInvariant();
             if (helmetHits > 0 && husk.Bot.Head != null) {
                 var models = DefenseArtProvider.Models ?? DefensePlaceholders.Models;

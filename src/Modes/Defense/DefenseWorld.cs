@@ -52,7 +52,7 @@ namespace HeadPoper.Modes.Defense
         }
 
         /// <summary>Routes defense hit/fire sounds through the shared one-shot player.</summary>
-        public static void Play(string id, Vector3 at, float volume)
+        public static void Play(string id, Vector3 at, float volume = 1f)
         {
             AudioClip c = Clip(id);
             if (c != null) BossWorld.PlayAt(c, at, volume, 0.85f);

@@ -19,8 +19,7 @@ namespace HeadPoper.Modes.Waves
             "waves",
             "Waves",
             "Husks advance in waves. Clear each wave to progress. Headshots one-tap.",
-            5,
-            scored: false);
+            5);
 
         private readonly WaveSettings _settings;
         private readonly HuskSpawner _husks;

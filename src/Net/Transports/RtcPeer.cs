@@ -453,7 +453,7 @@ namespace HeadPoper.Net.Transports
         {
             float end = Time.realtimeSinceStartup + timeout;
             _nextStats = 0f;
-            while (Path == NetPath.Unknown && !_disposed && !Failed && Time.realtimeSinceStartup < end)
+            while (Path == NetPath.None && !_disposed && !Failed && Time.realtimeSinceStartup < end)
             {
                 yield return null;
             }

@@ -232,7 +232,7 @@ namespace HeadPoper.Targets.Behaviours
             _bot.FacePosition(_player.position);
             if (_targets != null)
             {
-                _targetId = _targets.Choose(_bot.transform.position, -1, legacyBehaviour: false);
+                _targetId = _targets.Choose(_bot.transform.position, -1, excludeCurrent: false);
                 _commitUntil = Time.time + TargetCommitSeconds;
                 if (_targets.TryGet(_targetId, out Vector3 initialTarget))
                 {
@@ -387,7 +387,7 @@ namespace HeadPoper.Targets.Behaviours
             {
                 // Legacy mode: re-choose every ~0.5-0.7 s without a commit window.
                 _nextTargetCheck = Time.time + 0.5f + 0.2f * (float)_rng.NextDouble();
-                int legacyChoice = _targets.Choose(position, _targetId, legacyBehaviour: false);
+                int legacyChoice = _targets.Choose(position, _targetId, excludeCurrent: false);
                 if (legacyChoice != _targetId)
                 {
                     UnityEngine.Debug.Log($"[HUSKSWITCH] husk={_bot.GetInstanceID()} t={Time.time:0.0} " +
@@ -403,7 +403,7 @@ namespace HeadPoper.Targets.Behaviours
             int next = _targetId;
             if (!foundCurrent)
             {
-                next = _targets.Choose(position, -1, legacyBehaviour: false);
+                next = _targets.Choose(position, -1, excludeCurrent: false);
             }
             else
             {
@@ -421,7 +421,7 @@ namespace HeadPoper.Targets.Behaviours
                     && closestDistance < SwitchWithinMeters;
                 if (unreachable)
                 {
-                    next = _targets.Choose(position, _targetId, legacyBehaviour: true);
+                    next = _targets.Choose(position, _targetId, excludeCurrent: true);
                 }
                 else if (muchCloser)
                 {
@@ -429,7 +429,7 @@ namespace HeadPoper.Targets.Behaviours
                 }
                 else if (Time.time >= _commitUntil && _targetId < 0)
                 {
-                    next = _targets.Choose(position, -1, legacyBehaviour: false);
+                    next = _targets.Choose(position, -1, excludeCurrent: false);
                 }
             }
 

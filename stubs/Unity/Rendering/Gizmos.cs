@@ -1,0 +1,11 @@
+// Stand-in for Unity's Gizmos (UnityEngine): editor drawing; it keeps its colour and draws nothing.
+namespace UnityEngine
+{
+    public static class Gizmos
+    {
+        public static Color color { get; set; } = Color.white;
+
+        public static void DrawLine(Vector3 from, Vector3 to) { }
+        public static void DrawWireSphere(Vector3 center, float radius) { }
+    }
+}
