@@ -15,14 +15,19 @@ public static class Program
     {
         int frames = int.MaxValue;
         double seconds = double.MaxValue;
-        for (int i = 0; i + 1 < args.Length; i++)
+        InputScript input = null;
+        bool printAtEnd = false;
+        for (int i = 0; i < args.Length; i++)
         {
+            if (args[i] == "--print") { printAtEnd = true; continue; }
+            if (i + 1 >= args.Length) break;
             switch (args[i])
             {
                 case "--frames": frames = int.Parse(args[++i], CultureInfo.InvariantCulture); break;
                 case "--seconds": seconds = double.Parse(args[++i], CultureInfo.InvariantCulture); break;
                 case "--dt": Time.captureDeltaTime = float.Parse(args[++i], CultureInfo.InvariantCulture); break;
                 case "--data": Engine.DataPath = args[++i]; break;
+                case "--input": input = new InputScript(args[++i]); break;
             }
         }
 
@@ -39,6 +44,7 @@ public static class Program
         for (int frame = 0; frame < frames && !Engine.QuitRequested && Time.unscaledTime < seconds; frame++)
         {
             double start = clock.Elapsed.TotalSeconds;
+            input?.Step();
             Engine.Frame();
             if (Time.captureDeltaTime <= 0f)
             {
@@ -48,8 +54,17 @@ public static class Program
             }
         }
 
+        if (printAtEnd) Console.Out.WriteLine(ScreenText());
         Engine.Shutdown();
         Debug.Log("[Runner] exit code " + Engine.ExitCode);
         return Engine.ExitCode;
+    }
+
+    /// <summary>What is on screen: each canvas's visible texts and buttons, and the labels OnGUI drew.</summary>
+    public static string ScreenText()
+    {
+        var text = "[Screen]\n" + UiProbe.PrintScreen();
+        foreach (var label in Engine.GuiLabels) text += "\n[gui] " + label;
+        return text + "\n[/Screen]";
     }
 }

@@ -7,7 +7,7 @@ namespace HeadPoper.Tests
         [Fact]
         public void StartsToTheMainMenuAndEndsAtTheFrameLimit()
         {
-            var run = GameRun.Start(null, "--frames", "120");
+            var run = GameRun.Start(null, "--frames", "120", "-noupdate");
             Assert.True(run.ExitCode == 0, run.Output);
             Assert.Contains("[Runner] flow state MainMenu", run.Output);
             Assert.DoesNotContain("Exception:", run.Output);

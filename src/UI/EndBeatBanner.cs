@@ -135,8 +135,8 @@ namespace HeadPoper.UI
             // Applied at once so the first frame never shows the previous beat's scale or alpha.
             Animate(0f);
 
-            UiAudio.Play(info.Kind == EndBeatKind.Success ? UiSound.Earn
-                : info.Kind == EndBeatKind.Fail ? UiSound.Death : UiSound.GameStart);
+            UiAudio.Play(info.Kind == EndBeatKind.Success ? UiSound.Success
+                : info.Kind == EndBeatKind.Fail ? UiSound.Death : UiSound.Start);
         }
 
         private void Update()

@@ -671,7 +671,7 @@ namespace HeadPoper.UI
             UiPrefs.LastArenaId = Setup.ArenaId;
             UiPrefs.Save();
             bool started = GameFlow.StartSession(request);
-            UiAudio.Play(started ? UiSound.Go : UiSound.Error);
+            UiAudio.Play(started ? UiSound.Start : UiSound.Deny);
             if (started) Deselect();
             return started;
         }

@@ -138,10 +138,10 @@ namespace HeadPoper.UI
                 UiFactory.Place(marker.rectTransform, new Vector2(0f, 0.5f), new Vector2(0f, 0.5f), Vector2.zero, new Vector2(3, 20));
 
                 var weaponText = UiKit.Text(row, "", 12, UiFont.Black, UiTheme.TextDim, TextAnchor.MiddleLeft, 14f, "Weapon");
-                UiFactory.Stretch(weaponText.rectTransform, left: 14, right: 100);
+                UiFactory.Stretch(weaponText.rectTransform, l: 14, r: 100);
                 UiKit.FitLine(weaponText, 9);
                 var kindText = UiKit.Text(row, "", 13, UiFont.Black, UiTheme.Headshot, TextAnchor.MiddleRight, 16f, "Kind");
-                UiFactory.Stretch(kindText.rectTransform, left: 100, right: 12);
+                UiFactory.Stretch(kindText.rectTransform, l: 100, r: 12);
                 UiKit.FitLine(kindText, 9);
 
                 var group = row.gameObject.AddComponent<CanvasGroup>();

@@ -14,7 +14,7 @@ namespace HeadPoper.UI
 
     public enum UiSound
     {
-        Hover, Click, Back, Tab, Start, Deny, Tick, Unlock, LevelUp, Whoosh, Achievement, Success, Fail,
+        Hover, Click, Back, Tab, Start, Deny, Tick, Unlock, LevelUp, Whoosh, Achievement, Success, Fail, Death,
     }
 
     /// <summary>

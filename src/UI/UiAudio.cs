@@ -110,6 +110,7 @@ namespace HeadPoper.UI
                 UiSound.Achievement => UiSfx.Achievement,
                 UiSound.Success => UiSfx.Success,
                 UiSound.Fail => UiSfx.Fail,
+                UiSound.Death => UiSfx.DeathThud,
                 _ => UiSfx.Whoosh
             };
         }

@@ -2105,6 +2105,32 @@ namespace HeadPoper.UI
         }
 
         /// <summary>
+        /// -hp-capture-death: a Waves run ended by a killing blow, shot through the tip-over of the death cam and
+        /// on to the results it leads to.
+        /// </summary>
+        IEnumerator RunDeath()
+        {
+            yield return new WaitForSecondsRealtime(3f);
+            GameFlow.StartSession(new SessionRequest("waves", "yard", null, null));
+            yield return WaitFor(() => GameFlow.State == FlowState.InGame && !GameFlow.IsTransitioning, 30f);
+            var rig = GameContext.Current.Player;
+            CursorLock.Lock();
+            yield return ShotGame("death-0-alive");
+            // The blow comes from 4 m ahead and 2 m to the left, so the camera falls away to the right.
+            rig.Health.Invulnerable = false;
+            float t0 = Time.realtimeSinceStartup;
+            rig.Health.ApplyDamage(rig.Health.Max * 10f, rig.transform.position + rig.transform.forward * 4f - rig.transform.right * 2f);
+            _report.AppendLine($"[Death] dead={rig.Health.IsDead} deathCam={rig.DeathCam.IsPlaying} inBeat={ModeManager.Current.InEndBeat} controls={rig.Input.ControlsActive}");
+            yield return SnapAt("death-1-hit", t0, 0.1f);
+            yield return SnapAt("death-2-falling", t0, DeathCam.Duration * 0.5f);
+            yield return SnapAt("death-3-landed", t0, DeathCam.Duration + 0.2f);
+            _report.AppendLine($"[Death] landed progress={rig.DeathCam.Progress:0.00} state={GameFlow.State}");
+            yield return WaitFor(() => GameFlow.State == FlowState.Results, 10f);
+            yield return ShotGame("death-4-results");
+            _report.AppendLine($"[Death] results state={GameFlow.State} deathCam={rig.DeathCam.IsPlaying}");
+        }
+
+        /// <summary>
         /// -hp-capture-endbeat: the short beat after a challenge ends, for a failed run, a finished run and one
         /// restarted from the beat, with movement and menu keys held to check they are ignored until it is over.
         /// </summary>

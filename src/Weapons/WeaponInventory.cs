@@ -165,14 +165,17 @@ namespace HeadPoper.Weapons
 
         /// <summary>
         /// Whether <paramref name="definition"/> could ever be taken (drag or pickup): false
-        /// blocks the drag entirely (no definition, or a forced test weapon is set).
+        /// blocks the drag entirely (no definition, a forced test weapon is set, or locked with no
+        /// pickup trial allowed). A locked weapon the unlocks lend for this run comes as a trial.
         /// </summary>
         public bool CanTake(WeaponDefinition definition, out bool asTrial)
         {
             asTrial = false;
-            // asTrial is always false here; only a null definition or a forced weapon blocks the
-            // take.
-            return definition != null && string.IsNullOrEmpty(ForcedWeaponId);
+            if (definition == null || !string.IsNullOrEmpty(ForcedWeaponId)) return false;
+            if (IsUnlocked(definition.id)) return true;
+            // IsUnlocked is true without an unlocks provider, so one is set here.
+            asTrial = _unlocks.AllowsPickupTrial(definition.id);
+            return asTrial;
         }
 
         /// <summary>

@@ -45,13 +45,16 @@ namespace HeadPoper.Weapons.Pickups
         public override string GetPrompt(PickupInteractor by)
         {
             if (_instance == null || by == null) return string.Empty;
+            bool trial;
+            if (!by.Inventory.CanTake(_instance.Definition, out trial)) return _promptLocked;
+            string take = trial ? _promptTrial : _promptTake;
 
             // Names the gun that would be swapped out, but only when the primary slot already
             // holds a pickup weapon.
             WeaponInstance current = by.Inventory.GetSlot(WeaponSlot.Primary);
             if (current != null && current.IsPickup)
-                return _promptTake + "  (REPLACES " + current.Definition.displayName.ToUpperInvariant() + ")";
-            return _promptTake;
+                return take + "  (REPLACES " + current.Definition.displayName.ToUpperInvariant() + ")";
+            return take;
         }
 
         public override bool CanInteract(PickupInteractor by)
@@ -65,7 +68,10 @@ namespace HeadPoper.Weapons.Pickups
         {
             if (!CanInteract(by)) return;
 
-            by.Inventory.Give(WeaponInstance.CreatePickup(_instance.Definition));
+            WeaponInstance previous = by.Inventory.Give(WeaponInstance.CreatePickup(_instance.Definition));
+            // The swapped-out gun goes to the floor in front of the player unless drops are off.
+            if (previous != null && by.DropOnSwap && by.Provider != null)
+                by.Provider.SpawnWeapon(previous, by.DropPosition, true);
             Consume();
         }
 

@@ -23,6 +23,7 @@ namespace UnityEngine.StandIn
         private bool[] _carved;
         private int _carveFrame = -1;
         private long _carveSum = -1;
+        private int _obstacleVersion = -1;
 
         /// <summary>Changes whenever the carved cells change, so agents can plan again.</summary>
         public int CarveVersion { get; private set; }
@@ -467,8 +468,9 @@ namespace UnityEngine.StandIn
         /// <summary>Marks the cells under carving obstacles (once per frame), widened by the agent radius.</summary>
         public void UpdateCarving(List<NavMeshObstacle> obstacles)
         {
-            if (_carveFrame == Time.frameCount) return;
+            if (_carveFrame == Time.frameCount && _obstacleVersion == NavMesh.ObstacleVersion) return;
             _carveFrame = Time.frameCount;
+            _obstacleVersion = NavMesh.ObstacleVersion;
             Array.Clear(_carved, 0, _carved.Length);
             foreach (var o in obstacles)
             {

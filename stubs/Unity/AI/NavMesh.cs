@@ -16,7 +16,6 @@ namespace UnityEngine.AI
         public Vector3 position { get; set; }
         public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public int mask { get; set; }
         public bool hit { get; set; }
     }
 
@@ -49,9 +48,7 @@ namespace UnityEngine.AI
         internal readonly List<Vector3> _corners = new List<Vector3>();
 
         public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
-        public Vector3[] corners => _corners.ToArray();
-
-        public void ClearCorners()
+        internal void ClearCorners()
         {
             _corners.Clear();
             status = NavMeshPathStatus.PathInvalid;
@@ -62,8 +59,7 @@ namespace UnityEngine.AI
     {
         internal NavGrid grid;
 
-        public NavMeshData() { }
-        public NavMeshData(int agentTypeID) { }
+        internal NavMeshData() { }
 
         internal override void DestroyNow()
         {
@@ -97,6 +93,11 @@ namespace UnityEngine.AI
         };
         private static int _nextSettingsId = 1;
         internal static readonly List<NavMeshObstacle> Obstacles = new List<NavMeshObstacle>();
+
+        /// <summary>Bumped when an obstacle comes, goes or changes, so carving is redone at once.</summary>
+        internal static int ObstacleVersion { get; private set; }
+
+        internal static void ObstaclesChanged() => ObstacleVersion++;
 
         private static NavMeshBuildSettings Humanoid(int id) => new NavMeshBuildSettings
         {
@@ -151,6 +152,12 @@ namespace UnityEngine.AI
             return list;
         }
 
+        /// <summary>Brings every loaded grid's carving up to date (once a frame).</summary>
+        internal static void UpdateCarving()
+        {
+            foreach (var d in Loaded) d.grid.UpdateCarving(Obstacles);
+        }
+
         internal static bool Nearest(int agentTypeID, Vector3 p, float maxDistance, out NavGrid grid, out Vector3 position, out int node)
         {
             grid = null;
@@ -180,7 +187,7 @@ namespace UnityEngine.AI
         {
             hit = new NavMeshHit { position = new Vector3(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity), distance = float.PositiveInfinity };
             if (!Nearest(agentTypeID, p, maxDistance, out _, out var q, out _)) return false;
-            hit = new NavMeshHit { position = q, normal = Vector3.up, distance = Vector3.Distance(p, q), mask = 1, hit = true };
+            hit = new NavMeshHit { position = q, normal = Vector3.up, distance = Vector3.Distance(p, q), hit = true };
             return true;
         }
 
@@ -227,7 +234,7 @@ namespace UnityEngine.AI
                 return true;
             }
             bool clear = grid.Trace(start, node, targetPosition, out var end, out _);
-            hit = new NavMeshHit { position = end, normal = clear ? Vector3.zero : Flat(start - end), distance = Vector3.Distance(start, end), mask = 1, hit = !clear };
+            hit = new NavMeshHit { position = end, normal = clear ? Vector3.zero : Flat(start - end), distance = Vector3.Distance(start, end), hit = !clear };
             return !clear;
         }
 

@@ -14,7 +14,7 @@ namespace UnityEngine.AI
         private NavGrid _grid;
         private int _node = -1;
         private Vector3 _pos, _written, _velocity, _destination;
-        private bool _placed, _tried, _hasPath;
+        private bool _placed, _tried, _hasPath, _isStopped;
         private readonly List<Vector3> _corners = new List<Vector3>();
         private int _corner, _carveVersion;
         private NavMeshPathStatus _status = NavMeshPathStatus.PathComplete;
@@ -35,7 +35,6 @@ namespace UnityEngine.AI
         public ObstacleAvoidanceType obstacleAvoidanceType { get; set; } = ObstacleAvoidanceType.HighQualityObstacleAvoidance;
         public int avoidancePriority { get; set; } = 50;
         public bool isStopped { get => _isStopped; set { if (Guard("isStopped")) _isStopped = value; } }
-        private bool _isStopped;
 
         /// <summary>Enabling places the agent on the nearest surface; disabling takes it off.</summary>
         public new bool enabled
@@ -173,6 +172,7 @@ namespace UnityEngine.AI
         private bool Plan()
         {
             ClearPath();
+            NavMesh.UpdateCarving();
             if (!_grid.Nearest(_destination, Mathf.Max(NavMesh.EndTolerance(_grid), 4f), out var goal, out int goalNode))
             {
                 _status = NavMeshPathStatus.PathInvalid;
@@ -236,6 +236,7 @@ namespace UnityEngine.AI
         private static void UpdateAll()
         {
             float dt = Time.deltaTime;
+            NavMesh.UpdateCarving();
             var agents = _agents.ToArray();
             var moved = new List<NavMeshAgent>();
             foreach (var a in agents)

@@ -5,12 +5,24 @@ namespace UnityEngine.AI
 {
     public class NavMeshObstacle : Behaviour
     {
-        public NavMeshObstacleShape shape { get; set; } = NavMeshObstacleShape.Box;
-        public Vector3 size { get; set; } = Vector3.one;
-        public Vector3 center { get; set; }
-        public bool carving { get; set; }
+        private Vector3 _size = Vector3.one, _center;
+        private bool _carving;
 
-        internal override void OnAttached() => NavMesh.Obstacles.Add(this);
-        internal override void OnRemoved() => NavMesh.Obstacles.Remove(this);
+        public NavMeshObstacleShape shape { get; set; }
+        public Vector3 size { get => _size; set { _size = value; NavMesh.ObstaclesChanged(); } }
+        public Vector3 center { get => _center; set { _center = value; NavMesh.ObstaclesChanged(); } }
+        public bool carving { get => _carving; set { _carving = value; NavMesh.ObstaclesChanged(); } }
+
+        internal override void OnAttached()
+        {
+            NavMesh.Obstacles.Add(this);
+            NavMesh.ObstaclesChanged();
+        }
+
+        internal override void OnRemoved()
+        {
+            NavMesh.Obstacles.Remove(this);
+            NavMesh.ObstaclesChanged();
+        }
     }
 }

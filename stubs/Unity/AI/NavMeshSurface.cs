@@ -8,7 +8,7 @@ using UnityEngine.StandIn;
 
 namespace Unity.AI.Navigation
 {
-    public enum CollectObjects { All = 0, Volume = 1, Children = 2, MarkedWithModifier = 3 }
+    public enum CollectObjects { All = 0, Volume = 1, Children = 2 }
 
     public class NavMeshSurface : MonoBehaviour
     {

@@ -68,6 +68,7 @@ namespace UnityEngine
         public static int RoundToInt(float f) => (int)MathF.Round(f);
         public static int FloorToInt(float f) => (int)MathF.Floor(f);
         public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
+        public static float Ceil(float f) => MathF.Ceiling(f);
 
         public static float Sign(float f) => f >= 0f ? 1f : -1f;
 

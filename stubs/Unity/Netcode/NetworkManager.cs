@@ -115,8 +115,9 @@ namespace Unity.Netcode
         /// <summary>Server: transport connections that have not sent their connection request yet, with the
         /// (real) time by which they must.</summary>
         private readonly Dictionary<ulong, double> _unapprovedTransportIds = new Dictionary<ulong, double>();
-        /// <summary>Server: transport connections whose request waits for the approval's answer.</summary>
-        private readonly HashSet<ulong> _awaitingApproval = new HashSet<ulong>();
+        /// <summary>Server: transport connections whose request waits for the approval's answer, with the
+        /// client id they were given.</summary>
+        private readonly Dictionary<ulong, ulong> _awaitingApproval = new Dictionary<ulong, ulong>();
         private readonly List<(ulong clientId, ulong transportId, ConnectionApprovalResponse response)> _pendingApprovals = new List<(ulong, ulong, ConnectionApprovalResponse)>();
         private readonly Queue<(NetworkEvent type, ulong clientId, byte[] payload, float time)> _raised = new Queue<(NetworkEvent, ulong, byte[], float)>();
         internal readonly Dictionary<ulong, NetworkObject> SpawnedObjects = new Dictionary<ulong, NetworkObject>();
@@ -269,8 +270,8 @@ namespace Unity.Netcode
                     if (IsServer)
                     {
                         _unapprovedTransportIds.Remove(transportId);
-                        _awaitingApproval.Remove(transportId);
                         DropOutbox(transportId);
+                        if (_awaitingApproval.Remove(transportId, out var waiting)) Invoke(() => OnClientDisconnectCallback?.Invoke(waiting));
                         if (_transportToClient.TryGetValue(transportId, out var clientId)) RemoveClient(clientId);
                     }
                     else
@@ -293,8 +294,9 @@ namespace Unity.Netcode
         private void ReceiveConnectionRequest(ulong transportId, byte[] payload)
         {
             if (!_unapprovedTransportIds.Remove(transportId)) return;
-            _awaitingApproval.Add(transportId);
-            RequestApproval(_nextClientId++, payload, transportId);
+            ulong clientId = _nextClientId++;
+            _awaitingApproval[transportId] = clientId;
+            RequestApproval(clientId, payload, transportId);
         }
 
         private void RequestApproval(ulong clientId, byte[] payload, ulong transportId)
@@ -345,7 +347,9 @@ namespace Unity.Netcode
             if (!self && !_awaitingApproval.Remove(transportId)) return;
             if (!response.Approved)
             {
-                if (!self) Refuse(transportId, response.Reason);
+                if (self) return;
+                Refuse(transportId, response.Reason);
+                Invoke(() => OnClientDisconnectCallback?.Invoke(clientId));
                 return;
             }
             if (response.CreatePlayerObject && NetworkConfig.PlayerPrefab != null)

@@ -1,7 +1,8 @@
 // Stand-in for Netcode's NetworkObject (Unity.Netcode): the identity of a replicated GameObject.
 // The server spawns it (with an owner, maybe as a player object), which runs OnNetworkSpawn on its
-// NetworkBehaviours; despawning or destroying it runs OnNetworkDespawn. The prefab hash fields are
-// written by the game through reflection, as Netcode gives them no setter.
+// NetworkBehaviours here and, once the manager's messages arrive, on every client, where the prefab
+// handler of its hash builds it; despawning or destroying it runs OnNetworkDespawn everywhere. The
+// prefab hash fields are written by the game through reflection, as Netcode gives them no setter.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -59,7 +60,7 @@ namespace Unity.Netcode
             var nm = NetworkManager;
             if (nm == null || !nm.IsServer) throw new InvalidOperationException("Only the server can change ownership.");
             if (!IsSpawned) throw new InvalidOperationException("Object is not spawned.");
-            OwnerClientId = newOwnerClientId;
+            nm.ChangeOwnership(this, newOwnerClientId);
         }
 
         /// <summary>The NetworkBehaviours this object carries: its own and its children's, up to any

@@ -18,10 +18,8 @@ namespace UnityEngine
         public float height { get => _height; set { _height = value; Invalidate(); } }
         public float slopeLimit { get; set; } = 45f;
         public float stepOffset { get; set; } = 0.3f;
-        public float skinWidth { get; set; } = 0.08f;
         public float minMoveDistance { get; set; } = 0.001f;
         public bool isGrounded { get; private set; }
-        public CollisionFlags collisionFlags { get; private set; }
 
         internal override bool BuildShape(out Shape shape)
         {
@@ -45,7 +43,7 @@ namespace UnityEngine
         public CollisionFlags Move(Vector3 motion)
         {
             if (!Usable) return CollisionFlags.None;
-            if (motion.magnitude < minMoveDistance) return collisionFlags = CollisionFlags.None;
+            if (motion.magnitude < minMoveDistance) return CollisionFlags.None;
             var t = transform;
             Vector3 start = Depenetrate(t.position);
             bool stepping = isGrounded && motion.y <= 0f && (motion.x != 0f || motion.z != 0f) && stepOffset > 0f;
@@ -55,7 +53,6 @@ namespace UnityEngine
 
             t.position = pos;
             Invalidate();
-            collisionFlags = flags;
             isGrounded = (flags & CollisionFlags.Below) != 0;
             return flags;
         }

@@ -95,28 +95,24 @@ namespace UnityEngine
 
     public class SphereCollider : Collider
     {
-        private Vector3 _center;
         private float _radius = 0.5f;
 
-        public Vector3 center { get => _center; set { _center = value; Invalidate(); } }
         public float radius { get => _radius; set { _radius = value; Invalidate(); } }
 
         internal override bool BuildShape(out Shape shape)
         {
             var t = transform;
             var s = t.lossyScale;
-            shape = Shape.Sphere(t.TransformPoint(_center), _radius * MaxAbs(MaxAbs(s.x, s.y), s.z));
+            shape = Shape.Sphere(t.position, _radius * MaxAbs(MaxAbs(s.x, s.y), s.z));
             return true;
         }
     }
 
     public class CapsuleCollider : Collider
     {
-        private Vector3 _center;
         private float _radius = 0.5f, _height = 2f;
         private int _direction = 1;
 
-        public Vector3 center { get => _center; set { _center = value; Invalidate(); } }
         public float radius { get => _radius; set { _radius = value; Invalidate(); } }
         public float height { get => _height; set { _height = value; Invalidate(); } }
         public int direction { get => _direction; set { _direction = value; Invalidate(); } }
@@ -130,7 +126,7 @@ namespace UnityEngine
             axis[d] = 1f;
             float along = Mathf.Abs(s[d]);
             float across = d == 0 ? MaxAbs(s.y, s.z) : d == 1 ? MaxAbs(s.x, s.z) : MaxAbs(s.x, s.y);
-            shape = CapsuleShape(t.TransformPoint(_center), t.rotation * axis, _radius * across, _height * along);
+            shape = CapsuleShape(t.position, t.rotation * axis, _radius * across, _height * along);
             return true;
         }
 
@@ -146,7 +142,6 @@ namespace UnityEngine
         private Mesh _mesh;
 
         public Mesh sharedMesh { get => _mesh; set { _mesh = value; Invalidate(); } }
-        public bool convex { get; set; }
 
         // As in Unity, a new MeshCollider takes the mesh of the object's MeshFilter.
         internal override void OnAttached()

@@ -28,9 +28,9 @@ namespace UnityEngine
         }
 
         public Collider collider => m_Collider;
-        public Vector3 point { get => m_Point; set => m_Point = value; }
-        public Vector3 normal { get => m_Normal; set => m_Normal = value; }
-        public float distance { get => m_Distance; set => m_Distance = value; }
+        public Vector3 point => m_Point;
+        public Vector3 normal => m_Normal;
+        public float distance => m_Distance;
         public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
 
         public Transform transform
@@ -47,7 +47,6 @@ namespace UnityEngine
     /// <summary>Surface bounce and friction; read by the Rigidbody stand-in's contacts.</summary>
     public class PhysicsMaterial : Object
     {
-        public PhysicsMaterial() { }
         public PhysicsMaterial(string name) { this.name = name; }
 
         public float bounciness { get; set; }

@@ -1,4 +1,4 @@
-// Stand-in for Unity's Texture, Texture2D, Sprite and Font (UnityEngine): plain, they keep their sizes,
+// Stand-in for Unity's Texture, Texture2D, RenderTexture, Sprite and Font (UnityEngine): plain, they keep their sizes,
 // settings and pixels and are drawn nowhere.
 namespace UnityEngine
 {
@@ -45,20 +45,46 @@ namespace UnityEngine
         }
     }
 
+    public sealed class RenderTexture : Texture
+    {
+        private readonly int _width, _height;
+
+        public RenderTexture(int width, int height, int depth)
+        {
+            _width = width;
+            _height = height;
+        }
+
+        public override int width => _width;
+        public override int height => _height;
+
+        public void Release() { }
+    }
+
     public sealed class Sprite : Object
     {
         private Sprite() { }
 
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
+        public Vector4 border { get; private set; }
 
         /// <summary>The pivot and pixels per unit only place the sprite in a picture, so they are not kept.</summary>
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
             new Sprite { texture = texture, rect = rect };
+
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border) =>
+            new Sprite { texture = texture, rect = rect, border = border };
     }
+
+    public enum SpriteMeshType { FullRect = 0, Tight = 1 }
 
     public sealed class Font : Object
     {
         public Font() { }
+
+        /// <summary>No glyphs are rendered; the font keeps its name, which text measuring reads.</summary>
+        public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) =>
+            new Font { name = fontnames != null && fontnames.Length > 0 ? fontnames[0] : "Font" };
     }
 }

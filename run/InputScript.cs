@@ -1,0 +1,71 @@
+// The user's part for a run: an input script played between frames, one command a line.
+//   wait N | wait Ns      wait N frames, or N seconds of unscaled game time
+//   press KEY             press and release a key (Unity's Key names: Escape, Enter, W, Digit1, ...)
+//   hold KEY | release KEY
+//   mouse DX DY           move the mouse by DX, DY
+//   mousepos X Y          put the pointer at X, Y (screen pixels from the bottom left)
+//   mousebutton B down|up (B: 0 left, 1 right, 2 middle) | mouseclick B
+//   scroll Y
+//   click LABEL           click the button or toggle whose label is LABEL
+//   type TEXT             type TEXT into the focused input field
+//   print                 print what is on screen
+//   quit [CODE]           end the run with CODE (default 0)
+// Lines starting with # are comments.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.StandIn;
+
+public sealed class InputScript
+{
+    private readonly Queue<string> _lines;
+    private int _untilFrame;
+    private float _untilTime;
+
+    public InputScript(string path) => _lines = new Queue<string>(File.ReadAllLines(path));
+
+    /// <summary>Runs the commands that are due before the next frame.</summary>
+    public void Step()
+    {
+        while (_lines.Count > 0 && Time.frameCount >= _untilFrame && Time.unscaledTime >= _untilTime)
+        {
+            string line = _lines.Dequeue().Trim();
+            if (line.Length == 0 || line.StartsWith("#")) continue;
+            int space = line.IndexOf(' ');
+            string verb = space < 0 ? line : line.Substring(0, space);
+            string rest = space < 0 ? string.Empty : line.Substring(space + 1).Trim();
+            string[] a = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            Debug.Log("[Input] " + line);
+            switch (verb)
+            {
+                case "wait":
+                    if (rest.EndsWith("s")) _untilTime = Time.unscaledTime + F(rest.TrimEnd('s'));
+                    else _untilFrame = Time.frameCount + int.Parse(rest, CultureInfo.InvariantCulture);
+                    break;
+                case "press": ScriptedInput.Press(KeyOf(rest)); break;
+                case "hold": ScriptedInput.Hold(KeyOf(rest)); break;
+                case "release": ScriptedInput.Release(KeyOf(rest)); break;
+                case "mouse": ScriptedInput.MoveMouse(new Vector2(F(a[0]), F(a[1]))); break;
+                case "mousepos": ScriptedInput.SetMousePosition(new Vector2(F(a[0]), F(a[1]))); break;
+                case "mousebutton": ScriptedInput.MouseButton(int.Parse(a[0], CultureInfo.InvariantCulture), a[1] == "down"); break;
+                case "mouseclick": ScriptedInput.Click(int.Parse(rest, CultureInfo.InvariantCulture)); break;
+                case "scroll": ScriptedInput.Scroll(F(rest)); break;
+                case "click":
+                    if (!UiProbe.Click(rest)) Debug.LogWarning("[Input] no button labelled '" + rest + "'");
+                    break;
+                case "type":
+                    if (!UiProbe.Type(rest)) Debug.LogWarning("[Input] no focused input field");
+                    break;
+                case "print": Console.Out.WriteLine(Program.ScreenText()); break;
+                case "quit": Application.Quit(a.Length > 0 ? int.Parse(a[0], CultureInfo.InvariantCulture) : 0); break;
+                default: Debug.LogWarning("[Input] unknown command: " + line); break;
+            }
+        }
+    }
+
+    private static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+    private static Key KeyOf(string name) => (Key)Enum.Parse(typeof(Key), name, true);
+}
