@@ -12,6 +12,7 @@ namespace HeadPoper.Tests
         public string Output;
         public string DataDir;
 
+        /// <summary>Runs the game with frames of 20 ms; a null dataDir gets a new scratch folder.</summary>
         public static GameRun Start(string dataDir, params string[] args)
         {
             dataDir ??= Directory.CreateTempSubdirectory("hp-test-").FullName;
@@ -23,6 +24,25 @@ namespace HeadPoper.Tests
             string output = p.StandardOutput.ReadToEnd();
             p.WaitForExit();
             return new GameRun { ExitCode = p.ExitCode, Output = output + err.Result, DataDir = dataDir };
+        }
+
+        /// <summary>Runs the game playing an input script (run/InputScript.cs lists the commands).</summary>
+        public static GameRun Play(string dataDir, string script, params string[] args)
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, script);
+            return Start(dataDir, new[] { "--input", file }.Concat(args).ToArray());
+        }
+
+        /// <summary>The text of the last screen print.</summary>
+        public string LastScreen
+        {
+            get
+            {
+                int start = Output.LastIndexOf("[Screen]", StringComparison.Ordinal);
+                int end = Output.IndexOf("[/Screen]", Math.Max(0, start), StringComparison.Ordinal);
+                return start < 0 || end < 0 ? string.Empty : Output.Substring(start, end - start);
+            }
         }
     }
 }

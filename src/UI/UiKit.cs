@@ -229,6 +229,8 @@ namespace HeadPoper.UI
             UiButtonFx fx = button.GetComponent<UiButtonFx>();
 
             Text text = fx.label = button.GetComponentInChildren<Text>();
+            // Callers find the label by this name (DefenseHud).
+            text.name = "Label";
             text.font = UiTheme.GetFont(UiFont.Black);
             text.fontSize = fontSize;
             text.gameObject.AddComponent<LetterSpacing>().Spacing = 4f;

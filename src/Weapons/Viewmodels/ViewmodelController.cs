@@ -234,7 +234,7 @@ namespace HeadPoper.Weapons.Viewmodels
             // when aimed; roll and yaw take a random side per shot.
             var scale = Mathf.Lerp(1f, profile.adsKickScale, blend);
             _kick += new Vector3(1f, Random.value < 0.5f ? -1f : 1f, Random.Range(-1f, 1f)) * scale;
-            _kick.x = Mathf.Min(_kick.x, 1.5f);
+            _kick = Vector3.Max(new Vector3(0f, -1.5f, -1.5f), Vector3.Min(_kick, new Vector3(1.5f, 1.5f, 1.5f)));
 
             _flashLeft = _settings.flashDuration;
             var size = 0.09f * profile.flashScale * Random.Range(0.85f, 1.15f);
