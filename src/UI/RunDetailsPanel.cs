@@ -100,9 +100,10 @@ namespace HeadPoper.UI
             _meta.text = _sb.ToString().ToUpperInvariant();
 
             _values[0].text = StatsFormat.Int(s.kills);
-            _values[1].text = StatsFormat.Int(s.headshotKills) + "   " + StatsFormat.Pct(s.headshotKills, s.kills);
+            // The shares are left off when there is nothing to share: no kills, no shots.
+            _values[1].text = s.kills > 0 ? StatsFormat.Int(s.headshotKills) + "   " + StatsFormat.Pct(s.headshotKills, s.kills) : "0";
             _values[1].color = s.headshotKills > 0 ? UiTheme.Headshot : UiTheme.Text;
-            _values[2].text = StatsFormat.Pct(s.shotsOnTarget, s.shots) + "   " + s.shotsOnTarget + " / " + s.shots;
+            _values[2].text = s.shots > 0 ? StatsFormat.Pct(s.shotsOnTarget, s.shots) + "   " + s.shotsOnTarget + " / " + s.shots : "—";
             _values[2].color = s.shots > 0 ? StatsFormat.AccuracyColor : UiTheme.Text;
             _values[3].text = StatsFormat.Int(s.headshots) + " / " + StatsFormat.Int(s.bodyShots);
             _values[4].text = StatsFormat.Int(s.oneTaps);

@@ -60,30 +60,29 @@ namespace HeadPoper.UI
             // Below the top-left slot of the FPS counter.
             var panel = UiKit.Panel(root, UiTheme.WithAlpha(UiTheme.Panel, 0.72f), 14f, "Panel");
             UiFactory.Place(panel.rectTransform, new Vector2(0f, 1f), new Vector2(0f, 1f),
-                new Vector2(28f, -44f), new Vector2(336f, 112f));
+                new Vector2(28f, -44f), new Vector2(336f, 136f));
             UiKit.Stroke(panel.rectTransform, UiTheme.Stroke, 14f, "Stroke");
             _panel = panel.gameObject;
             var p = panel.rectTransform;
 
             _mode = UiKit.Text(p, string.Empty, 11, UiFont.Black, s.dimTextColor, TextAnchor.MiddleLeft, 24f, "Mode");
-            UiKit.TopLeft(_mode.rectTransform, 18f, 10f, 160f, 20f);
+            UiKit.TopLeft(_mode.rectTransform, 18f, 10f, 300f, 18f);
             UiKit.FitLine(_mode, 8);
 
-            _score = UiKit.Text(p, string.Empty, 15, UiFont.Black, s.accent, TextAnchor.MiddleRight, 8f, "Score");
-            UiFactory.Place(_score.rectTransform, new Vector2(1f, 1f), new Vector2(1f, 1f),
-                new Vector2(-18f, -10f), new Vector2(150f, 20f));
-            UiKit.FitLine(_score, 9);
+            _score = UiKit.Text(p, string.Empty, 16, UiFont.Black, s.accent, TextAnchor.MiddleLeft, 8f, "Score");
+            UiKit.TopLeft(_score.rectTransform, 18f, 30f, 300f, 22f);
+            UiKit.FitLine(_score, 10);
 
-            UiKit.TopLeft(UiKit.Divider(p, 300f, UiTheme.Stroke).rectTransform, 18f, 36f, 300f, 1f);
+            UiKit.TopLeft(UiKit.Divider(p, 300f, UiTheme.Stroke).rectTransform, 18f, 60f, 300f, 1f);
 
             for (int i = 0; i < _cells.Length; i++)
             {
                 float x = 18f + i * CellW;
                 _cells[i] = UiKit.Text(p, string.Empty, 24, UiFont.Black, s.textColor, TextAnchor.MiddleLeft, 0f, "Value" + i);
-                UiKit.TopLeft(_cells[i].rectTransform, x, 44f, CellW - 6f, 32f);
+                UiKit.TopLeft(_cells[i].rectTransform, x, 68f, CellW - 6f, 32f);
                 UiKit.FitLine(_cells[i], 12);
                 var caption = UiKit.Text(p, Captions[i], 10, UiFont.Black, s.dimTextColor, TextAnchor.MiddleLeft, 22f, "Caption" + i);
-                UiKit.TopLeft(caption.rectTransform, x, 80f, CellW - 6f, 16f);
+                UiKit.TopLeft(caption.rectTransform, x, 104f, CellW - 6f, 16f);
             }
 
             _timer = UiKit.Text(root, string.Empty, 40, UiFont.Black, s.textColor, TextAnchor.MiddleCenter, 4f, "Timer");
