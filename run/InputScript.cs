@@ -3,6 +3,8 @@
 //   press KEY             press and release a key (Unity's Key names: Escape, Enter, W, Digit1, ...)
 //   hold KEY | release KEY
 //   mouse DX DY           move the mouse by DX, DY
+//   aim NAME              move the mouse so the crosshair is on the nearest object in plain view whose name starts with NAME
+//                         (the user's eye and hand: the counts come from the game's look sensitivity)
 //   mousepos X Y          put the pointer at X, Y (screen pixels from the bottom left)
 //   mousebutton B down|up (B: 0 left, 1 right, 2 middle) | mouseclick B
 //   scroll Y
@@ -49,6 +51,7 @@ public sealed class InputScript
                 case "hold": ScriptedInput.Hold(KeyOf(rest)); break;
                 case "release": ScriptedInput.Release(KeyOf(rest)); break;
                 case "mouse": ScriptedInput.MoveMouse(new Vector2(F(a[0]), F(a[1]))); break;
+                case "aim": Aim(rest); break;
                 case "mousepos": ScriptedInput.SetMousePosition(new Vector2(F(a[0]), F(a[1]))); break;
                 case "mousebutton": ScriptedInput.MouseButton(int.Parse(a[0], CultureInfo.InvariantCulture), a[1] == "down"); break;
                 case "mouseclick": ScriptedInput.Click(int.Parse(rest, CultureInfo.InvariantCulture)); break;
@@ -64,6 +67,31 @@ public sealed class InputScript
                 default: Debug.LogWarning("[Input] unknown command: " + line); break;
             }
         }
+    }
+
+    /// <summary>Turns the player's view onto the nearest object whose name starts with NAME and which the eye sees unblocked.</summary>
+    private static void Aim(string name)
+    {
+        var rig = HeadPoper.Core.GameContext.Current != null ? HeadPoper.Core.GameContext.Current.Player : null;
+        if (rig == null) { Debug.LogWarning("[Input] no player to aim"); return; }
+        Vector3 eye = rig.Camera.transform.position;
+        Transform best = null;
+        float bestDistance = float.MaxValue;
+        foreach (var t in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None))
+        {
+            Vector3 to = t.position - eye;
+            if (!t.name.StartsWith(name, StringComparison.Ordinal) || to.magnitude >= bestDistance) continue;
+            // In view when nothing stands between the eye and the object but the object itself.
+            if (!Physics.Raycast(eye, to, out var hit, to.magnitude) || hit.transform.IsChildOf(t)) { best = t; bestDistance = to.magnitude; }
+        }
+        if (best == null) { Debug.LogWarning("[Input] nothing named '" + name + "' in view"); return; }
+        Vector3 d = best.position - eye;
+        float yaw = Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg;
+        float pitch = -Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg;
+        float degreesPerCount = HeadPoper.Core.GameSettings.DegreesPerCountScaled * rig.Look.SensitivityMultiplier;
+        Debug.Log("[Input] aim at " + best.name + " " + best.position + ", " + bestDistance.ToString("0.0", CultureInfo.InvariantCulture) + " m");
+        // Mouse right turns right (yaw up), mouse up looks up (pitch down).
+        ScriptedInput.MoveMouse(new Vector2(Mathf.DeltaAngle(rig.Look.Yaw, yaw), rig.Look.Pitch - pitch) / degreesPerCount);
     }
 
     private static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);

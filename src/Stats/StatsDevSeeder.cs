@@ -20,11 +20,18 @@ namespace HeadPoper.Stats
         static readonly string[] Modes = { "free", "timed", "oneshot", "waves", "challenge" };
 
         /// <summary>
-        /// Only the presence of -profilePath is tested here, not the value after it. Seed and
-        /// SeedChallenges both check this.
+        /// -profilePath must carry a value: ProfileStore ignores one without and falls back to the
+        /// real profile. Seed and SeedChallenges both check this.
         /// </summary>
-        public static bool Allowed =>
-            System.Array.IndexOf(System.Environment.GetCommandLineArgs(), "-profilePath") >= 0;
+        public static bool Allowed
+        {
+            get
+            {
+                string[] args = System.Environment.GetCommandLineArgs();
+                int i = System.Array.IndexOf(args, "-profilePath");
+                return i >= 0 && i < args.Length - 1 && !string.IsNullOrEmpty(args[i + 1]);
+            }
+        }
 
         /// <summary>Build the seeded profile, replacing its stats, achievements and cosmetics.</summary>
         public static void Seed(Progression.ProgressionService progression)

@@ -609,9 +609,9 @@ namespace HeadPoper.UI
         private void Update()
         {
             if (!_visible) return;
-            // While a Yes/No dialog is open the menu handles no keys, including Pause and focus
-            // restore.
-            if (NetMessageDialog.IsOpen) return; // a Yes/No is up: its keys, not the menu's
+            // While a Yes/No dialog or the reset dialog is open the menu handles no keys, including
+            // Pause and focus restore.
+            if (NetMessageDialog.IsOpen || ResetProgressDialog.IsOpen) return; // a dialog is up: its keys, not the menu's
 
             // Pause acts as Back in the menu.
             if (GameFlow.State == FlowState.MainMenu && !GameFlow.IsTransitioning

@@ -228,8 +228,9 @@ namespace HeadPoper.UI
             bool didReset = progression != null && progression.ResetProgress();
 
             // The dialog closes either way. On failure there is no sound, toast or navigation.
+            // It is hidden rather than deactivated, so its Update keeps running to hide the toast.
             _open = false;
-            gameObject.SetActive(false);
+            _reveal.SetInstant(false);
 
             if (!didReset)
             {
