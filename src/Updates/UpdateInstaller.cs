@@ -191,8 +191,8 @@ namespace HeadPoper.Updates
         {
             // Known absolute paths are preferred; otherwise tar is looked up on PATH.
             var tar = File.Exists("/usr/bin/tar") ? "/usr/bin/tar" : File.Exists("/bin/tar") ? "/bin/tar" : "tar";
-            var start = new ProcessStartInfo(tar, "-xzf " + ShQuote(archive) + " -C " + ShQuote(destination))
-            { UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true, RedirectStandardOutput = true };
+            var start = new ProcessStartInfo(tar)
+            { ArgumentList = { "-xzf", archive, "-C", destination }, UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true, RedirectStandardOutput = true };
             using (var p = Process.Start(start))
             {
                 if (p == null) throw new IOException("Couldn't start tar.");
@@ -253,8 +253,8 @@ namespace HeadPoper.Updates
                 // /dev/null so nothing waits on input.
                 var cmd = "if command -v setsid >/dev/null 2>&1; then setsid nohup bash " + ShQuote(script)
                     + " >/dev/null 2>&1 < /dev/null & else nohup bash " + ShQuote(script) + " >/dev/null 2>&1 < /dev/null & fi";
-                start = new ProcessStartInfo("/bin/bash", "-c " + ShQuote(cmd))
-                { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = scriptDir };
+                start = new ProcessStartInfo("/bin/bash")
+                { ArgumentList = { "-c", cmd }, UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = scriptDir };
             }
 
             // Only the start of the helper is checked here; the swap's outcome is recorded in

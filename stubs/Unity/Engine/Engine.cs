@@ -197,11 +197,12 @@ namespace UnityEngine.StandIn
 
         internal static bool Has(MonoBehaviour mb, string method) => Find(mb.GetType(), method) != null;
 
-        /// <summary>Calls a message method if the behaviour has one; an exception is logged and the frame goes on.</summary>
+        /// <summary>Calls a message method if the behaviour has one; an exception is logged and the frame goes on.
+        /// A message written as an IEnumerator (IEnumerator Start) runs as a coroutine, as in Unity.</summary>
         public static void Send(MonoBehaviour mb, string method)
         {
             var m = Find(mb.GetType(), method);
-            if (m != null) Invoke(() => m.Invoke(mb, null));
+            if (m != null) Invoke(() => { if (m.Invoke(mb, null) is System.Collections.IEnumerator routine) mb.StartCoroutine(routine); });
         }
 
         private static void Invoke(Action action)
