@@ -4,7 +4,7 @@
 //   hold KEY | release KEY
 //   mouse DX DY           move the mouse by DX, DY
 //   aim NAME              move the mouse so the crosshair is on the nearest object in plain view whose name starts with NAME
-//                         (the user's eye and hand: the counts come from the game's look sensitivity)
+//                         (one named exactly NAME first; the user's eye and hand: the counts come from the game's look sensitivity)
 //   mousepos X Y          put the pointer at X, Y (screen pixels from the bottom left)
 //   mousebutton B down|up (B: 0 left, 1 right, 2 middle) | mouseclick B
 //   scroll Y
@@ -69,7 +69,8 @@ public sealed class InputScript
         }
     }
 
-    /// <summary>Turns the player's view onto the nearest object whose name starts with NAME and which the eye sees unblocked.</summary>
+    /// <summary>Turns the player's view onto the nearest object whose name starts with NAME and which the eye sees unblocked;
+    /// an object named exactly NAME comes first (a "Head" before a "HeadFlash").</summary>
     private static void Aim(string name)
     {
         var rig = HeadPoper.Core.GameContext.Current != null ? HeadPoper.Core.GameContext.Current.Player : null;
@@ -77,12 +78,14 @@ public sealed class InputScript
         Vector3 eye = rig.Camera.transform.position;
         Transform best = null;
         float bestDistance = float.MaxValue;
+        bool bestExact = false;
         foreach (var t in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None))
         {
             Vector3 to = t.position - eye;
-            if (!t.name.StartsWith(name, StringComparison.Ordinal) || to.magnitude >= bestDistance) continue;
+            bool exact = t.name == name;
+            if (!t.name.StartsWith(name, StringComparison.Ordinal) || bestExact && !exact || exact == bestExact && to.magnitude >= bestDistance) continue;
             // In view when nothing stands between the eye and the object but the object itself.
-            if (!Physics.Raycast(eye, to, out var hit, to.magnitude) || hit.transform.IsChildOf(t)) { best = t; bestDistance = to.magnitude; }
+            if (!Physics.Raycast(eye, to, out var hit, to.magnitude) || hit.transform.IsChildOf(t)) { best = t; bestDistance = to.magnitude; bestExact = exact; }
         }
         if (best == null) { Debug.LogWarning("[Input] nothing named '" + name + "' in view"); return; }
         Vector3 d = best.position - eye;

@@ -455,12 +455,12 @@ namespace HeadPoper.Modes.Defense
                         cooldown -= Dt;
                         if (cooldown <= 0f)
                         {
-                            // The player shoots the leader, skipping husks flagged as raiding.
+                            // The player shoots the leader, skipping husks busy raiding a tower.
                             Husk target = null;
                             foreach (var husk in husks)
                             {
                                 if (!husk.alive) continue;
-                                if (husk.raiding) continue;
+                                if (husk.raid != null) continue;
                                 if (target == null || husk.s > target.s) target = husk;
                             }
                             if (target != null)
@@ -581,7 +581,6 @@ namespace HeadPoper.Modes.Defense
             public float chill;
             public int helmet;
             public bool alive = true;
-            public bool raiding;
             public Tower raid;
             public float raidCooldown;
         }

@@ -319,11 +319,10 @@ namespace HeadPoper.Modes.Defense
             }
             _released = 0; _laneCursor = 0; _leakedThisWave = false;
             _bossPending = Settings.IsBossWave(Wave);
-            // WaveTotal reads IsBossWave, which also checks Phase, so what it counts here depends
-            // on Phase not yet being Combat.
-            Remaining = WaveTotal;
             _nextRelease = Time.time;
             Phase = DefensePhase.Combat;
+            // WaveTotal counts the boss only in Combat, so it is read after the phase changes.
+            Remaining = WaveTotal;
             DefenseWorld.Play2D("wave_start", 0.7f);
             Notice?.Invoke(_bossPending ? "BOSS WAVE " + Wave : "WAVE " + Wave,
                            _bossPending ? new Color(1f, 0.3f, 0.25f) : Color.white);
