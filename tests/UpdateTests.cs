@@ -38,7 +38,7 @@ namespace HeadPoper.Tests
             server.Files["latest.json"] = Manifest(Current, "game.zip", new byte[1]);
             server.Requests.Clear();
             var same = GameRun.Play(null, "wait 610s\npress Escape\nwait 5\nclick MAIN MENU\nwait 20\nclick SETTINGS\nwait 10\nclick About\nwait 5\nclick Check for updates\nwait 20\nprint\nquit\n",
-                "--dt", "20", "--frames", "200", "-hp-start", "free@yard", "-updateUrl", server.Url + "latest.json");
+                "--dt", "1", "--frames", "1000", "-hp-start", "free@yard", "-updateUrl", server.Url + "latest.json");
             Assert.Equal(3, server.Requests.Count(r => r == "latest.json"));
             Assert.Contains("You're on the latest version.", same.LastScreen);
             Assert.DoesNotContain("UPDATE AVAILABLE", same.Output);
