@@ -1715,9 +1715,9 @@ namespace HeadPoper.UI
             yield return Shot("achievements-all");
             fe.Achievements.ShowCategory(1);
             yield return Shot("achievements-precision");
-            fe.Achievements.ShowCategory(5);
+            fe.Achievements.ShowCategory(6);
             yield return Shot("achievements-weapons");
-            fe.Achievements.ShowCategory(8);
+            fe.Achievements.ShowCategory(9);
             yield return Shot("achievements-secret");
             fe.Back();
             yield return new WaitForSecondsRealtime(0.5f);

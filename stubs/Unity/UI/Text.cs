@@ -91,8 +91,8 @@ namespace UnityEngine.UI
         private static float Advance(char c)
         {
             if (c == ' ') return 0.28f;
-            if ("il.,:;'!|`".IndexOf(c) >= 0) return 0.26f;
-            if ("fjrtI()[]{}\"".IndexOf(c) >= 0) return 0.36f;
+            if ("il.,:;'!|`·".IndexOf(c) >= 0) return 0.26f;
+            if ("fjrtI()[]{}\"‹›°".IndexOf(c) >= 0) return 0.36f;
             if (c == 'm' || c == 'w') return 0.8f;
             if (c == 'M' || c == 'W' || c == '@' || c == '%') return 0.88f;
             if (c >= 'A' && c <= 'Z') return 0.66f;
