@@ -48,40 +48,6 @@ namespace UnityEngine
             this.alphaKeys = alphaKeys;
         }
 
-        public Color Evaluate(float time)
-        {
-            Color c = Color.white;
-            var ck = m_ColorKeys;
-            if (ck.Length > 0)
-            {
-                int i = Segment(ck.Length, j => ck[j].time, time, out float u);
-                c = i < 0 ? ck[0].color : Color.LerpUnclamped(ck[i].color, ck[i + 1].color, u);
-                if (i < 0 && time > ck[0].time) c = ck[ck.Length - 1].color;
-            }
-            float a = 1f;
-            var ak = m_AlphaKeys;
-            if (ak.Length > 0)
-            {
-                int i = Segment(ak.Length, j => ak[j].time, time, out float u);
-                a = i < 0 ? ak[0].alpha : Mathf.LerpUnclamped(ak[i].alpha, ak[i + 1].alpha, u);
-                if (i < 0 && time > ak[0].time) a = ak[ak.Length - 1].alpha;
-            }
-            c.a = a;
-            return c;
-        }
-
-        // The segment [i, i+1] holding time, with the blend u; -1 when time is before the first or after the last key.
-        static int Segment(int count, Func<int, float> timeOf, float time, out float u)
-        {
-            u = 0f;
-            if (count < 2 || time <= timeOf(0) || time >= timeOf(count - 1)) return -1;
-            int i = 0;
-            while (i < count - 2 && time >= timeOf(i + 1)) i++;
-            float t0 = timeOf(i), t1 = timeOf(i + 1);
-            u = t1 > t0 ? (time - t0) / (t1 - t0) : 1f;
-            return i;
-        }
-
         static T[] Sorted<T>(T[] keys, Func<T, float> timeOf)
         {
             var result = (T[])(keys ?? new T[0]).Clone();

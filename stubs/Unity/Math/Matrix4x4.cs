@@ -69,9 +69,6 @@ namespace UnityEngine
         public Vector4 GetColumn(int index) =>
             new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
 
-        public Vector4 GetRow(int index) =>
-            new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]);
-
         // Translation, then rotation, then scale: M = T * R * S.
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
         {
@@ -86,13 +83,6 @@ namespace UnityEngine
         {
             var m = new Matrix4x4();
             m.m00 = s.x; m.m11 = s.y; m.m22 = s.z; m.m33 = 1f;
-            return m;
-        }
-
-        public static Matrix4x4 Translate(Vector3 v)
-        {
-            Matrix4x4 m = identity;
-            m.m03 = v.x; m.m13 = v.y; m.m23 = v.z;
             return m;
         }
 
@@ -143,18 +133,6 @@ namespace UnityEngine
             m.m10 * v.x + m.m11 * v.y + m.m12 * v.z + m.m13 * v.w,
             m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w,
             m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
-
-        public Matrix4x4 transpose
-        {
-            get
-            {
-                var t = new Matrix4x4();
-                for (int r = 0; r < 4; r++)
-                    for (int c = 0; c < 4; c++)
-                        t[r, c] = this[c, r];
-                return t;
-            }
-        }
 
         // General inverse by cofactors; a singular matrix gives Matrix4x4.zero, as in Unity.
         public Matrix4x4 inverse

@@ -3,15 +3,14 @@ using System;
 
 namespace UnityEngine
 {
-    // One shared xorshift128 generator, seeded from the clock at start or by InitState.
+    // One shared xorshift128 generator, seeded from the clock at start.
     public static class Random
     {
         static uint s0, s1, s2, s3;
 
-        static Random() => InitState(Environment.TickCount ^ (int)DateTime.UtcNow.Ticks);
-
-        public static void InitState(int seed)
+        static Random()
         {
+            int seed = Environment.TickCount ^ (int)DateTime.UtcNow.Ticks;
             // Spread the seed over the four words (a linear congruential step each); the state is never all zero.
             uint s = (uint)seed;
             s0 = s;
