@@ -223,22 +223,29 @@ namespace UnityEngine.StandIn
                 return PointDistance(p0, out onShape);
             }
             if (AxisSegment(p0, p1, out onSegment, out onShape, out float exact)) return exact;
-            // Distance to a convex set is convex along the segment: golden-section search.
+            // Distance to a convex set is convex along the segment.
+            var self = this;
+            onSegment = Vector3.LerpUnclamped(p0, p1, MinAlong(p0, p1, p => self.PointDistance(p, out _)));
+            return PointDistance(onSegment, out onShape);
+        }
+
+        /// <summary>Where along p0..p1 (0..1) a function that is convex along the segment is least:
+        /// golden-section search, then the ends if they are lower.</summary>
+        private static float MinAlong(Vector3 p0, Vector3 p1, Func<Vector3, float> f)
+        {
             float lo = 0f, hi = 1f;
             const float g = 0.618034f;
             float x1 = hi - g * (hi - lo), x2 = lo + g * (hi - lo);
-            float f1 = PointDistance(Vector3.LerpUnclamped(p0, p1, x1), out _), f2 = PointDistance(Vector3.LerpUnclamped(p0, p1, x2), out _);
+            float f1 = f(Vector3.LerpUnclamped(p0, p1, x1)), f2 = f(Vector3.LerpUnclamped(p0, p1, x2));
             for (int i = 0; i < 32; i++)
             {
-                if (f1 <= f2) { hi = x2; x2 = x1; f2 = f1; x1 = hi - g * (hi - lo); f1 = PointDistance(Vector3.LerpUnclamped(p0, p1, x1), out _); }
-                else { lo = x1; x1 = x2; f1 = f2; x2 = lo + g * (hi - lo); f2 = PointDistance(Vector3.LerpUnclamped(p0, p1, x2), out _); }
+                if (f1 <= f2) { hi = x2; x2 = x1; f2 = f1; x1 = hi - g * (hi - lo); f1 = f(Vector3.LerpUnclamped(p0, p1, x1)); }
+                else { lo = x1; x1 = x2; f1 = f2; x2 = lo + g * (hi - lo); f2 = f(Vector3.LerpUnclamped(p0, p1, x2)); }
             }
             float best = 0.5f * (lo + hi);
-            float f0 = PointDistance(p0, out _), fe = PointDistance(p1, out _), fb = PointDistance(Vector3.LerpUnclamped(p0, p1, best), out _);
-            if (f0 <= fb && f0 <= fe) best = 0f;
-            else if (fe <= fb) best = 1f;
-            onSegment = Vector3.LerpUnclamped(p0, p1, best);
-            return PointDistance(onSegment, out onShape);
+            float f0 = f(p0), fe = f(p1), fb = f(Vector3.LerpUnclamped(p0, p1, best));
+            if (f0 <= fb && f0 <= fe) return 0f;
+            return fe <= fb ? 1f : best;
         }
 
         /// <summary>Exact box distance of a segment that runs along one of the box's axes (an upright capsule
@@ -282,20 +289,8 @@ namespace UnityEngine.StandIn
                 normal = m > 1e-9f ? d / m : Vector3.up;
                 return m - radius;
             }
-            float lo = 0f, hi = 1f;
-            const float g = 0.618034f;
-            float x1 = hi - g * (hi - lo), x2 = lo + g * (hi - lo);
-            float f1 = SignedDistance(Vector3.LerpUnclamped(p0, p1, x1), out _), f2 = SignedDistance(Vector3.LerpUnclamped(p0, p1, x2), out _);
-            for (int i = 0; i < 32; i++)
-            {
-                if (f1 <= f2) { hi = x2; x2 = x1; f2 = f1; x1 = hi - g * (hi - lo); f1 = SignedDistance(Vector3.LerpUnclamped(p0, p1, x1), out _); }
-                else { lo = x1; x1 = x2; f1 = f2; x2 = lo + g * (hi - lo); f2 = SignedDistance(Vector3.LerpUnclamped(p0, p1, x2), out _); }
-            }
-            float best = 0.5f * (lo + hi);
-            float f0 = SignedDistance(p0, out _), fe = SignedDistance(p1, out _), fb = SignedDistance(Vector3.LerpUnclamped(p0, p1, best), out _);
-            if (f0 <= fb && f0 <= fe) best = 0f;
-            else if (fe <= fb) best = 1f;
-            onSegment = Vector3.LerpUnclamped(p0, p1, best);
+            var self = this;
+            onSegment = Vector3.LerpUnclamped(p0, p1, MinAlong(p0, p1, p => self.SignedDistance(p, out _)));
             return SignedDistance(onSegment, out normal);
         }
 
