@@ -75,6 +75,9 @@ namespace HeadPoper.Tests
             // The last shot looks down at the floor.
             var run = Play("oneshot@yard", Shoot(4) + "mouse 0 -3000\nwait 1\nmouseclick 0\nwait 3s\nprint");
             Assert.Contains("RUN OVER", Screens(run)[0]);
+            // The miss that ends the run counts on the card and in the report beside it.
+            var acc = Regex.Match(Screens(run)[0], @"(\d+)%\n  ACCURACY\n[\s\S]*  ACCURACY\n  [\d.]+% (\d+) / (\d+)\n");
+            Assert.Equal(acc.Groups[1].Value, Math.Round(100.0 * int.Parse(acc.Groups[2].Value) / int.Parse(acc.Groups[3].Value)).ToString());
             var last = LastRun(run);
             Assert.Equal(Int(last, "headshotKills"), Int(last, "score"));
             Assert.Equal("STREAK " + Int(last, "score"), Str(last, "result"));
@@ -149,9 +152,14 @@ namespace HeadPoper.Tests
         public void AChallengeEarnsStarsKeepsItsBestAndUnlocksTheNext()
         {
             var run = Ok(GameRun.Play(null, "wait 1s\nclick CHALLENGES\nwait 1s\nclick START\nwait 3s\nmouseclick 0\nwait 3s\n" + Shoot(40, "0.3s")
-                + "wait 3s\nprint\nclick NEXT CHALLENGE\nwait 3s\nprint\npress Escape\nwait 0.5s\nclick MAIN MENU\nwait 2s\nquit\n", "-noupdate"));
+                + "wait 3s\nprint\nclick NEXT CHALLENGE\nwait 3s\nprint\npress Escape\nwait 0.5s\nclick MAIN MENU\nwait 2s\nprint\nquit\n", "-noupdate"));
             var s = Screens(run);
             Assert.Contains("CHALLENGE COMPLETE", s[0]);
+            // The tenth kill ends the run and counts on the card, in the report, in history and in the title's lifetime.
+            Assert.Contains("KILLS 10 ACCURACY", s[0]);
+            Assert.Contains("  KILLS\n  10\n", s[0]);
+            Assert.Equal(10, Int(LastRun(run), "kills"));
+            Assert.Contains("KILLS 10 HEADSHOT", s[2]);
             Assert.Contains("CLEAN HANDS", s[1]);
             Assert.Contains("flow state MainMenu", After(run, "flow state InGame"));
             var c = Profile(run.DataDir).GetProperty("challenges").EnumerateArray().Single(e => Str(e, "id") == "c01_first_taps");

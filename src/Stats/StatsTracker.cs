@@ -66,6 +66,12 @@ namespace HeadPoper.Stats
         /// This makes Unsubscribe run once, since OnDisable and OnDestroy both call it.
         /// </summary>
         bool _subscribed;
+        /// <summary>
+        /// The end of a session the mode ended, held until the event that ended it is counted:
+        /// ModeManager hears shots, hits and kills first, so this tracker hears that event after
+        /// SessionEnded. It is saved then, or at the end of the frame.
+        /// </summary>
+        SessionEndInfo _pendingEnd;
 
         public void Configure(StatsService service, GameContext context, ModeManager modes)
         {
@@ -123,20 +129,23 @@ namespace HeadPoper.Stats
             GameEvents.BossSpawned -= OnBossSpawned;
             GameEvents.BossDefeated -= OnBossDefeated;
             if (_modes != null) _modes.Restarted -= OnRestarted;
+            if (_pendingEnd != null) CommitEnd();
             // A tracker torn down mid-session must not leak its session across the
             // next game: abort rather than commit a partial run.
             if (_svc != null && _svc.SessionOpen) _svc.AbortSession();
         }
 
         /// <summary>True while facts seen now belong to the session being summarised.
-        /// False with no mode, while paused, and once the session has ended.</summary>
-        bool Accepting => _modes != null && _modes.HasMode && !_modes.IsPaused && !_modes.SessionEnded;
+        /// False with no mode, while paused, and once the session has ended and its last event
+        /// is counted.</summary>
+        bool Accepting => _modes != null && _modes.HasMode && !_modes.IsPaused && (!_modes.SessionEnded || _pendingEnd != null);
 
         string ModeId => _modes != null && _modes.HasMode ? _modes.CurrentMode.Id : null;
         string ArenaId => _ctx.ArenaDefinition != null ? _ctx.ArenaDefinition.id : null;
 
         void OnRestarted()
         {
+            if (_pendingEnd != null) CommitEnd();
             _svc.SetContext(ModeId, ArenaId);
             _lastWave = 0;
         }
@@ -153,12 +162,14 @@ namespace HeadPoper.Stats
             // There is one entry per shot, on target if any pellet landed, whatever the pellet
             // count.
             _svc.RecordShot(shot.WeaponId ?? _weaponId, shot.PelletsOnTarget > 0, ads);
+            if (_pendingEnd != null) CommitEnd();
         }
 
         void OnHit(HitInfo hit)
         {
             if (!Accepting) return;
             _svc.RecordHit(hit.WeaponId ?? _weaponId, hit.IsHeadshot, hit.Damage, EnemyKind(hit.Target));
+            if (_pendingEnd != null) CommitEnd();
         }
 
         void OnKilled(Target target, bool headshot)
@@ -176,6 +187,7 @@ namespace HeadPoper.Stats
             string enemy = EnemyKind(target);
             float sinceSpawn = enemy == EnemyBot ? Time.time - target.SpawnTime : -1f;
             _svc.RecordKill(new KillEvent(hit.WeaponId ?? _weaponId, headshot, oneTap, dist, sinceSpawn, enemy, hit.ShotId, Time.time));
+            if (_pendingEnd != null) CommitEnd();
         }
 
         /// <summary>A boss appeared — counted at its appearance rather than at the
@@ -339,7 +351,14 @@ namespace HeadPoper.Stats
                 else info.Result = "SCORE " + info.Score;
             }
             else info.Result = "PRACTICE";
-            _svc.EndSession(info);
+            _pendingEnd = info;
+            if (!scored) CommitEnd();
+        }
+
+        void CommitEnd()
+        {
+            _svc.EndSession(_pendingEnd);
+            _pendingEnd = null;
 
             // Save progression now rather than wait for the next despawn — a
             // handoff straight to the menu must not lose it.
@@ -391,6 +410,11 @@ namespace HeadPoper.Stats
                 if (_modes.CurrentMode is Modes.Defense.DefenseMode d && d.Wave != _lastWave)
                 { _lastWave = d.Wave; _svc.RecordModeWave(_lastWave); }
             }
+        }
+
+        void LateUpdate()
+        {
+            if (_pendingEnd != null) CommitEnd();
         }
 
         void SampleMotor()
