@@ -163,11 +163,14 @@ namespace HeadPoper.Tests
         public void TheStatsPanelFollowsItsSetting()
         {
             var run = GameRun.Play(null, "wait 3s\nprint\npress Escape\nwait 0.3s\nclick SETTINGS\nwait 0.5s\nclick Sw_Stats panel\nwait 0.3s\n"
-                + "press Escape\nwait 0.5s\nclick RESUME\nwait 0.5s\nprint\nquit\n", "--frames", "1000", "-noupdate", "-hp-start", "free@yard");
+                + "press Escape\nwait 0.5s\nclick RESUME\nwait 0.5s\nprint\nquit\n", "--frames", "1000", "-noupdate", "-hp-start", "timed@yard");
             Ok(run);
             var s = Screens(run);
-            Assert.Contains("HS%", s[0]);
-            Assert.DoesNotContain("HS%", s[1]);
+            string[] cells = { "HS%", "ACC", "KPM", "TTK" };
+            Assert.All(cells, c => Assert.Contains("  " + c + "\n", s[0]));
+            // Off, the panel keeps the mode and the score and drops only the four cells.
+            Assert.All(cells, c => Assert.DoesNotContain("  " + c + "\n", s[1]));
+            Assert.Contains("  TIMED 60S\n  SCORE 0\n", s[1]);
             Assert.Contains("name=\"hp.ui.stats\" type=\"int\">0<", File.ReadAllText(Path.Combine(run.DataDir, "prefs")));
         }
     }

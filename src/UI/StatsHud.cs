@@ -6,8 +6,8 @@ using UnityEngine.UI;
 namespace HeadPoper.UI
 {
     /// <summary>
-    /// The run's live numbers: a top-left panel with the score and HS%, accuracy, KPM and TTK
-    /// (switched by <see cref="UiPrefs.ShowStatsPanel"/>), and the countdown of a mode that has
+    /// The run's live numbers: a top-left panel with the mode, the score and HS%, accuracy, KPM
+    /// and TTK (those four switched by <see cref="UiPrefs.ShowStatsPanel"/>), and the countdown of a mode that has
     /// one at top centre. Challenges and net matches draw their own HUD instead.
     /// </summary>
     public sealed class StatsHud : MonoBehaviour
@@ -25,7 +25,7 @@ namespace HeadPoper.UI
         private ModeManager _modes;
         private HudSettings _s;
         private GameObject _root;
-        private GameObject _panel;
+        private GameObject _cellsRoot;
         private Text _mode;
         private Text _score;
         private Text _timer;
@@ -62,7 +62,6 @@ namespace HeadPoper.UI
             UiFactory.Place(panel.rectTransform, new Vector2(0f, 1f), new Vector2(0f, 1f),
                 new Vector2(28f, -44f), new Vector2(336f, 136f));
             UiKit.Stroke(panel.rectTransform, UiTheme.Stroke, 14f, "Stroke");
-            _panel = panel.gameObject;
             var p = panel.rectTransform;
 
             _mode = UiKit.Text(p, string.Empty, 11, UiFont.Black, s.dimTextColor, TextAnchor.MiddleLeft, 24f, "Mode");
@@ -73,15 +72,19 @@ namespace HeadPoper.UI
             UiKit.TopLeft(_score.rectTransform, 18f, 30f, 300f, 22f);
             UiKit.FitLine(_score, 10);
 
-            UiKit.TopLeft(UiKit.Divider(p, 300f, UiTheme.Stroke).rectTransform, 18f, 60f, 300f, 1f);
+            // The divider and the four cells are what the stats panel setting switches.
+            var cells = UiKit.Rect("Cells", p);
+            UiFactory.Stretch(cells, 0, 0, 0, 0);
+            _cellsRoot = cells.gameObject;
+            UiKit.TopLeft(UiKit.Divider(cells, 300f, UiTheme.Stroke).rectTransform, 18f, 60f, 300f, 1f);
 
             for (int i = 0; i < _cells.Length; i++)
             {
                 float x = 18f + i * CellW;
-                _cells[i] = UiKit.Text(p, string.Empty, 24, UiFont.Black, s.textColor, TextAnchor.MiddleLeft, 0f, "Value" + i);
+                _cells[i] = UiKit.Text(cells, string.Empty, 24, UiFont.Black, s.textColor, TextAnchor.MiddleLeft, 0f, "Value" + i);
                 UiKit.TopLeft(_cells[i].rectTransform, x, 68f, CellW - 6f, 32f);
                 UiKit.FitLine(_cells[i], 12);
-                var caption = UiKit.Text(p, Captions[i], 10, UiFont.Black, s.dimTextColor, TextAnchor.MiddleLeft, 22f, "Caption" + i);
+                var caption = UiKit.Text(cells, Captions[i], 10, UiFont.Black, s.dimTextColor, TextAnchor.MiddleLeft, 22f, "Caption" + i);
                 UiKit.TopLeft(caption.rectTransform, x, 104f, CellW - 6f, 16f);
             }
 
@@ -121,12 +124,12 @@ namespace HeadPoper.UI
             if (!active) return;
 
             bool panel = UiPrefs.ShowStatsPanel;
-            if (_panel.activeSelf != panel)
+            if (_cellsRoot.activeSelf != panel)
             {
-                _panel.SetActive(panel);
+                _cellsRoot.SetActive(panel);
                 ForceRefresh();
             }
-            if (panel) RefreshPanel(mode);
+            RefreshPanel(mode);
             RefreshTimer(mode);
         }
 
