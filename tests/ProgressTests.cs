@@ -46,13 +46,12 @@ namespace HeadPoper.Tests
         [Fact]
         public void SettingsChangedOnTheirTabsAreKeptAcrossRunsAndResetToDefaults()
         {
-            string name = string.Concat(Enumerable.Repeat("press Backspace\nwait 1\n", 20));
             var run = GameRun.Play(null, "wait 30\nclick SETTINGS\nwait 30\n"
-                + "click F_Sens\npress Backspace\nwait 2\ntype 2.5\npress Enter\nwait 2\n"
-                + "click F_Dpi\npress Backspace\nwait 1\npress Backspace\nwait 1\npress Backspace\nwait 2\ntype 1600\npress Enter\nwait 2\n"
+                // A click selects the field's text, so what is typed replaces it; Backspace clears the whole selection.
+                + "click F_Sens\ntype 2.5\npress Enter\nwait 2\nclick F_Dpi\ntype 1600\npress Enter\nwait 2\n"
                 + Drag(578, 538, 680) // field of view
                 + "click TOGGLE\nclick Dot\nclick Swatch4\nclick Sw_Dynamic gap\n"
-                + "click F_PlayerName\n" + name + "type Tester\npress Enter\nwait 2\n"
+                + "click F_PlayerName\npress Backspace\nwait 1\ntype Tester\npress Enter\nwait 2\n"
                 + "click AUDIO\nwait 20\n" + Drag(695, 652, 500) // master
                 + "click VIDEO\nwait 20\nclick Sw_Show FPS\nwait 5\nclick ›\nclick FPS + ms + 1% low\nclick Low\nclick Sw_VSync\n"
                 + "wait 5\nprint\nclick Windowed\nwait 10\npress Escape\nwait 30\nquit\n", "-noupdate");

@@ -1,7 +1,8 @@
 // Stand-in for uGUI's InputField (UnityEngine.UI): real editing at the end of the text. Clicking or selecting
-// focuses it; typed characters go through onValidateInput (or the content type's rule) and the character
-// limit; Backspace deletes, Enter commits (onEndEdit, onSubmit), Escape restores the text it had, and losing
-// the selection commits. Keys come from the Keyboard; whole strings from the runner through UiProbe.Type.
+// focuses it and selects the whole text, which the first typed character or Backspace replaces; typed
+// characters go through onValidateInput (or the content type's rule) and the character limit; Backspace
+// deletes, Enter commits (onEndEdit, onSubmit), Escape restores the text it had, and losing the selection
+// commits. Keys come from the Keyboard; whole strings from the runner through UiProbe.Type.
 using System;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
@@ -28,6 +29,7 @@ namespace UnityEngine.UI
         private Graphic _placeholder;
         private int _characterLimit;
         private bool _focused;
+        private bool _allSelected;
 
         protected InputField() { }
 
@@ -89,6 +91,7 @@ namespace UnityEngine.UI
         {
             if (!isActiveAndEnabled || !IsInteractable() || _focused) return;
             _focused = true;
+            _allSelected = true;
             _original = _text;
             if (EventSystem.current != null && EventSystem.current.currentSelectedGameObject != gameObject && !EventSystem.current.alreadySelecting)
                 EventSystem.current.SetSelectedGameObject(gameObject);
@@ -110,25 +113,29 @@ namespace UnityEngine.UI
             if (!_focused || readOnly || input == null) return;
             foreach (char raw in input)
             {
-                if (raw == '\b') { if (_text.Length > 0) SetText(_text.Substring(0, _text.Length - 1), true); continue; }
+                // A whole selection goes with the first edit; the caret is then at the end.
+                string kept = _allSelected ? string.Empty : _text;
+                if (raw == '\b') { if (_text.Length > 0) SetText(_allSelected ? string.Empty : _text.Substring(0, _text.Length - 1), true); _allSelected = false; continue; }
                 if ((raw == '\n' || raw == '\r') && lineType != LineType.MultiLineNewline) continue;
-                if (_characterLimit > 0 && _text.Length >= _characterLimit) break;
-                char c = onValidateInput != null ? onValidateInput(_text, _text.Length, raw) : Validate(raw);
-                if (c != '\0') SetText(_text + c, true);
+                if (_characterLimit > 0 && kept.Length >= _characterLimit) break;
+                char c = onValidateInput != null ? onValidateInput(kept, kept.Length, raw) : Validate(kept, raw);
+                if (c == '\0') continue;
+                _allSelected = false;
+                SetText(kept + c, true);
             }
         }
 
         /// <summary>What each content type lets through.</summary>
-        private char Validate(char c)
+        private char Validate(string text, char c)
         {
             switch (contentType)
             {
                 case ContentType.IntegerNumber:
-                    return char.IsDigit(c) || c == '-' && _text.Length == 0 ? c : '\0';
+                    return char.IsDigit(c) || c == '-' && text.Length == 0 ? c : '\0';
                 case ContentType.DecimalNumber:
                     if (char.IsDigit(c)) return c;
-                    if (c == '-' && _text.Length == 0) return c;
-                    return c == '.' && _text.IndexOf('.') < 0 ? c : '\0';
+                    if (c == '-' && text.Length == 0) return c;
+                    return c == '.' && text.IndexOf('.') < 0 ? c : '\0';
                 case ContentType.Pin:
                     return char.IsDigit(c) ? c : '\0';
                 case ContentType.Alphanumeric:
