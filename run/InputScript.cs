@@ -1,5 +1,6 @@
 // The user's part for a run: an input script played between frames, one command a line.
 //   wait N | wait Ns      wait N frames, or N seconds of unscaled game time
+//   until S TEXT          wait until TEXT is on screen (as print shows it), at most S real seconds; a warning says when they pass
 //   press KEY             press and release a key (Unity's Key names: Escape, Enter, W, Digit1, ...)
 //   hold KEY | release KEY
 //   mouse DX DY           move the mouse by DX, DY
@@ -26,13 +27,15 @@ public sealed class InputScript
     private readonly Queue<string> _lines;
     private int _untilFrame;
     private float _untilTime;
+    private string _untilText;
+    private DateTime _untilDeadline;
 
     public InputScript(string path) => _lines = new Queue<string>(File.ReadAllLines(path));
 
     /// <summary>Runs the commands that are due before the next frame.</summary>
     public void Step()
     {
-        while (_lines.Count > 0 && Time.frameCount >= _untilFrame && Time.unscaledTime >= _untilTime)
+        while (_lines.Count > 0 && Time.frameCount >= _untilFrame && Time.unscaledTime >= _untilTime && !Waiting())
         {
             string line = _lines.Dequeue().Trim();
             if (line.Length == 0 || line.StartsWith("#")) continue;
@@ -46,6 +49,10 @@ public sealed class InputScript
                 case "wait":
                     if (rest.EndsWith("s")) _untilTime = Time.unscaledTime + F(rest.TrimEnd('s'));
                     else _untilFrame = Time.frameCount + int.Parse(rest, CultureInfo.InvariantCulture);
+                    break;
+                case "until":
+                    _untilDeadline = DateTime.UtcNow.AddSeconds(F(a[0]));
+                    _untilText = rest.Substring(a[0].Length).Trim();
                     break;
                 case "press": ScriptedInput.Press(KeyOf(rest)); break;
                 case "hold": ScriptedInput.Hold(KeyOf(rest)); break;
@@ -67,6 +74,19 @@ public sealed class InputScript
                 default: Debug.LogWarning("[Input] unknown command: " + line); break;
             }
         }
+    }
+
+    /// <summary>True while an until's text is not on screen and its limit in real seconds has not passed.</summary>
+    private bool Waiting()
+    {
+        if (_untilText == null) return false;
+        if (!Program.ScreenText().Contains(_untilText, StringComparison.Ordinal))
+        {
+            if (DateTime.UtcNow < _untilDeadline) return true;
+            Debug.LogWarning("[Input] '" + _untilText + "' is not on screen after the limit");
+        }
+        _untilText = null;
+        return false;
     }
 
     /// <summary>Turns the player's view onto the nearest object whose name starts with NAME and which the eye sees unblocked;

@@ -19,6 +19,8 @@ namespace HeadPoper.Tests
     public class LanTests
     {
         const string ToMultiplayer = "wait 1s\nclick PLAY\nwait 0.6s\nclick MULTIPLAYER\nwait 0.6s\n";
+        /// <summary>Each script waits for the other game's answer on screen (30 s at most), then for the page to slide in.</summary>
+        const string InLobby = "until 30 [button] READY\nwait 0.6s\n";
 
         /// <summary>A game left running, its output gathered as it comes; disposing ends it.</summary>
         sealed class Game : IDisposable
@@ -83,10 +85,10 @@ namespace HeadPoper.Tests
         public void HostsFromTheMenuTheJoinScreenListsItAndAClientJoinsByAddressAndLeaves()
         {
             var r = Together(
-                Play(ToMultiplayer + "click HOST GAME\nwait 0.6s\nclick LAN\nclick CREATE LOBBY\nwait 14s\nprint\nquit",
-                    "--seconds", "30", "-hp-mp-name", "Hosty"),
-                Play(ToMultiplayer + "click JOIN GAME\nwait 4s\nprint\nclick F_Ip\ntype 127.0.0.1\nclick CONNECT\nwait 3s\nclick READY\nwait 2s\nprint\nclick LEAVE LOBBY\nwait 2s\nquit",
-                    "--seconds", "30", "-hp-mp-name", "Joiny"));
+                Play(ToMultiplayer + "click HOST GAME\nwait 0.6s\nclick LAN\nclick CREATE LOBBY\nuntil 30 [button] KICK\nuntil 30 1 / 8 PLAYERS\nprint\nquit",
+                    "--seconds", "60", "-hp-mp-name", "Hosty"),
+                Play(ToMultiplayer + "click JOIN GAME\nuntil 30 HOSTY'S GAME\nwait 0.6s\nprint\nclick F_Ip\ntype 127.0.0.1\nclick CONNECT\n" + InLobby
+                    + "click READY\nuntil 30 WAITING FOR THE HOST TO START\nprint\nclick LEAVE LOBBY\nwait 2s\nquit", "--seconds", "60", "-hp-mp-name", "Joiny"));
             string h = r[0].Output, c = r[1].Output;
             Assert.Contains("HOSTY'S GAME\n  FREE FOR ALL · TRAINING YARD · IN LOBBY · 127.0.0.1\n  1 / 8\n  [button] JOIN", c);
             Assert.Contains("joining transport=LAN target=127.0.0.1\n", c);
@@ -101,13 +103,14 @@ namespace HeadPoper.Tests
         public void AWrongVersionAndAFullLobbyAreRefusedWithTheirReasonsAndATakenNameIsMadeUnique()
         {
             var host = Task.Run(() => GameRun.Start(null, "--dt", "0", "--seconds", "20", "-noupdate", "-hp-mp-host", "-hp-mp-name", "Hosty", "-hp-mp-max", "2", "-hp-mp-quit-after", "16"));
-            var first = Task.Run(() => GameRun.Start(null, "--dt", "0", "--seconds", "20", "-noupdate", "-hp-mp-join", "127.0.0.1", "-hp-mp-name", "Hosty", "-hp-mp-quit-on-leave"));
-            Thread.Sleep(8000);
+            using var first = new Game("--seconds", "20", "-hp-mp-join", "127.0.0.1", "-hp-mp-name", "Hosty", "-hp-mp-quit-on-leave");
+            // The lobby is full once the first client is in.
+            first.WaitFor("connected local=", 15);
             var old = Task.Run(() => GameRun.Start(null, "--dt", "0", "--seconds", "8", "--print", "-noupdate", "-hp-mp-join", "127.0.0.1", "-hp-mp-version", "0.9"));
             var late = Task.Run(() => GameRun.Start(null, "--dt", "0", "--seconds", "8", "--print", "-noupdate", "-hp-mp-join", "127.0.0.1"));
-            Task.WaitAll(host, first, old, late);
+            Task.WaitAll(host, old, late);
             Assert.True(host.Result.ExitCode == 0, host.Result.Output);
-            string all = host.Result.Output + first.Result.Output + old.Result.Output + late.Result.Output;
+            string all = host.Result.Output + first.Log + old.Result.Output + late.Result.Output;
             Assert.Contains("ready=Hosty:H,Hosty 2:0,", host.Result.Output);
             Assert.Contains("refused version client=", host.Result.Output);
             Assert.Matches(new Regex("disconnected title=VERSION MISMATCH msg=Version mismatch: the host runs v[0-9.]+, you have v0.9"), old.Result.Output);
@@ -120,8 +123,8 @@ namespace HeadPoper.Tests
         public void TheHostChangesASettingAndKicksAReadyPlayerWhoIsToldWhy()
         {
             var r = Together(
-                Play("wait 11s\nclick ›\nwait 1s\nprint\nclick KICK\nwait 2s\nquit", "--seconds", "30", "-hp-mp-host", "-hp-mp-name", "Hosty"),
-                Play(ToMultiplayer + "click JOIN GAME\nwait 1s\nclick CONNECT\nwait 3s\nclick READY\nwait 8s\nprint\nquit", "--seconds", "30", "-hp-mp-name", "Joiny"));
+                Play("until 30 EVERYONE IS READY\nclick ›\nwait 1s\nprint\nclick KICK\nwait 2s\nquit", "--seconds", "60", "-hp-mp-host", "-hp-mp-name", "Hosty"),
+                Play(ToMultiplayer + "click JOIN GAME\nwait 1s\nclick CONNECT\n" + InLobby + "click READY\nuntil 30 KICKED\nprint\nquit", "--seconds", "60", "-hp-mp-name", "Joiny"));
             string h = r[0].Output, c = r[1].Output;
             Assert.Contains("lobby-settings mode=mp_ffa arena=yard max=8 kills=25 time=900", h);
             Assert.Contains("Joiny\n  READY", h);
@@ -134,11 +137,12 @@ namespace HeadPoper.Tests
         [Fact]
         public void TwoBotsPlayAnFfaMatchToTheKillLimitAndGoBackToTheLobby()
         {
-            // Both bots roam and shoot, so they meet even when one is stuck behind cover a while; the test waits for the lobby.
-            using var host = new Game("--seconds", "90", "-hp-mp-host", "-hp-mp-autostart", "2", "-hp-mp-kills", "1", "-hp-mp-time", "60",
+            // Both bots roam and shoot, so they meet even when one is stuck behind cover a while (mostly within seconds, now and
+            // then after a minute); the test waits for the lobby.
+            using var host = new Game("--seconds", "180", "-hp-mp-host", "-hp-mp-autostart", "2", "-hp-mp-kills", "1", "-hp-mp-time", "150",
                 "-hp-mp-results", "4", "-hp-mp-bot", "roam");
-            using var client = new Game("--seconds", "90", "-hp-mp-join", "127.0.0.1", "-hp-mp-bot", "roam");
-            Assert.True(host.WaitFor("phase Results->Lobby match=1", 85) && client.WaitFor("phase Results->Lobby match=1", 10), host.Log + client.Log);
+            using var client = new Game("--seconds", "180", "-hp-mp-join", "127.0.0.1", "-hp-mp-bot", "roam");
+            Assert.True(host.WaitFor("phase Results->Lobby match=1", 175) && client.WaitFor("phase Results->Lobby match=1", 10), host.Log + client.Log);
             string h = host.Log, c = client.Log;
             Assert.Contains("match-start id=1 mode=mp_ffa arena=yard players=2 kills=1", h);
             var hit = Regex.Match(h, @"hit shooter=(\d) victim=(\d) shot=(\d+) zone=\w+ dmg=\d+ hp=0 killed=True");

@@ -54,7 +54,7 @@ namespace HeadPoper.Tests
         {
             using var relay = new Relay();
             var run = GameRun.Play(null,
-                "wait 1s\nclick PLAY\nwait 0.6s\nclick MULTIPLAYER\nwait 0.6s\nclick HOST GAME\nwait 0.6s\nclick Online\nclick CREATE LOBBY\nwait 20s\nprint\nquit",
+                "wait 1s\nclick PLAY\nwait 0.6s\nclick MULTIPLAYER\nwait 0.6s\nclick HOST GAME\nwait 0.6s\nclick Online\nclick CREATE LOBBY\nuntil 30 JOIN CODE\nprint\nquit",
                 "--seconds", "60", "-noupdate", "-relayUrl", relay.Url);
             string code = Regex.Match(run.Output, @"hosting transport=Online code=([23456789A-HJKMNP-Z]{6}) ").Groups[1].Value;
             Assert.True(code.Length == 6, run.Output);
@@ -94,7 +94,7 @@ namespace HeadPoper.Tests
         {
             using var relay = new Relay("--room-ttl", "1");
             var wrong = GameRun.Play(null,
-                "wait 1s\nclick PLAY\nwait 0.6s\nclick MULTIPLAYER\nwait 0.6s\nclick JOIN GAME\nwait 0.6s\nclick F_Code\ntype zz-zzzz\nclick JOIN\nwait 20s\nprint\nquit",
+                "wait 1s\nclick PLAY\nwait 0.6s\nclick MULTIPLAYER\nwait 0.6s\nclick JOIN GAME\nwait 0.6s\nclick F_Code\ntype zz-zzzz\nclick JOIN\nuntil 30 GAME NOT FOUND\nprint\nquit",
                 "--seconds", "60", "-noupdate", "-relayUrl", relay.Url);
             Assert.Contains("GAME NOT FOUND\n  No game with that code. Check the code, or ask the host to create a new game.", wrong.LastScreen);
 

@@ -28,17 +28,22 @@ namespace HeadPoper.Tests
         {
             using var server = new Server();
             server.Files["latest.json"] = Manifest("99.0.0", "game.zip", new byte[1]);
-            var newer = GameRun.Play(null, "wait 100\nclick What's new\nwait 20\nprint\nquit\n", "--frames", "300", "-updateUrl", server.Url + "latest.json");
+            // The scripts wait for each reply from the server on screen, as long as it takes (30 s at most), then for the card to slide in.
+            var newer = GameRun.Play(null, "until 30 [button] WHAT'S NEW\nwait 0.6s\nclick What's new\nwait 20\nprint\nquit\n", "-updateUrl", server.Url + "latest.json");
             Assert.Contains("Update: v99.0.0 available", newer.Output);
             Assert.Contains("UPDATE AVAILABLE", newer.LastScreen);
             Assert.Contains("WHAT'S NEW IN V99.0.0", newer.LastScreen);
             Assert.Contains("• Depot arena", newer.LastScreen);
 
-            // Same version, in a run: checked after boot, again back on the menu 600 s later, then by hand.
+            // Same version, in a run: checked after boot, by hand, then again back on the menu 600 s later.
             server.Files["latest.json"] = Manifest(Current, "game.zip", new byte[1]);
             server.Requests.Clear();
-            var same = GameRun.Play(null, "wait 610s\npress Escape\nwait 5\nclick MAIN MENU\nwait 20\nclick SETTINGS\nwait 10\nclick About\nwait 5\nclick Check for updates\nwait 20\nprint\nquit\n",
-                "--dt", "1", "--frames", "1000", "-hp-start", "free@yard", "-updateUrl", server.Url + "latest.json");
+            const string latest = "until 30 You're on the latest version.\n";
+            var same = GameRun.Play(null, "wait 5\npress Escape\nwait 5\nclick SETTINGS\nwait 10\nclick About\n" + latest + "click Check for updates\nwait 5\n" + latest
+                + "print\nwait 610s\npress Escape\nwait 5\nclick MAIN MENU\nwait 30\nquit\n", "--dt", "1", "-hp-start", "free@yard", "-updateUrl", server.Url + "latest.json");
+            // The menu's check shows nothing new on screen, so the server is asked for it.
+            var clock = Stopwatch.StartNew();
+            while (clock.Elapsed.TotalSeconds < 30 && server.Requests.Count(r => r == "latest.json") < 3) Thread.Sleep(100);
             Assert.Equal(3, server.Requests.Count(r => r == "latest.json"));
             Assert.Contains("You're on the latest version.", same.LastScreen);
             Assert.DoesNotContain("UPDATE AVAILABLE", same.Output);
@@ -55,7 +60,7 @@ namespace HeadPoper.Tests
             using var server = new Server();
             string root = Directory.CreateTempSubdirectory("hp-update-").FullName;
             string install = MakeInstall(Path.Combine(root, "game"), Current);
-            const string script = "wait 100\nclick Update now\nwait 200\nprint\n";
+            const string available = "until 30 [button] UPDATE NOW\nwait 0.6s\n", script = available + "click Update now\nuntil 30 [button] RETRY\nprint\n";
 
             server.Files["latest.json"] = Manifest("99.0.0", "game.zip", new byte[100], sha256: new string('0', 64));
             server.Files["game.zip"] = new byte[100];
@@ -73,7 +78,7 @@ namespace HeadPoper.Tests
             Assert.False(File.Exists(Path.Combine(root, "escaped.txt")));
 
             server.Files["latest.json"] = Manifest("99.0.0", "slow.zip", new byte[1 << 20]);
-            var cancelled = RunInstall(install, "wait 100\nclick Update now\nwait 20\nprint\nclick Cancel\nwait 20\nprint\n", server.Url + "latest.json");
+            var cancelled = RunInstall(install, available + "click Update now\nwait 20\nprint\nclick Cancel\n" + available + "print\n", server.Url + "latest.json");
             Assert.Contains("DOWNLOADING", cancelled.Output.Substring(cancelled.Output.IndexOf("[Screen]", StringComparison.Ordinal)));
             Assert.Contains("Update: cancelled.", cancelled.Output);
             Assert.Contains("[button] UPDATE NOW", cancelled.LastScreen);
@@ -98,7 +103,7 @@ namespace HeadPoper.Tests
             server.Files["game.tar.gz"] = package.ToArray();
             server.Files["latest.json"] = Manifest("99.0.0", "game.tar.gz", package.ToArray());
 
-            var run = RunInstall(install, "wait 100\nclick Update now\nwait 1000\nquit 3\n", server.Url + "latest.json");
+            var run = RunInstall(install, "until 30 [button] UPDATE NOW\nwait 0.6s\nclick Update now\nuntil 60 RESTARTING INTO THE NEW VERSION\nwait 1000\nquit 3\n", server.Url + "latest.json");
             Assert.True(run.ExitCode == 0, run.Output);
             Assert.Contains("Update: restarting into v99.0.0.", run.Output);
 
@@ -150,7 +155,8 @@ namespace HeadPoper.Tests
             string input = Path.GetTempFileName(), data = Directory.CreateTempSubdirectory("hp-test-").FullName;
             File.WriteAllText(input, script + "quit\n");
             var psi = new ProcessStartInfo(Path.Combine(install, Exe)) { RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (string a in new[] { "--data", data, "--dt", "0.02", "--frames", "1500", "--input", input, "-updateUrl", manifestUrl }) psi.ArgumentList.Add(a);
+            // The frame limit only bounds the relaunched version, which plays the same script and never sees UPDATE NOW.
+            foreach (string a in new[] { "--data", data, "--dt", "0.02", "--frames", "3000", "--input", input, "-updateUrl", manifestUrl }) psi.ArgumentList.Add(a);
             using var p = Process.Start(psi);
             var err = p.StandardError.ReadToEndAsync();
             string output = p.StandardOutput.ReadToEnd();
