@@ -129,7 +129,7 @@ namespace HeadPoper.Stats
             GameEvents.BossSpawned -= OnBossSpawned;
             GameEvents.BossDefeated -= OnBossDefeated;
             if (_modes != null) _modes.Restarted -= OnRestarted;
-            if (_pendingEnd != null) CommitEnd();
+            CommitEnd();
             // A tracker torn down mid-session must not leak its session across the
             // next game: abort rather than commit a partial run.
             if (_svc != null && _svc.SessionOpen) _svc.AbortSession();
@@ -145,7 +145,7 @@ namespace HeadPoper.Stats
 
         void OnRestarted()
         {
-            if (_pendingEnd != null) CommitEnd();
+            CommitEnd();
             _svc.SetContext(ModeId, ArenaId);
             _lastWave = 0;
         }
@@ -162,14 +162,14 @@ namespace HeadPoper.Stats
             // There is one entry per shot, on target if any pellet landed, whatever the pellet
             // count.
             _svc.RecordShot(shot.WeaponId ?? _weaponId, shot.PelletsOnTarget > 0, ads);
-            if (_pendingEnd != null) CommitEnd();
+            CommitEnd();
         }
 
         void OnHit(HitInfo hit)
         {
             if (!Accepting) return;
             _svc.RecordHit(hit.WeaponId ?? _weaponId, hit.IsHeadshot, hit.Damage, EnemyKind(hit.Target));
-            if (_pendingEnd != null) CommitEnd();
+            CommitEnd();
         }
 
         void OnKilled(Target target, bool headshot)
@@ -187,7 +187,7 @@ namespace HeadPoper.Stats
             string enemy = EnemyKind(target);
             float sinceSpawn = enemy == EnemyBot ? Time.time - target.SpawnTime : -1f;
             _svc.RecordKill(new KillEvent(hit.WeaponId ?? _weaponId, headshot, oneTap, dist, sinceSpawn, enemy, hit.ShotId, Time.time));
-            if (_pendingEnd != null) CommitEnd();
+            CommitEnd();
         }
 
         /// <summary>A boss appeared — counted at its appearance rather than at the
@@ -355,8 +355,10 @@ namespace HeadPoper.Stats
             if (!scored) CommitEnd();
         }
 
+        /// <summary>Saves the held end of the session, if there is one.</summary>
         void CommitEnd()
         {
+            if (_pendingEnd == null) return;
             _svc.EndSession(_pendingEnd);
             _pendingEnd = null;
 
@@ -414,7 +416,7 @@ namespace HeadPoper.Stats
 
         void LateUpdate()
         {
-            if (_pendingEnd != null) CommitEnd();
+            CommitEnd();
         }
 
         void SampleMotor()
