@@ -262,6 +262,7 @@ namespace HeadPoper.Bosses
             {
                 if (_abilities[i].Def.id != id) continue;
                 _current?.Cancel();
+                _boss.HeadExposed = false;
                 // A dormant boss is activated first. That resets every ReadyAt to firstDelay, and
                 // StartAbility then overwrites the ReadyAt of the forced ability.
                 if (_state == State.Dormant) Activate();
