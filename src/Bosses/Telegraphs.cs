@@ -128,7 +128,7 @@ namespace HeadPoper.Bosses
             // so the shader multiplies this tint.
             material = _library != null
                 ? _library.CreateAlphaBlended(Texture(texture), Color.white)
-                : new Material(Shader.Find("Sprites/Default"));
+                : new Material(Shader.Find("Sprites/Default")) { mainTexture = Texture(texture) };
             // Draws after the default Transparent queue (3000), so decals sort over other
             // transparent geometry.
             material.renderQueue = 3010;

@@ -69,6 +69,7 @@ namespace UnityEngine
     public class Material : Object
     {
         private static readonly int BaseColorId = Shader.PropertyToID("_BaseColor");
+        private static readonly int MainTexId = Shader.PropertyToID("_MainTex");
 
         private readonly Dictionary<int, object> _props;
         private readonly HashSet<string> _keywords;
@@ -105,6 +106,12 @@ namespace UnityEngine
         {
             get => GetColor(BaseColorId);
             set => _props[BaseColorId] = value;
+        }
+
+        public Texture mainTexture
+        {
+            get => Value(MainTexId) as Texture;
+            set => _props[MainTexId] = value;
         }
 
         public void SetColor(string name, Color value) => _props[Shader.PropertyToID(name)] = value;
