@@ -82,7 +82,7 @@ namespace HeadPoper.Core.Arena
             // Risers are half a terrace tall, from T1 to 1.05, and sit against ledge edges as
             // steps up.
             Bank(l, 12f, 15f, -3f, -2.2f, T1, 1.05f);
-            Bank(l, 13.4f, 14.2f, 3.2f, 6.2f, T1, 1.05f);
+            Bank(l, 14.2f, 15f, 3.2f, 6.2f, T1, 1.05f);
 
             // --- the base: back wall with an accent strip ---
             ArenaSketch.Block(l, -4f, 4f, -22.3f, -20.6f, 0f, 3.5f, BlockStyle.Cover);
