@@ -48,8 +48,8 @@ namespace HeadPoper.Core.Rendering
         readonly Dictionary<(Color, int, float, float), Material> _texturedCache =
             new Dictionary<(Color, int, float, float), Material>();
 
-        readonly Dictionary<(Color, int, int, Color, float), Material> _emissiveTexturedCache =
-            new Dictionary<(Color, int, int, Color, float), Material>();
+        readonly Dictionary<(Color, int, int, Color, float, float), Material> _emissiveTexturedCache =
+            new Dictionary<(Color, int, int, Color, float, float), Material>();
 
         public MaterialLibrary()
         {
@@ -139,10 +139,9 @@ namespace HeadPoper.Core.Rendering
         public Material GetEmissiveTextured(Color color, Texture baseMap, Texture emissionMap, Color emissionColor,
             float intensity, float smoothness = 0.08f)
         {
-            // Intensity and smoothness share one key slot as intensity + smoothness * 1000;
-            // intensity 2 with smoothness 0.08 gives 82. A missing map contributes 0 in its slot.
+            // Intensity and smoothness each take their own key slot. A missing map contributes 0 in its slot.
             var key = (color, baseMap != null ? baseMap.GetInstanceID() : 0,
-                emissionMap != null ? emissionMap.GetInstanceID() : 0, emissionColor, intensity + smoothness * 1000f);
+                emissionMap != null ? emissionMap.GetInstanceID() : 0, emissionColor, intensity, smoothness);
 
             if (_emissiveTexturedCache.TryGetValue(key, out var material))
                 return material;
