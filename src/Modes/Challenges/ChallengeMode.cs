@@ -312,7 +312,7 @@ namespace HeadPoper.Modes.Challenges
 
         private float SpawnWeight(SpawnPoint point)
         {
-            var rules = _spec.Bots;
+            var rules = _spec.Bots ?? BotRules.Mixed(5, BotPreset.Normal);
             var weight = _provider.SpawnWeight(point);
             // A point the provider rules out stays excluded; the later checks only lower weights.
             if (weight <= 0f)
