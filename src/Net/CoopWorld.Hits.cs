@@ -136,8 +136,12 @@ namespace HeadPoper.Net
                 // A found prediction means the hit was already shown locally, so the target can
                 // skip repeating it.
                 bool presented = pi >= 0;
+                // A lethal guess that the host ruled survivable rebuilds the puppet once the
+                // host's health is applied.
+                bool rebuild = false;
                 if (pi >= 0)
                 {
+                    rebuild = _predictions[pi].Lethal && !m.Killed && e.PredictedDead;
                     _predictions.RemoveAt(pi); // the host's ruling supersedes the guess either way
                 }
 
@@ -150,6 +154,10 @@ namespace HeadPoper.Net
                     BossEvents.RaiseHit(e.Boss, m.Damage, (BossHitKind)m.Kind, m.Point);
                 }
                 e.Target.ApplyConfirmedHit(box, m.Point, -m.Direction, m.Direction, m.Damage, new DamageSource(weapon != null ? weapon.id : null, m.ShotId, m.Pellets), m.HealthAfter, presented);
+                if (rebuild && e.Target.IsAlive)
+                {
+                    RebuildPuppet(e);
+                }
                 NetLog.Test("coop-confirm shot=" + m.ShotId + " entity=" + m.Entity + " zone=" + zone + " killed=" + m.Killed + " presented=" + presented);
             }
             else
