@@ -525,7 +525,7 @@ namespace HeadPoper.Net
             var player = no.GetComponent<NetPlayer>();
             player.JoinInfo = info;
             no.SpawnAsPlayerObject(clientId, destroyWithScene: true);
-            player.DisplayName.Value = new FixedString32Bytes(Truncate(info.name, 24));
+            player.DisplayName.Value = new FixedString32Bytes(TruncateUtf8(Truncate(info.name, 24), 28));
             // Stored as "title|finishes", where finishes is "key=value;key=value". For example,
             // "Ace|rifle=gold;pistol=chrome".
             player.Cosmetics.Value = new FixedString512Bytes(Truncate((info.title ?? string.Empty) + "|" + (info.finishes ?? string.Empty), 500));
@@ -916,6 +916,18 @@ namespace HeadPoper.Net
         }
 
         static string Truncate(string s, int max) => string.IsNullOrEmpty(s) ? string.Empty : (s.Length > max ? s.Substring(0, max) : s);
+
+        static string TruncateUtf8(string s, int maxBytes)
+        {
+            s = s ?? string.Empty;
+            while (s.Length > 0 && Encoding.UTF8.GetByteCount(s) > maxBytes)
+            {
+                int cut = s.Length - 1;
+                if (cut > 0 && char.IsLowSurrogate(s[cut])) cut--;
+                s = s.Substring(0, cut);
+            }
+            return s;
+        }
 
         /// <summary>
         /// Clears the static when a scene is entered without a domain reload, so no destroyed
