@@ -107,6 +107,8 @@ namespace HeadPoper.Net.Testing
 
         IEnumerator RunHost()
         {
+            // A code left over from an earlier run is removed before the new room exists.
+            if (File.Exists(_file)) File.Delete(_file);
             var task = _provider.HostAsync(new HostOptions { MaxPlayers = 2, HostName = "host" });
             yield return Await(task);
             // Result is read only after RanToCompletion, because reading it on a faulted task
