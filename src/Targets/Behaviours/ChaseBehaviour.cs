@@ -427,9 +427,9 @@ namespace HeadPoper.Targets.Behaviours
                 {
                     next = closest;
                 }
-                else if (Time.time >= _commitUntil && _targetId < 0)
+                else if (Time.time >= _commitUntil)
                 {
-                    next = _targets.Choose(position, -1, excludeCurrent: false);
+                    next = _targets.Choose(position, _targetId, excludeCurrent: false);
                 }
             }
 
