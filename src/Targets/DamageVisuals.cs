@@ -534,7 +534,7 @@ namespace HeadPoper.Targets
             _quad.vertices = new[] {
                 new Vector3(-0.5f, -0.5f, 0f), new Vector3(0.5f, -0.5f, 0f),
                 new Vector3(0.5f, 0.5f, 0f), new Vector3(-0.5f, 0.5f, 0f) };
-            _quad.triangles = new[] { 0, 2, 1, 0, 3, 2 };
+            _quad.triangles = new[] { 0, 1, 2, 0, 2, 3 };
             _quad.RecalculateNormals();
 
             _seamMesh = BuildSeamMesh();
