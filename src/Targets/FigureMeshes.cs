@@ -38,7 +38,7 @@ namespace HeadPoper.Targets
         /// The key includes kind because the body's random rags are seeded from kind and height.
         /// </summary>
         public static Mesh HuskBody(HuskVariant v)
-            => Get($"husk_body_{v.kind}_{v.bodyHeight:0.###}_{v.bodyRadius:0.###}", () => BuildHuskBody(v));
+            => Get($"husk_body_{v.kind}_{v.bodyHeight:0.###}_{v.bodyRadius:0.###}_{v.neckGap:0.###}_{v.headForward:0.###}", () => BuildHuskBody(v));
 
         /// <summary>
         /// Arm geometry uses only length and radius, so every kind with the same arm size shares
