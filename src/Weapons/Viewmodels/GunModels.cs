@@ -546,9 +546,9 @@ namespace HeadPoper.Weapons.Viewmodels
             }
             if (variant > 0)
             {
-                // The dots sit at the slide's sight height of 0.0535, which replaces the profile's
+                // The dots sit at the slide's sight height of 0.0500, which matches the profile's
                 // 0.0500 for variants 1 and 2. Variant 0 sets no sight line.
-                SightLine(r, new Vector3(0f, 0.0535f, -0.025f), new Vector3(0f, 0.0535f, 0.145f));
+                SightLine(r, new Vector3(0f, 0.0500f, -0.025f), new Vector3(0f, 0.0500f, 0.145f));
             }
 
             // Slide with serrations, an accent stripe, a rear sight, a front sight post and glowing dots.
