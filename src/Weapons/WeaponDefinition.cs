@@ -6,7 +6,7 @@ namespace HeadPoper.Weapons
 {
     /// <summary>
     /// One weapon: firing rules, ammo, damage, bloom and recoil. Plain data, editable in
-    /// the per-weapon inspectors; registered in <see cref="WeaponRegistry"/>. AIRGUN_V1 §4.
+    /// the per-weapon inspectors; registered in <see cref="WeaponRegistry"/>.
     /// </summary>
     [Serializable]
     public sealed class WeaponDefinition
@@ -19,7 +19,7 @@ namespace HeadPoper.Weapons
         public string id;
         public string displayName;
 
-        [Tooltip("Visual model key for viewmodels/pickups (Phase B builds real visuals per id).")]
+        [Tooltip("Visual model key for viewmodels/pickups.")]
         public string viewmodelId;
 
         public WeaponSlot slot;

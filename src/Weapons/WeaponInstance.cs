@@ -4,7 +4,7 @@ namespace HeadPoper.Weapons
 {
     /// <summary>
     /// One copy of a weapon a player carries: its definition plus its own ammo. Swapping or
-    /// dropping a weapon only changes which instance is active — ammo stays put. AIRGUN_V1 §4.
+    /// dropping a weapon only changes which instance is active — ammo stays put.
     /// </summary>
     public sealed class WeaponInstance
     {

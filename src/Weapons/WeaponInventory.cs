@@ -6,7 +6,7 @@ namespace HeadPoper.Weapons
     /// <summary>
     /// A player's loadout: primary and secondary slots, each an independent
     /// <see cref="WeaponInstance"/>. Routes slot / swap input, hands the active instance to
-    /// <see cref="HitscanWeapon"/>, and applies drag-to-replace. AIRGUN_V1 §4.
+    /// <see cref="HitscanWeapon"/>, and applies drag-to-replace.
     /// </summary>
     public sealed class WeaponInventory : MonoBehaviour
     {

@@ -5,7 +5,7 @@ namespace HeadPoper.Weapons
 {
     /// <summary>
     /// Session-lifetime weapon database: id → <see cref="WeaponDefinition"/>, with the
-    /// default roster (AIRGUN_V1 §4) registered on first access.
+    /// default roster registered on first access.
     /// </summary>
     public static class WeaponRegistry
     {
