@@ -226,7 +226,7 @@ namespace HeadPoper.UI
             var scale = box / Mathf.Max(size.x, size.y);
             var frame = UiKit.Panel(parent, new Color(0.02f, 0.03f, 0.05f, 0.62f), 10f, "Minimap");
             UiFactory.Place(frame.rectTransform, new Vector2(1f, 0f), new Vector2(1f, 0f),
-                new Vector2(-starPad, 14f), new Vector2(size.x * scale + 16f, size.y * scale + 16f));
+                new Vector2(-MinimapPad, 14f), new Vector2(size.x * scale + 16f, size.y * scale + 16f));
             UiKit.Stroke(frame.rectTransform, new Color(1f, 1f, 1f, 0.18f), 10f, "Stroke");
 
             var root = frame.rectTransform;
@@ -253,7 +253,7 @@ namespace HeadPoper.UI
             sr.anchoredPosition = new Vector2(layout.playerSpawn.x * scale, layout.playerSpawn.z * scale);
         }
 
-        private const float starPad = 14f;
+        private const float MinimapPad = 14f;
         private readonly List<ArenaDefinition> _fit = new List<ArenaDefinition>(8);
 
         public override void OnHide()

@@ -272,10 +272,10 @@ namespace HeadPoper.UI
 
             // Full report beside the headline card.
             var d = StatsService.Current;
-            var completed = _details.Show(d != null ? d.LastSession : null);
+            var hasReport = _details.Show(d != null ? d.LastSession : null);
             // With no report shown, the card moves back to the center instead of leaving room for
             // the panel.
-            _card.anchoredPosition = new Vector2(completed ? -243f : 0f, 0f);
+            _card.anchoredPosition = new Vector2(hasReport ? -243f : 0f, 0f);
 
             RefreshNext(def);
 

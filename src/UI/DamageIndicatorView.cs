@@ -165,8 +165,8 @@ namespace HeadPoper.UI
             }
 
             // Direction relative to where the player is looking.
-            var locale = _player.InverseTransformPoint(indicator.From);
-            var angle = Mathf.Atan2(locale.x, locale.z); // 0 = dead ahead, +right
+            var local = _player.InverseTransformPoint(indicator.From);
+            var angle = Mathf.Atan2(local.x, local.z); // 0 = dead ahead, +right
             var rect = indicator.Image.rectTransform;
             // On-screen up stands for ahead. Rotating by -angle keeps the bar tangent to the ring.
             rect.anchoredPosition = new Vector2(Mathf.Sin(angle), Mathf.Cos(angle)) * _s.indicatorRadius;

@@ -68,8 +68,8 @@ namespace HeadPoper.UI
         {
             BuildHeader("Host Game", "Set up the match. You can still change it in the lobby.");
 
-            var y = 96f;
-            var left = MpUi.Card(Root, "Match", y, 220f, 860f, 560f);
+            var x = 96f;
+            var left = MpUi.Card(Root, "Match", x, 220f, 860f, 560f);
 
             const float ctl = 330f;
             const float ctlWidth = 470f;
@@ -99,7 +99,7 @@ namespace HeadPoper.UI
             Stagger(left, new Vector2(-40f, 0f));
 
             // -- Connection.
-            _connCard = MpUi.Card(Root, "Connection", y + 900f, 220f, 828f, 560f);
+            _connCard = MpUi.Card(Root, "Connection", x + 900f, 220f, 828f, 560f);
             var cw = _connCard.sizeDelta.x;
 
             _transportDesc = UiKit.Paragraph(_connCard, string.Empty, 17, UiTheme.TextDim, TextAnchor.UpperLeft);

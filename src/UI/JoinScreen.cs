@@ -34,9 +34,9 @@ namespace HeadPoper.UI
         {
             BuildHeader("Join Game", "Games on your network show up here automatically.");
 
-            const float top = 96f;
+            const float left = 96f;
 
-            _lanCard = MpUi.Card(Root, "LAN games", top, 220, 1000f, 600);
+            _lanCard = MpUi.Card(Root, "LAN games", left, 220, 1000f, 600);
             for (int i = 0; i < MaxRows; i++)
                 _rows.Add(BuildRow(i));
 
@@ -48,7 +48,7 @@ namespace HeadPoper.UI
             Stagger(_lanCard, new Vector2(-40f, 0f), 1f);
 
             // The right column starts 40 past the LAN card: 96 + 1000 + 40 = 1136.
-            const float rx = top + 1040f;
+            const float rx = left + 1040f;
             const float cardW = 688f;
 
             var code = MpUi.Card(Root, "Enter code", rx, 220, cardW, 200);

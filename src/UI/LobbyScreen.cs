@@ -80,18 +80,18 @@ namespace HeadPoper.UI
             const float settingsHeight = 440f;
 
             RectTransform settings = MpUi.Card(Root, "Match settings", right, 220f, HalfWidth, settingsHeight);
-            const float fieldW = 300f;
-            const float left = HalfWidth - fieldW - PanelPad;
+            const float fieldX = 300f;
+            const float fieldW = HalfWidth - fieldX - PanelPad;
             MpUi.RowLabel(settings, "Mode", 66f, 260f);
-            _modeStep = MpUi.Stepper(settings, fieldW, 66f, left, d => HostStep("mode", d), "Mode");
+            _modeStep = MpUi.Stepper(settings, fieldX, 66f, fieldW, d => HostStep("mode", d), "Mode");
             MpUi.RowLabel(settings, "Arena", 136f, 260f);
-            _arenaStep = MpUi.Stepper(settings, fieldW, 136f, left, d => HostStep("arena", d), "Arena");
+            _arenaStep = MpUi.Stepper(settings, fieldX, 136f, fieldW, d => HostStep("arena", d), "Arena");
             MpUi.RowLabel(settings, "Max players", 206f, 260f);
-            _maxStep = MpUi.Stepper(settings, fieldW, 206f, left, d => HostStep("max", d), "Max");
+            _maxStep = MpUi.Stepper(settings, fieldX, 206f, fieldW, d => HostStep("max", d), "Max");
             MpUi.RowLabel(settings, "Kill limit", 276f, 260f);
-            _killStep = MpUi.Stepper(settings, fieldW, 276f, left, d => HostStep("kills", d), "Kills");
+            _killStep = MpUi.Stepper(settings, fieldX, 276f, fieldW, d => HostStep("kills", d), "Kills");
             MpUi.RowLabel(settings, "Time limit", 346f, 260f);
-            _timeStep = MpUi.Stepper(settings, fieldW, 346f, left, d => HostStep("time", d), "Time");
+            _timeStep = MpUi.Stepper(settings, fieldX, 346f, fieldW, d => HostStep("time", d), "Time");
 
             _settingsNote = UiKit.Text(settings, string.Empty, 12, UiFont.Bold, UiTheme.TextMute,
                 TextAnchor.MiddleLeft, 8f, "SettingsNote");

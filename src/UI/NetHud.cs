@@ -268,10 +268,10 @@ namespace HeadPoper.UI
             UiKit.TopLeft(_healthText.rectTransform, 56f, 0f, 70f, 56f);
             UiKit.FitLine(_healthText, 14);
 
-            var track = UiKit.Bar(_health, new Vector2(186f, 10f), UiTheme.Good, UiTheme.Track, "Bar");
+            var fill = UiKit.Bar(_health, new Vector2(186f, 10f), UiTheme.Good, UiTheme.Track, "Bar");
             // The rect returned by Bar is kept as the fill, so placement goes on its parent.
-            UiKit.TopLeft(track.transform.parent as RectTransform, 134f, 23f, 186f, 10f);
-            _healthFill = track;
+            UiKit.TopLeft(fill.transform.parent as RectTransform, 134f, 23f, 186f, 10f);
+            _healthFill = fill;
 
             _protected = UiKit.Text(transform, "SPAWN PROTECTED", 13, UiFont.Black, UiTheme.Gold,
                                     TextAnchor.LowerLeft, 24f, "Protected");
@@ -568,20 +568,20 @@ namespace HeadPoper.UI
                 _deathSub.gameObject.SetActive(showDeathText);
             }
 
-            // Refreshes on the first frame Tab is held, because _forceBoard is still false, then
-            // at most every 0.25 s. Releasing clears _forceBoard, so every new press refreshes at
+            // Refreshes on the first frame Tab is held, because _boardRefreshed is still false, then
+            // at most every 0.25 s. Releasing clears _boardRefreshed, so every new press refreshes at
             // once.
-            if (tab && (now >= _nextBoard || !_forceBoard))
+            if (tab && (now >= _nextBoard || !_boardRefreshed))
             {
-                _forceBoard = true;
+                _boardRefreshed = true;
                 _nextBoard  = now + 0.25f;
                 RefreshBoard(match);
             }
-            else if (!tab) _forceBoard = false;
+            else if (!tab) _boardRefreshed = false;
         }
 
         private float _nextBoard;
-        private bool  _forceBoard;
+        private bool  _boardRefreshed;
 
         private void RefreshBoard(NetMatchState m)
         {

@@ -571,8 +571,8 @@ namespace HeadPoper.UI
                 bool busy = DisplayService.IsBusy;
                 // The arrows are usable only when displays are supported, there is more than one,
                 // and no move is in progress.
-                bool stuck = supported && count > 1 && !busy;
-                monitor.Prev.interactable = monitor.Next.interactable = stuck;
+                bool canMove = supported && count > 1 && !busy;
+                monitor.Prev.interactable = monitor.Next.interactable = canMove;
                 monitor.Value.text = !supported ? "Unavailable" : busy ? "Moving..."
                     : count == 0 ? "No displays found" : DisplayService.Label(DisplayService.CurrentIndex);
                 hint.text = !supported ? DisplayService.UnsupportedReason

@@ -84,8 +84,8 @@ namespace HeadPoper.UI
             var sb = new StringBuilder();
             var rig = GameContext.Current != null ? GameContext.Current.Player : null;
             var director = BossDirector.Current;
-            var modes = HeadPoper.Modes.ModeManager.Current != null ? HeadPoper.Modes.ModeManager.Current.CurrentMode as WavesMode : null;
-            if (rig == null || director == null || modes == null) { _report.AppendLine("bosses: no player, director or Waves mode"); yield break; }
+            var waves = HeadPoper.Modes.ModeManager.Current != null ? HeadPoper.Modes.ModeManager.Current.CurrentMode as WavesMode : null;
+            if (rig == null || director == null || waves == null) { _report.AppendLine("bosses: no player, director or Waves mode"); yield break; }
             LogScreen(sb);
 
             var playerTarget = rig.GetComponent<PlayerBossTarget>();
@@ -100,9 +100,9 @@ namespace HeadPoper.UI
             var stage = spawn + fwd * 17f;
             // The wave run is pointed at one boss: the one asked for, or the first on the roster
             var shown = string.IsNullOrEmpty(only) ? BossRoster.Order[0] : only;
-            modes.Settings.startWave = 5;
-            modes.Settings.firstWaveDelay = 0.2f;
-            modes.Settings.bossEscortShare = 0f;   // the run is only about the boss
+            waves.Settings.startWave = 5;
+            waves.Settings.firstWaveDelay = 0.2f;
+            waves.Settings.bossEscortShare = 0f;   // the run is only about the boss
             director.ForcedBossId = shown;
             View(rig, spawn, stage + Vector3.up * 2f);
             HeadPoper.Modes.ModeManager.Current.Restart();
@@ -110,7 +110,7 @@ namespace HeadPoper.UI
             // Set again a frame after the restart, so the camera is where the shot wants it
             // whatever the restart did with the player.
             View(rig, spawn, stage + Vector3.up * 2f);
-            modes.StartRun();
+            waves.StartRun();
             rig.Health.Invulnerable = true;   // the run really ends otherwise
             var begin = Time.time;
             // Up to five seconds for the boss to arrive, then until its intro is about half way
@@ -122,7 +122,7 @@ namespace HeadPoper.UI
             yield return Snap("boss-intro-banner");
             while (director.IntroActive) yield return null;
 
-            sb.AppendLine($"wave {modes.Wave} boss wave={modes.IsBossWave} boss={boss?.Definition.Id}");
+            sb.AppendLine($"wave {waves.Wave} boss wave={waves.IsBossWave} boss={boss?.Definition.Id}");
             LogScreen(sb);
 
             foreach (var def in BossRoster.All)
@@ -133,7 +133,7 @@ namespace HeadPoper.UI
                 // Each boss starts on a cleared field, with no earlier boss and none of the wave's
                 // husks.
                 director.Clear();
-                modes.Husks.DespawnAll();
+                waves.Husks.DespawnAll();
 
                 var boss2 = director.DebugSpawn(def.Id, stage, true);
                 // A failed spawn is logged, and the next boss is tried.
@@ -551,13 +551,13 @@ namespace HeadPoper.UI
 
             // Up to forty seconds for a husk to walk into range of the towers
             float t0 = Time.realtimeSinceStartup;
-            bool fired = false;
+            bool inRange = false;
             // Up to 40 s of real time for a live husk to come within 9 m, flat, of that centre.
             while (Time.realtimeSinceStartup - t0 < 40f)
             {
                 foreach (var husk in mode.Husks)
-                    if (husk.IsAlive && LanePath.Flat(husk.transform.position, mid) < 9f) { fired = true; break; }
-                if (fired) break;
+                    if (husk.IsAlive && LanePath.Flat(husk.transform.position, mid) < 9f) { inRange = true; break; }
+                if (inRange) break;
                 yield return null;
             }
             yield return new WaitForSecondsRealtime(1.5f);
@@ -571,7 +571,7 @@ namespace HeadPoper.UI
             fromMid = fromMid.sqrMagnitude > 0.01f ? fromMid.normalized : away;
             LookAt(rig, mid + fromMid * 6f, focus);
             yield return new WaitForSecondsRealtime(0.4f);
-            log.AppendLine($"husks near towers={fired} alive={mode.Husks.Count} scrap={mode.Scrap} base={mode.BaseHealth}");
+            log.AppendLine($"husks near towers={inRange} alive={mode.Husks.Count} scrap={mode.Scrap} base={mode.BaseHealth}");
             yield return Snap("defense-2-towers-firing");
             yield return new WaitForSecondsRealtime(0.5f);
             yield return Snap("defense-2b-towers-firing");
