@@ -584,13 +584,13 @@ namespace HeadPoper.Bosses
         private void ApplyPose(float dt)
         {
             var rig = _boss.Rig;
-            var blend = BossPose.Rest(rig);
+            var rest = BossPose.Rest(rig);
             BossPose target;
 
             if (_state == State.Stagger)
             {
                 var jitter = Mathf.Sin(Time.time * 9f);
-                target = blend;
+                target = rest;
                 target.Lean = -14f + 4f * jitter;
                 target.Crouch = 0.25f;
                 target.ArmL = 5f;
@@ -601,14 +601,14 @@ namespace HeadPoper.Bosses
             }
             else
             {
-                target = _current != null ? _current.Pose(blend) : blend;
+                target = _current != null ? _current.Pose(rest) : rest;
             }
 
             // Wind-ups build slowly (that's the tell); strikes and recoveries snap into place.
-            bool tensing = _current != null && _current.Current != BossAbility.Stage.Windup;
+            bool snapping = _current != null && _current.Current != BossAbility.Stage.Windup;
             // Frame-rate independent smoothing. At 60 fps, a rate of 9 gives k ≈ 0.14 and a rate
             // of 22 gives k ≈ 0.31. Idle posing uses the slow rate too.
-            float k = 1f - Mathf.Exp(-(tensing ? 22f : 9f) * dt);
+            float k = 1f - Mathf.Exp(-(snapping ? 22f : 9f) * dt);
             _pose = BossPose.Lerp(_pose, target, k);
             // The self-blast twist is copied directly, bypassing smoothing.
             if (_current is SelfBlastAbility)

@@ -396,12 +396,12 @@ namespace HeadPoper.Bosses
             for (int side = -1; side <= 1; side += 2)
             {
                 // short, heavy legs ending in a broad foot
-                var shoulder = new Vector3(side * 0.45f, 1.1f, -0.1f);
-                var hook = new Vector3(side * 0.62f, 0.58f, 0.15f);
-                var wristEnd = new Vector3(side * 0.52f, 0.14f, 0f);
-                wide.Submesh(Skin).CylinderBetween(shoulder, hook, 0.32f, 9, false, 0f, 0.27f);
-                wide.Submesh(Bone).Sphere(hook, 0.26f, 8, 5, false, Vector3.zero);                    // the joint
-                wide.Submesh(Skin).CylinderBetween(hook, wristEnd, 0.27f, 9, false, 0f, 0.22f);
+                var hip = new Vector3(side * 0.45f, 1.1f, -0.1f);
+                var knee = new Vector3(side * 0.62f, 0.58f, 0.15f);
+                var ankle = new Vector3(side * 0.52f, 0.14f, 0f);
+                wide.Submesh(Skin).CylinderBetween(hip, knee, 0.32f, 9, false, 0f, 0.27f);
+                wide.Submesh(Bone).Sphere(knee, 0.26f, 8, 5, false, Vector3.zero);                    // the joint
+                wide.Submesh(Skin).CylinderBetween(knee, ankle, 0.27f, 9, false, 0f, 0.22f);
                 wide.Submesh(Dark).Box(new Vector3(side * 0.54f, 0.11f, 0.16f), new Vector3(0.55f, 0.22f, 0.8f), 0.06f); // foot
             }
 
@@ -683,8 +683,8 @@ namespace HeadPoper.Bosses
                     {
                         // The step 0.785 is about π/4, so eight flanges ring the mace head,
                         // alternately tilted up and down by ±0.4.
-                        float y = i * 0.785f;
-                        var d = new Vector3(Mathf.Cos(y), i % 2 != 0 ? -0.4f : 0.4f, Mathf.Sin(y));
+                        float angle = i * 0.785f;
+                        var d = new Vector3(Mathf.Cos(angle), i % 2 != 0 ? -0.4f : 0.4f, Mathf.Sin(angle));
                         arm.Submesh(Bone).CylinderBetween(top + d.normalized * 0.26f, top + d.normalized * 0.46f,
                                                            0.06f, 5, false, 0f, 0.005f);                          // flanges
                     }

@@ -283,20 +283,20 @@ namespace HeadPoper.Bosses
             yield return new WaitForSeconds(3f);
 
             // --- each tick: headshot the boss and kill the escort --------------------
-            int semis = 0;
+            int husksKilled = 0;
             float end = Time.time + 90f;
             while (waves.Phase == WavePhase.Fighting && Time.time < end)
             {
                 // An infinite headshot each tick kills the boss on the first hit that lands.
-                if (boss != null && boss.IsAlive) boss.Rig.Head.GetComponent<Hitbox>().ReceiveHit(boss.Rig.Head.GetComponent<Hitbox>().transform.position, Vector3.back, Vector3.forward, float.PositiveInfinity, new DamageSource("rifle", 9000 + semis, 1));
+                if (boss != null && boss.IsAlive) boss.Rig.Head.GetComponent<Hitbox>().ReceiveHit(boss.Rig.Head.GetComponent<Hitbox>().transform.position, Vector3.back, Vector3.forward, float.PositiveInfinity, new DamageSource("rifle", 9000 + husksKilled, 1));
                 foreach (var husk in waves.Husks.ActiveHusks)
-                    if (husk != null && husk.Bot.Target.IsAlive) { husk.Bot.Target.Die(true); semis++; }
+                    if (husk != null && husk.Bot.Target.IsAlive) { husk.Bot.Target.Die(true); husksKilled++; }
                 yield return new WaitForSeconds(0.2f);
             }
             // The local handler is removed before checking, so later runs can't change cleared.
             GameEvents.WaveCleared -= OnCleared;
             // cleared holds the last wave number reported by WaveCleared.
-            Check(cleared == 5, $"boss wave cleared (cleared {cleared}, phase {waves.Phase}, husks killed {semis})");
+            Check(cleared == 5, $"boss wave cleared (cleared {cleared}, phase {waves.Phase}, husks killed {husksKilled})");
             // Time scale must be back to 1 unless the mode is paused.
             Check(Time.timeScale == 1f || mode.IsPaused, "time scale restored");
             rig.Health.Invulnerable = false;
@@ -320,8 +320,8 @@ namespace HeadPoper.Bosses
             float s = Time.time;
             while (w.Phase != WavePhase.Fighting && Time.time - s < 8f) yield return null;
             Check(w.IsBossWave && w.Wave == 1, $"boss rush wave 1 is a boss wave (wave {w.Wave}, boss {w.IsBossWave})");
-            var boss = BossDirector.Current;
-            string first = boss != null && boss.Bosses.Count > 0 ? boss.Bosses[0].Definition.Id : "none";
+            var director = BossDirector.Current;
+            string first = director != null && director.Bosses.Count > 0 ? director.Bosses[0].Definition.Id : "none";
             // The rush must open with the boss whose id is "bloater".
             Check(first == "bloater", "boss rush opens with the Bloater (" + first + ")");
             _log.AppendLine("== boss rush: wave " + w.Wave + " boss " + first + " escort " + w.WaveTotal);

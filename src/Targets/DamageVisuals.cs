@@ -61,7 +61,7 @@ namespace HeadPoper.Targets
         private Vector3 _boundsMin, _boundsMax;
         private float _torsoTop;
         private Transform _armMesh;
-        private ParticleSystem _smoke;
+        private ParticleSystem _embers;
         private bool _poseApplied;
         private Vector3 _prePos, _lastPos;
         private Quaternion _preRot, _lastRot;
@@ -105,7 +105,7 @@ namespace HeadPoper.Targets
             if (!_target.IsAlive)
             {
                 // Only emission stops. Embers already in the air finish their lifetime.
-                if (_smoke != null && _smoke.isEmitting) _smoke.Stop();
+                if (_embers != null && _embers.isEmitting) _embers.Stop();
                 return;
             }
 
@@ -259,8 +259,8 @@ namespace HeadPoper.Targets
             // The arm sags from stage 2 on and returns to full height below it.
             if (_armMesh != null) _armMesh.localScale = new Vector3(1f, _stage >= 2 ? 0.58f : 1f, 1f);
             ApplyPlates();
-            if (_stage >= 3) StartSmoke();
-            else if (_smoke != null) _smoke.Stop();
+            if (_stage >= 3) StartEmbers();
+            else if (_embers != null) _embers.Stop();
             if (worse) CrossingBurst();
         }
 
@@ -404,9 +404,9 @@ namespace HeadPoper.Targets
             if (clip != null) AudioSource.PlayClipAtPoint(clip, c, 0.55f);
         }
 
-        private void StartSmoke()
+        private void StartEmbers()
         {
-            if (_smoke == null)
+            if (_embers == null)
             {
                 var go = new GameObject("DmgEmbers");
                 go.transform.SetParent(transform, false);
@@ -414,8 +414,8 @@ namespace HeadPoper.Targets
                     (_boundsMin.x + _boundsMax.x) * 0.5f,
                     Mathf.Lerp(_boundsMin.y, _torsoTop, 0.4f),
                     (_boundsMin.z + _boundsMax.z) * 0.5f);
-                _smoke = go.AddComponent<ParticleSystem>();
-                var main = _smoke.main;
+                _embers = go.AddComponent<ParticleSystem>();
+                var main = _embers.main;
                 main.loop = true;
                 main.startLifetime = 0.9f;
                 main.startSpeed = 0.45f;
@@ -429,12 +429,12 @@ namespace HeadPoper.Targets
                 // World space leaves embers behind a moving target. The negative gravity makes
                 // them rise.
                 main.simulationSpace = ParticleSystemSimulationSpace.World;
-                var emission = _smoke.emission;
+                var emission = _embers.emission;
                 emission.rateOverTime = 8f;
-                var shape = _smoke.shape;
+                var shape = _embers.shape;
                 shape.shapeType = ParticleSystemShapeType.Sphere;
                 shape.radius = Mathf.Max(0.15f, (_boundsMax.x - _boundsMin.x) * 0.4f);
-                var col = _smoke.colorOverLifetime;
+                var col = _embers.colorOverLifetime;
                 col.enabled = true;
                 var grad = new Gradient();
                 grad.SetKeys(
@@ -443,7 +443,7 @@ namespace HeadPoper.Targets
                 col.color = grad;
                 go.GetComponent<ParticleSystemRenderer>().sharedMaterial = _particleMat;
             }
-            if (!_smoke.isPlaying) _smoke.Play();
+            if (!_embers.isPlaying) _embers.Play();
         }
 
         private void OnDamaged(Target t, HitInfo hit)

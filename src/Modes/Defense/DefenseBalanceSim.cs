@@ -27,7 +27,7 @@ namespace HeadPoper.Modes.Defense
             sb.AppendLine($"Defense balance simulation, arena {arena}, seed {seed}. Target: shooting only fails at wave 6-8; towers + shooting reach 20+.");
             // Perk ids in the order the game grants them. They feed the all-perks run through
             // DefenseSettings.WithPerks.
-            var best = new[]
+            var allPerks = new[]
             {
                 "unlock_mortar", "unlock_marksman", "scrap_1", "scrap_2",
                 "dmg_1", "dmg_2", "upg_1", "base_1", "base_2", "pop_1", "sell_1", "boost_1"
@@ -39,7 +39,7 @@ namespace HeadPoper.Modes.Defense
                 Run("shooting only", layout, null, towers: false, shoot: true, seed),
                 Run("towers only (no meta)", layout, null, towers: true, shoot: false, seed),
                 Run("towers + shooting (no meta)", layout, null, towers: true, shoot: true, seed),
-                Run("towers + shooting (all perks)", layout, best, towers: true, shoot: true, seed)
+                Run("towers + shooting (all perks)", layout, allPerks, towers: true, shoot: true, seed)
             };
             foreach (var result in results)
                 sb.AppendLine(result.Line);
@@ -181,8 +181,8 @@ namespace HeadPoper.Modes.Defense
                         }
                     // The hold applies only from wave 6, with at least 6 towers, and while some
                     // upgradable tower is still level 1.
-                    var refunding = built.Count >= 6 && weakest != null && weakest.level == 1 && wave >= 6;
-                    if (open >= 0 && !refunding && scrap >= buildCost)
+                    var holding = built.Count >= 6 && weakest != null && weakest.level == 1 && wave >= 6;
+                    if (open >= 0 && !holding && scrap >= buildCost)
                     {
                         scrap -= buildCost;
                         padFree[open] = false;
@@ -262,8 +262,8 @@ namespace HeadPoper.Modes.Defense
                 var releaseClock = 0f;
                 while (true)
                 {
-                    time += 0.05f;
-                    releaseClock += 0.05f;
+                    time += Dt;
+                    releaseClock += Dt;
                     // At most one release per tick, even when the release interval is shorter than
                     // Dt.
                     if (releaseAt < plan.Count && releaseClock >= nextRelease)
@@ -440,12 +440,12 @@ namespace HeadPoper.Modes.Defense
                         if (shells[i].at > time) continue;
                         var shell = shells[i];
                         shells.RemoveAt(i);
-                        var def = shell.from.def.levels[shell.from.level - 1];
+                        var level = shell.from.def.levels[shell.from.level - 1];
                         foreach (var husk in husks)
                         {
                             if (!husk.alive) continue;
-                            if (LanePath.Flat(shell.point, Pos(husk)) > def.special) continue;
-                            Body(husk, def.damage, byPlayer: false);
+                            if (LanePath.Flat(shell.point, Pos(husk)) > level.special) continue;
+                            Body(husk, level.damage, byPlayer: false);
                         }
                     }
 

@@ -224,9 +224,9 @@ namespace HeadPoper.Modes.Defense
                 // Colliders are stripped so the ghost can't block the world or select raycasts.
                 foreach (var col in _ghost.GetComponentsInChildren<Collider>()) Destroy(col);
             }
-            var padPos = layout.pads[pad];
+            var buildPad = layout.pads[pad];
             _ghost.SetActive(true);
-            _ghost.transform.SetPositionAndRotation(padPos.position, Quaternion.Euler(0f, padPos.yaw, 0f));
+            _ghost.transform.SetPositionAndRotation(buildPad.position, Quaternion.Euler(0f, buildPad.yaw, 0f));
             var ghostMat = GhostOk ? _ok : _bad;
             foreach (var renderer in _ghost.GetComponentsInChildren<Renderer>())
             {
@@ -242,7 +242,7 @@ namespace HeadPoper.Modes.Defense
                 ? new Color(0.4f, 1f, 0.5f)
                 : new Color(1f, 0.3f, 0.25f));
             // The ring shows the level 1 range, which is what a new build gets.
-            DefenseTower.DrawRing(_ring, padPos.position, def.levels[0].range);
+            DefenseTower.DrawRing(_ring, buildPad.position, def.levels[0].range);
         }
 
         void HideGhost()

@@ -491,8 +491,8 @@ namespace HeadPoper.Modes.Defense
                     any = true;
                     // special is truncated, so 2.9 chips 2. The helmet is chipped before the
                     // strike lands.
-                    var popped = (int)level.special;
-                    if (h.ChipHelmet(popped, false, 1))
+                    var chips = (int)level.special;
+                    if (h.ChipHelmet(chips, false, 1))
                     {
                         Pops++;
                     }

@@ -515,7 +515,7 @@ namespace HeadPoper.Modes.Defense
             // points gives 0.
             var pts = lane.waypoints;
             float best = float.MaxValue;
-            float best2 = 0f;
+            float bestProgress = 0f;
             float acc = 0f;
             for (int i = 1; i < pts.Count; i++)
             {
@@ -529,13 +529,13 @@ namespace HeadPoper.Modes.Defense
                 if (d < best)
                 {
                     best = d;
-                    best2 = acc + t * seg;
+                    bestProgress = acc + t * seg;
                 }
 
                 acc += seg;
             }
 
-            return best2;
+            return bestProgress;
         }
 
         /// <summary>

@@ -479,14 +479,14 @@ namespace HeadPoper.Targets.Behaviours
             float movedSqr = (target - _lastDestination).sqrMagnitude;
             // Single player and legacy mode repath on the timer or when the target moved far enough;
             // otherwise a repath needs both the timer and a moved target.
-            float lastDistance = _settings.repathDistance;
+            float repathDistance = _settings.repathDistance;
             // A fixed 0.75 m threshold for registry mode; repathDistance is not read there.
-            float clientResilientDistance = 0.75f;
-            bool chaseMoved = movedSqr > clientResilientDistance * clientResilientDistance;
+            float registryRepathDistance = 0.75f;
+            bool chaseMoved = movedSqr > registryRepathDistance * registryRepathDistance;
             // The conditional binds looser than ||, so the first branch applies in single player
             // or legacy mode.
             if (_targets == null || LegacyTargeting
-                ? _repathTimer <= 0f || movedSqr > lastDistance * lastDistance
+                ? _repathTimer <= 0f || movedSqr > repathDistance * repathDistance
                 : _repathTimer <= 0f && chaseMoved)
             {
                 _agent.SetDestination(ChaseDestination(target));

@@ -81,7 +81,7 @@ namespace HeadPoper.Targets.Behaviours
             // The lane width is sampled and then clipped against the spawn point, so a
             // bot spawned between two pillars does not build a lane through a wall.
             float halfBody = bot.Body.localScale.x * 0.5f;
-            float feetHeight = bot.Head.localPosition.y + bot.Head.localScale.y * 0.5f;
+            float height = bot.Head.localPosition.y + bot.Head.localScale.y * 0.5f;
 
             float half = _settings.strafeLaneHalfWidth.Sample(_rng);
             if (bot.SpawnPoint != null)
@@ -93,8 +93,8 @@ namespace HeadPoper.Targets.Behaviours
             // Each side is probed on its own, so the lane can be lopsided, and a limit can be 0
             // when a wall is flush. _minU holds the other side's clearance negated, so both limits
             // are offsets along _axis.
-            _maxU = BotMotionProbe.ClearDistance(_origin, _axis, half, halfBody, feetHeight);
-            _minU = -BotMotionProbe.ClearDistance(_origin, -_axis, half, halfBody, feetHeight);
+            _maxU = BotMotionProbe.ClearDistance(_origin, _axis, half, halfBody, height);
+            _minU = -BotMotionProbe.ClearDistance(_origin, -_axis, half, halfBody, height);
 
             _u = 0f;
             _velocity = 0f;

@@ -265,14 +265,14 @@ namespace HeadPoper.Modes.Defense.Art
             Noise(b, n, 0f, 0.012f, 0.002f, 1.4f, 1f, 0.2f);
             Tone(b, 0f, 0.14f, 230f, 120f, 0.035f, 1.2f, 0.0005f);
             Tone(b, 0f, 0.06f, 520f, 1300f, 0.014f, 0.5f, 0.0004f);
-            float[] ms = { 612f, 1325f, 2110f, 2975f, 4130f };
+            float[] partials = { 612f, 1325f, 2110f, 2975f, 4130f };
             float[] d = { 0.22f, 0.16f, 0.1f, 0.07f, 0.04f };
             float[] g = { 0.9f, 0.6f, 0.45f, 0.3f, 0.2f };
-            for (int i = 0; i < ms.Length; i++)
+            for (int i = 0; i < partials.Length; i++)
             {
-                Bell(b, 0f, ms[i], d[i], g[i]);
+                Bell(b, 0f, partials[i], d[i], g[i]);
                 // A second copy 1.2% sharp makes each partial beat.
-                Bell(b, 0f, ms[i] * 1.012f, d[i] * 1.1f, g[i] * 0.6f);
+                Bell(b, 0f, partials[i] * 1.012f, d[i] * 1.1f, g[i] * 0.6f);
             }
             // This pair is 6 Hz apart, giving a slow beating ring.
             Tone(b, 0.015f, 0.9f, 1480f, 1470f, 0.34f, 0.35f, 0.002f);
