@@ -24,7 +24,7 @@ namespace HeadPoper.Achievements
         private const int WaveMilestone = 5;
         private const int HatTrickHelmets = 200;
         private const int ArchitectTowers = 3;
-        private const int SteelWall = 8;
+        private const int NotOneStepWaves = 8;
         private const int BossSpeedSeconds = 30;
         private const int OverachieverPerfects = 10;
         private const int LevelVeteran = 10;
@@ -168,8 +168,8 @@ namespace HeadPoper.Achievements
 
             Single("def_not_one_step", "Not One Step", AchievementCategory.Waves,
                 AchievementTier.Gold, 800,
-                "Clear " + SteelWall + " Defense waves in a row without a leak",
-                c => Def(c).bestPerfectStreak, SteelWall, ProgressFormat.Count);
+                "Clear " + NotOneStepWaves + " Defense waves in a row without a leak",
+                c => Def(c).bestPerfectStreak, NotOneStepWaves, ProgressFormat.Count);
 
             // --- Bosses -------------------------------------------------
 

@@ -183,13 +183,13 @@ namespace HeadPoper.Audio
         {
             if (_settings == null) return;
             // Weapon-specific report: resolve the shot's weapon id to its viewmodel id when it has one.
-            var animId = HeadPoper.Weapons.WeaponRegistry.TryGet(shot.WeaponId, out var weapon) && !string.IsNullOrEmpty(weapon.viewmodelId)
+            var gunshotId = HeadPoper.Weapons.WeaponRegistry.TryGet(shot.WeaponId, out var weapon) && !string.IsNullOrEmpty(weapon.viewmodelId)
                 ? weapon.viewmodelId
                 : shot.WeaponId;
             // The per-weapon loudness scales the configured gunshot volume.
             _player.Play2D(
-                ProceduralSfx.GunshotFor(animId),
-                _settings.gunshotVolume * ProceduralSfx.GunshotLoudness(animId));
+                ProceduralSfx.GunshotFor(gunshotId),
+                _settings.gunshotVolume * ProceduralSfx.GunshotLoudness(gunshotId));
         }
 
         private void OnTargetHit(HitInfo hit)

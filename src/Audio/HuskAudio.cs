@@ -350,10 +350,10 @@ namespace HeadPoper.Audio
             // outside the nearest-N set.
             if (!FootstepAllowed || Distance >= s.maxDistance) return; // nearest-N streaming
 
-            int variation = ProceduralSfx.EnemyVariations(_kind, EnemyCue.Step);
-            int pick = Random.Range(0, variation);
+            int variationCount = ProceduralSfx.EnemyVariations(_kind, EnemyCue.Step);
+            int pick = Random.Range(0, variationCount);
             // Avoids the same variation twice in a row.
-            if (pick == _lastStepVariation) pick = (pick + 1) % variation;
+            if (pick == _lastStepVariation) pick = (pick + 1) % variationCount;
             _lastStepVariation = pick;
 
             // Pitch scales from 0.96 at a factor of ≤0.5 to 1.05 at ≥1.5. Volume scales 0.85 +

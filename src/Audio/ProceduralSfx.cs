@@ -266,7 +266,7 @@ namespace HeadPoper.Audio
             // Take scale is 0.93, 1.0 and 1.07 for takes 0, 1 and 2. Between takes, only the
             // parameters multiplied by it change, plus the noise that comes from the different
             // name.
-            float var = 1f + 0.07f * (v - 1);
+            float takeScale = 1f + 0.07f * (v - 1);
             float[] b; float drive = 1.5f;
             switch (cue)
             {
@@ -275,7 +275,7 @@ namespace HeadPoper.Audio
                 case BossSfxCue.GlobSplat:
                     // A wet slap with a thud under it, then a few short high pops.
                     b = Buffer(0.7f);
-                    RenderVoice(b, n, new VoiceSpec { Dur = 0.35f, Breath = 1f, BrA = 1400f * var, BrB = 500f,
+                    RenderVoice(b, n, new VoiceSpec { Dur = 0.35f, Breath = 1f, BrA = 1400f * takeScale, BrB = 500f,
                         BrQ = 1.2f, AmRate = 35f, AmDepth = 0.7f, Attack = 0.002f, Release = 0.25f,
                         Gain = 1.2f });
                     RenderThud(b, n, 0f, 120f, 50f, 0.03f, 0.1f, 1f, 400f, 1.4f, 0.08f);
@@ -290,7 +290,7 @@ namespace HeadPoper.Audio
                 case BossSfxCue.DebrisCrash:
                     // A long thud with chips bouncing under it.
                     b = Buffer(1.3f);
-                    RenderThud(b, n, 0f, 90f * var, 30f, 0.06f, 0.25f, 1.6f, 250f, 2.4f, 0.4f);
+                    RenderThud(b, n, 0f, 90f * takeScale, 30f, 0.06f, 0.25f, 1.6f, 250f, 2.4f, 0.4f);
                     for (int k = 0; k < 9; k++) RenderClink(b, n, Rand(n, 0f, 0.6f), Rand(n, 500f, 1800f),
                         Rand(n, 0.04f, 0.12f), Rand(n, 0.2f, 0.6f));
                     RenderVoice(b, n, new VoiceSpec { Dur = 1.2f, Breath = 1f, BrA = 900f, BrB = 200f, BrQ = 0.6f,
@@ -299,7 +299,7 @@ namespace HeadPoper.Audio
                 case BossSfxCue.DebrisRip:
                     // A short tearing scrape, then a quick thud as the chunk comes loose.
                     b = Buffer(0.9f);
-                    RenderVoice(b, n, new VoiceSpec { Dur = 0.8f, Breath = 1f, BrA = 300f, BrB = 1200f * var, BrQ = 0.7f,
+                    RenderVoice(b, n, new VoiceSpec { Dur = 0.8f, Breath = 1f, BrA = 300f, BrB = 1200f * takeScale, BrQ = 0.7f,
                         AmRate = 45f, AmDepth = 0.6f, Attack = 0.05f, Release = 0.3f, Gain = 1.3f });
                     for (int k = 0; k < 8; k++) RenderClink(b, n, Rand(n, 0.05f, 0.7f), Rand(n, 400f, 1200f), 0.05f, 0.35f);
                     RenderThud(b, n, 0f, 80f, 40f, 0.05f, 0.15f, 1f, 200f, 1.5f, 0.2f);
@@ -307,7 +307,7 @@ namespace HeadPoper.Audio
                 case BossSfxCue.Slam:
                 case BossSfxCue.ChargeImpact:
                     b = Buffer(1.4f);
-                    RenderThud(b, n, 0f, 75f * var, 24f, 0.08f, 0.38f, 2f, 220f, 3f, 0.5f);
+                    RenderThud(b, n, 0f, 75f * takeScale, 24f, 0.08f, 0.38f, 2f, 220f, 3f, 0.5f);
                     RenderVoice(b, n, new VoiceSpec { Dur = 1.3f, Breath = 1f, BrA = 120f, BrB = 50f, BrQ = 0.7f,
                         AmRate = 8f, AmDepth = 0.3f, Attack = 0.003f, Release = 1f, Gain = 1.6f });
                     for (int k = 0; k < 4; k++) RenderClink(b, n, Rand(n, 0f, 0.15f), Rand(n, 300f, 900f),
@@ -317,7 +317,7 @@ namespace HeadPoper.Audio
                 case BossSfxCue.Spew:
                     // A hissing wet bed with a low warped retch under it.
                     b = Buffer(1f);
-                    RenderVoice(b, n, new VoiceSpec { Dur = 0.95f, Breath = 1f, BrA = 700f * var, BrB = 1600f,
+                    RenderVoice(b, n, new VoiceSpec { Dur = 0.95f, Breath = 1f, BrA = 700f * takeScale, BrB = 1600f,
                         BrQ = 0.8f, AmRate = 22f, AmDepth = 0.5f, Attack = 0.03f, Release = 0.5f,
                         Gain = 1.3f });
                     RenderVoice(b, n, new VoiceSpec { Dur = 0.9f, F0A = 70f, F0B = 55f, Buzz = 1f, AmRate = 18f,
@@ -326,7 +326,7 @@ namespace HeadPoper.Audio
                     break;
                 case BossSfxCue.Gurgle:
                     b = Buffer(1.6f);
-                    RenderVoice(b, n, new VoiceSpec { Dur = 1.55f, F0A = 45f, F0B = 80f * var, Buzz = 1f, AmRate = 14f,
+                    RenderVoice(b, n, new VoiceSpec { Dur = 1.55f, F0A = 45f, F0B = 80f * takeScale, Buzz = 1f, AmRate = 14f,
                         AmDepth = 0.85f, F1A = 260f, F1B = 420f, F2A = 520f, F2B = 900f, Q = 5f,
                         Breath = 0.5f, BrA = 300f, BrB = 700f, BrQ = 1.5f, Attack = 0.2f, Release = 0.2f,
                         RiseTo = 2.2f, Gain = 1f });
@@ -359,7 +359,7 @@ namespace HeadPoper.Audio
                     break;
                 case BossSfxCue.ChargeScrape:
                     b = Buffer(1.2f);
-                    RenderVoice(b, n, new VoiceSpec { Dur = 1.15f, Breath = 1f, BrA = 1800f * var, BrB = 900f,
+                    RenderVoice(b, n, new VoiceSpec { Dur = 1.15f, Breath = 1f, BrA = 1800f * takeScale, BrB = 900f,
                         BrQ = 2.5f, AmRate = 11f, AmDepth = 0.7f, Attack = 0.1f, Release = 0.3f,
                         Gain = 1.2f });
                     for (int k = 0; k < 3; k++) RenderThud(b, n, 0.15f + k * 0.35f, 90f, 40f, 0.04f, 0.12f,
@@ -367,7 +367,7 @@ namespace HeadPoper.Audio
                     break;
                 case BossSfxCue.Whoosh:
                     b = Buffer(0.5f);
-                    RenderVoice(b, n, new VoiceSpec { Dur = 0.45f, Breath = 1f, BrA = 400f * var, BrB = 2200f,
+                    RenderVoice(b, n, new VoiceSpec { Dur = 0.45f, Breath = 1f, BrA = 400f * takeScale, BrB = 2200f,
                         BrQ = 0.9f, Attack = 0.15f, Release = 0.25f, Gain = 1.2f });
                     break;
                 case BossSfxCue.ChainSpin:
@@ -382,18 +382,18 @@ namespace HeadPoper.Audio
                     break;
                 case BossSfxCue.ArmorPing:
                     b = Buffer(0.45f);
-                    RenderClink(b, n, 0f, 2300f * var, 0.06f, 1f);
-                    RenderVoice(b, n, new VoiceSpec { Start = 0.01f, Dur = 0.3f, F0A = 3200f * var, F0B = 1700f,
+                    RenderClink(b, n, 0f, 2300f * takeScale, 0.06f, 1f);
+                    RenderVoice(b, n, new VoiceSpec { Start = 0.01f, Dur = 0.3f, F0A = 3200f * takeScale, F0B = 1700f,
                         Buzz = 0f, F1A = 3000f, F1B = 1800f, F2A = 4000f, F2B = 3000f, Q = 8f,
                         Attack = 0.005f, Release = 0.2f, Gain = 0.3f });
                     drive = 1.2f; break;
                 case BossSfxCue.CritHit:
                     b = Buffer(0.5f);
-                    RenderThud(b, n, 0f, 220f * var, 90f, 0.02f, 0.08f, 1.4f, 900f, 1f, 0.03f);
-                    RenderClink(b, n, 0.002f, 1150f * var, 0.12f, 0.8f);
+                    RenderThud(b, n, 0f, 220f * takeScale, 90f, 0.02f, 0.08f, 1.4f, 900f, 1f, 0.03f);
+                    RenderClink(b, n, 0.002f, 1150f * takeScale, 0.12f, 0.8f);
                     RenderVoice(b, n, new VoiceSpec { Dur = 0.05f, Breath = 1f, BrA = 5000f, BrB = 4000f, BrQ = 0.7f,
                         Attack = 0.001f, Release = 0.03f, Decay = 0.01f, Gain = 1f });
-                    RenderVoice(b, n, new VoiceSpec { Start = 0.02f, Dur = 0.35f, F0A = 880f * var, F0B = 1320f * var,
+                    RenderVoice(b, n, new VoiceSpec { Start = 0.02f, Dur = 0.35f, F0A = 880f * takeScale, F0B = 1320f * takeScale,
                         Buzz = 0.3f, F1A = 1400f, F1B = 2000f, F2A = 2600f, F2B = 3200f, Q = 6f,
                         Attack = 0.005f, Release = 0.25f, Gain = 0.35f });
                     drive = 1.8f;
@@ -1437,7 +1437,7 @@ namespace HeadPoper.Audio
             float[] decay = { 0.20f, 0.13f, 0.085f, 0.055f, 0.035f };
             var phase = new float[hz.Length];
             var lp = new OnePole();
-            float thud = 0f;
+            float bodyPhase = 0f;
             for (int i = 0; i < b.Length; i++)
             {
                 float t = i / (float)SampleRate;
@@ -1454,8 +1454,8 @@ namespace HeadPoper.Audio
                 chime *= attack * 0.55f;
 
                 float hzBody = 75f + 225f * Mathf.Exp(-t / 0.018f);
-                thud += 2f * Mathf.PI * hzBody / SampleRate;
-                float body = Mathf.Sin(thud) * Mathf.Exp(-t / 0.055f) * 1.15f;
+                bodyPhase += 2f * Mathf.PI * hzBody / SampleRate;
+                float body = Mathf.Sin(bodyPhase) * Mathf.Exp(-t / 0.055f) * 1.15f;
 
                 float snap = lp.LowPass(noise.Next(), 1800f) * Mathf.Exp(-t / 0.007f) * 2.2f;
 

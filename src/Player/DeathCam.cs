@@ -148,14 +148,14 @@ namespace HeadPoper.Player
             float t = Progress;
 
             // Separate curves: the tilt eases in and out, the drop accelerates toward the end.
-            float move = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(t / 0.92f));
+            float tilt = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(t / 0.92f));
             float fall = t * t * (3f - 2f * t);
             // Pulled 35% toward its square: at t = 0.5 smoothstep gives 0.5 and the blend gives
             // 0.41, yet it still reaches 1 at t = 1.
             fall = Mathf.Lerp(fall, fall * fall, 0.35f); // gravity at the end: it does not stop, it lands
 
             // Quadratic out: completes most of its travel early. Drives the slide away from the shooter.
-            float roll = 1f - (1f - t) * (1f - t);
+            float slide = 1f - (1f - t) * (1f - t);
 
             var pos = _rig.transform.position;
 
@@ -172,7 +172,7 @@ namespace HeadPoper.Player
             // A small bump near the end of the fall.
             eyeY += 0.045f * Mathf.Sin(Mathf.Clamp01((t - 0.78f) / 0.22f) * Mathf.PI);
 
-            var wanted = new Vector3(start.x, eyeY, start.z) + _away * (SlideMeters * roll);
+            var wanted = new Vector3(start.x, eyeY, start.z) + _away * (SlideMeters * slide);
 
             // A sphere cast along the segment stops the camera short of anything solid in the way.
             var delta = wanted - start;
@@ -187,9 +187,9 @@ namespace HeadPoper.Player
             if (camPos.y < floor + 0.08f) camPos.y = floor + 0.08f;
 
             _cam.position = camPos;
-            // Pitch and roll are applied on top of the rest rotation and scale with move from the
+            // Pitch and roll are applied on top of the rest rotation and scale with tilt from the
             // captured pose.
-            _cam.localRotation = Quaternion.Euler(PitchDegrees * move, 0f, _roll * move) * _restLocalRot;
+            _cam.localRotation = Quaternion.Euler(PitchDegrees * tilt, 0f, _roll * tilt) * _restLocalRot;
 
             // Plays once, at 80% of the fall.
             if (!_thudPlayed && t >= 0.8f)

@@ -131,14 +131,14 @@ namespace HeadPoper.Player
                 if (FireEdgeS) _fireArmed = true;
                 // The latch drops only when the script neither holds nor presses fire this frame.
                 if (!S.FireHeld && !FireEdgeS) _fireArmed = false;
-                bool FireOutS, SprintOutS, AimOutS;
+                bool FireOutS, FireHeldOutS, AimOutS;
                 // Scripted input gets no sprint press edge and no toggle mode, so it can only hold
                 // to sprint.
                 _sprint.Update(Time.deltaTime, _movement, true, S.SprintHeld, false,
                     false, Move, FireEdgeS, _fireArmed,
-                    S.AimHeld, out FireOutS, out SprintOutS, out AimOutS);
+                    S.AimHeld, out FireOutS, out FireHeldOutS, out AimOutS);
                 FirePressed = FireOutS;
-                FireHeld = SprintOutS;
+                FireHeld = FireHeldOutS;
                 AimHeld = AimOutS;
                 JumpPressed = S.JumpPressed;
                 ReloadPressed = S.ReloadPressed;
@@ -154,13 +154,13 @@ namespace HeadPoper.Player
                 bool FireEdge = _input.Fire.WasPressedThisFrame();
                 if (FireEdge) _fireArmed = true;
                 if (!_input.Fire.IsPressed()) _fireArmed = false;
-                bool FireOut, SprintOut, AimOut;
+                bool FireOut, FireHeldOut, AimOut;
                 _sprint.Update(Time.deltaTime, _movement, true,
                     _input.Sprint.IsPressed(), _input.Sprint.WasPressedThisFrame(),
                     HeadPoper.Core.GameSettings.SprintToggle, Move, FireEdge, _fireArmed,
-                    _input.Aim.IsPressed(), out FireOut, out SprintOut, out AimOut);
+                    _input.Aim.IsPressed(), out FireOut, out FireHeldOut, out AimOut);
                 FirePressed = FireOut;
-                FireHeld = SprintOut;
+                FireHeld = FireHeldOut;
                 JumpPressed = _input.Jump.WasPressedThisFrame();
                 AimHeld = AimOut;
                 ReloadPressed = _input.Reload.WasPressedThisFrame();

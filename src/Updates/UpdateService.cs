@@ -386,16 +386,16 @@ namespace HeadPoper.Updates
 
         private IEnumerator UpdateRoutine(UpdateManifest manifest, UpdateFile file)
         {
-            string archive, extractDir;
+            string archiveUrl, extractDir;
             try
             {
                 // file.url is preferred over file.file, and either may be relative to the manifest
                 // address. A manifest at /rel/latest.json with "game.zip" gives /rel/game.zip on
                 // the same host.
-                archive = new Uri(new Uri(_manifestUrl), file.url ?? file.file).AbsoluteUri;
+                archiveUrl = new Uri(new Uri(_manifestUrl), file.url ?? file.file).AbsoluteUri;
                 // Checked after resolving, so absolute links from the manifest are held to the
                 // same scheme rule.
-                if (!IsAllowedUrl(new Uri(archive)))
+                if (!IsAllowedUrl(new Uri(archiveUrl)))
                 {
                     throw new InvalidDataException("insecure download URL");
                 }
@@ -409,7 +409,7 @@ namespace HeadPoper.Updates
             // Emptied first, so files from an earlier attempt don't mix with this download.
             _installer.CleanStaging();
             var staging = _installer.StagingDir;
-            var archivePath = Path.Combine(staging, SafeFileName(file.file, archive));
+            var archivePath = Path.Combine(staging, SafeFileName(file.file, archiveUrl));
             try { Directory.CreateDirectory(staging); }
             catch (Exception ex)
             {
@@ -420,11 +420,11 @@ namespace HeadPoper.Updates
 
             Progress = 0f; DownloadedBytes = 0L;
             SetState(UpdateState.Downloading);
-            Debug.Log($"[HeadPoper] Update: downloading {archive}");
+            Debug.Log($"[HeadPoper] Update: downloading {archiveUrl}");
 
             string downloadError = null;
             // Kept in a field so Cancel and OnDestroy can abort it.
-            using (_download = new UnityWebRequest(archive, UnityWebRequest.kHttpVerbGET))
+            using (_download = new UnityWebRequest(archiveUrl, UnityWebRequest.kHttpVerbGET))
             {
                 _download.downloadHandler = new DownloadHandlerFile(archivePath) { removeFileOnAbort = true };
                 Secure(_download);

@@ -470,11 +470,11 @@ namespace HeadPoper.Weapons
 
             // Reset the punch pattern once recovery time has passed since the last shot.
             if (_spread.TimeSinceLastShot(now) > def.RecoveryTimeAt(context.AdsBlend)) _recoilIndex = 0;
-            float sprayTan = _spread.TakeShot(now, in context);
+            float sprayDegrees = _spread.TakeShot(now, in context);
 
             Vector3 origin = _aim.position;
             Vector3 right = _aim.right, up = _aim.up;
-            Vector3 center = SpreadModel.ApplySpread(_aim.forward, right, up, sprayTan);
+            Vector3 center = SpreadModel.ApplySpread(_aim.forward, right, up, sprayDegrees);
             // Pellet directions follow from this seed and the center. The center itself uses its
             // own random draw, so both are exposed for replay.
             int seed = UnityEngine.Random.Range(int.MinValue, int.MaxValue);
@@ -529,7 +529,7 @@ namespace HeadPoper.Weapons
             int primaryIndex = bestHitIndex >= 0 ? bestHitIndex
                 : (bestVisibleIndex >= 0 ? bestVisibleIndex : 0);
             PelletImpact primary = _impacts[primaryIndex];
-            ShotInfo shotInfo = new ShotInfo(origin, primary.Direction, sprayTan,
+            ShotInfo shotInfo = new ShotInfo(origin, primary.Direction, sprayDegrees,
                 primary.DidHit, primary.Point, primary.Normal, primary.Collider,
                 bestHitIndex >= 0 ? primary.Hitbox : null,
                 def.id, shotId, pelletCount, hitPellets);

@@ -59,9 +59,8 @@ namespace HeadPoper.Weapons.Pickups
 
         public override bool CanInteract(PickupInteractor by)
         {
-            bool wouldTake;
-            // Only the yes or no of CanTake decides here. wouldTake is not used.
-            return _instance != null && by != null && by.Inventory.CanTake(_instance.Definition, out wouldTake);
+            // Only the yes or no of CanTake decides here.
+            return _instance != null && by != null && by.Inventory.CanTake(_instance.Definition, out _);
         }
 
         public override void Interact(PickupInteractor by)

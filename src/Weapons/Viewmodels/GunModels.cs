@@ -816,16 +816,15 @@ namespace HeadPoper.Weapons.Viewmodels
             m.Submesh(1);
             Grip(m, gripTop, 16f, new Vector3(0.028f, 0.088f, 0.040f), 0.007f);
             TriggerGuard(m, 0.055f, 0f, -0.035f);
-            Vector3 magTop = new Vector3(0f, -0.004f, 0.165f);
-            // This second grip is the front grip. The name magTop is only its top point: the
-            // magazine itself hangs at z 0.075.
-            Grip(m, magTop, -6f, new Vector3(0.027f, 0.085f, 0.032f), 0.007f);
+            Vector3 frontGripTop = new Vector3(0f, -0.004f, 0.165f);
+            // This second grip is the front grip. The magazine itself hangs at z 0.075.
+            Grip(m, frontGripTop, -6f, new Vector3(0.027f, 0.085f, 0.032f), 0.007f);
             c.Magazine(new Vector3(0f, -0.004f, 0.075f), -4f, new Vector3(0.022f, 0.130f, 0.032f),
                        new Vector3(0.027f, 0.012f, 0.038f), 0f);
             c.RightHand(gripTop, 16f, 0.028f, 0.040f);
             // The left hand holds the front grip, so it shares that grip's point and its -6 degree
             // tilt.
-            c.LeftGripHand(magTop, -6f, 0.027f, 0.032f, new Vector3(-0.070f, -0.050f, -0.060f));
+            c.LeftGripHand(frontGripTop, -6f, 0.027f, 0.032f, new Vector3(-0.070f, -0.050f, -0.060f));
             c.Muzzle(new Vector3(0f, 0.036f, 0.290f));
         }
 
@@ -1115,11 +1114,11 @@ namespace HeadPoper.Weapons.Viewmodels
             // zero or above gives the post and trigger zero or negative heights. As an example,
             // the pistol uses (0.070, 0.015, -0.033): a floor 0.061 long centred at z 0.0425, and
             // a post 0.033 tall.
-            float rear = (front + back) * 0.5f;
-            m.Box(new Vector3(0f, bottom, rear), new Vector3(0.009f, 0.006f, front - back + 0.006f), 0.0015f);
+            float mid = (front + back) * 0.5f;
+            m.Box(new Vector3(0f, bottom, mid), new Vector3(0.009f, 0.006f, front - back + 0.006f), 0.0015f);
             m.Box(new Vector3(0f, bottom * 0.5f, front), new Vector3(0.009f, -bottom, 0.006f), 0.0015f);
             // The trigger sits 0.004 behind the floor's centre and spans 70% of the guard's depth.
-            m.Box(new Vector3(0f, bottom * 0.45f, rear - 0.004f), new Vector3(0.006f, -bottom * 0.7f, 0.006f),
+            m.Box(new Vector3(0f, bottom * 0.45f, mid - 0.004f), new Vector3(0.006f, -bottom * 0.7f, 0.006f),
                   Quaternion.Euler(-12f, 0f, 0f), 0.001f);
         }
 
