@@ -46,8 +46,8 @@ namespace HeadPoper.Net
             w.WriteValueSafe(e.Id);
             var k = (byte)e.Kind;
             w.WriteValueSafe(k);
-            var now = e.Root.position;
-            w.WriteValueSafe(now);
+            var position = e.Root.position;
+            w.WriteValueSafe(position);
             var yaw = e.Root.eulerAngles.y;
             w.WriteValueSafe(yaw);
         }

@@ -48,15 +48,15 @@ namespace HeadPoper.Net
 
             // Drops ride the kill, visible to everyone: weapons rarely, ammo more often, both
             // more likely from brutes.
-            var koef = husk.Variant.kind == HuskKind.Brute ? 2.5f : 1f;
+            var dropChanceScale = husk.Variant.kind == HuskKind.Brute ? 2.5f : 1f;
             // The ammo roll happens only when the weapon roll fails. A walker gives a weapon 1.2%
             // of the time and ammo 0.988 × 6% ≈ 5.9%. A brute gives a weapon 3% and ammo 0.97 ×
             // 15% ≈ 14.6%.
-            if (_dropRng.NextDouble() < 0.012 * koef)
+            if (_dropRng.NextDouble() < 0.012 * dropChanceScale)
             {
                 SpawnDropHost(false, husk.transform.position);
             }
-            else if (_dropRng.NextDouble() < 0.06 * koef)
+            else if (_dropRng.NextDouble() < 0.06 * dropChanceScale)
             {
                 SpawnDropHost(true, husk.transform.position);
             }

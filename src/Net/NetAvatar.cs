@@ -84,7 +84,7 @@ namespace HeadPoper.Net
             avatar._rig = rig;
 
             avatar._target = go.AddComponent<Target>();
-            avatar._target.Configure(HugeHealth);
+            avatar._target.Configure(FullHealth);
 
             avatar._head = rig.HeadCollider.gameObject.AddComponent<Hitbox>();
             avatar._head.Configure(avatar._target, HitZone.Head, 1f);
@@ -98,7 +98,7 @@ namespace HeadPoper.Net
             return avatar;
         }
 
-        private const float HugeHealth = 100f;
+        private const float FullHealth = 100f;
 
         public Hitbox HitboxFor(HitZone zone) => zone == HitZone.Head ? _head : _body;
         public Transform Muzzle => _rig != null ? _rig.Muzzle : transform;
@@ -160,7 +160,7 @@ namespace HeadPoper.Net
             // While dead the target stays at 0; only the display follows the server number (50
             // shows as 0.5).
             if (!_dead) { _target.SetHealthSilently(health); }
-            _rig.SetHealthFraction(health / 100f);
+            _rig.SetHealthFraction(health / FullHealth);
         }
 
         private void SetPresent(bool present)
@@ -205,7 +205,7 @@ namespace HeadPoper.Net
                 _rig.Revive();
                 _target.ResetHealth();
                 _target.SetHealthSilently(player.Health.Value);
-                _rig.SetHealthFraction(player.Health.Value / 100f);
+                _rig.SetHealthFraction(player.Health.Value / FullHealth);
             }
             // Dead per the board while we still hold the old life and nobody predicted it:
             // latch the death with the corpse time already used up.
@@ -264,7 +264,7 @@ namespace HeadPoper.Net
             // Sprint takes 0.18 s to blend fully in or out, and aim takes 0.12 s.
             _sprint = Mathf.MoveTowards(_sprint, pose.Has(SnapshotFlags.Sprinting) ? 1f : 0f, dt / 0.18f);
             _aim = Mathf.MoveTowards(_aim, pose.Has(SnapshotFlags.Aiming) ? 1f : 0f, dt / 0.12f);
-            var pose2 = new AvatarPose
+            var avatarPose = new AvatarPose
             {
                 LocalVelocity = transform.InverseTransformDirection(new Vector3(_velocity.x, 0f, _velocity.z)),
                 Grounded = pose.Has(SnapshotFlags.Grounded),
@@ -274,7 +274,7 @@ namespace HeadPoper.Net
                 Pitch = pose.Pitch,
                 DrawBlend = _drawBlend,
             };
-            _rig.SetPose(in pose2);
+            _rig.SetPose(in avatarPose);
         }
     }
 }

@@ -141,12 +141,12 @@ namespace HeadPoper.Net
                 NetAvatar av = pair.Value;
                 if (av == null || !av.gameObject.activeInHierarchy || av.IsDead || av.PredictedDead || !av.Target.IsAlive
                     || !av.Rig.HeadCollider.enabled) continue;
-                Vector3 chest = av.transform.position + Vector3.up * 1.64f;
-                float d = Vector3.Distance(eye, chest);
+                Vector3 head = av.transform.position + Vector3.up * 1.64f;
+                float d = Vector3.Distance(eye, head);
                 // Distance is checked first, so only closer candidates pay for the line-of-sight
                 // cast.
                 if (d >= bestDist) continue;
-                if (requireVisible && Physics.Linecast(eye, chest, Layers.WorldMask, QueryTriggerInteraction.Ignore)) continue;
+                if (requireVisible && Physics.Linecast(eye, head, Layers.WorldMask, QueryTriggerInteraction.Ignore)) continue;
                 best = av; bestDist = d;
             }
             return best;

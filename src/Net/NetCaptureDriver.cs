@@ -238,12 +238,12 @@ namespace HeadPoper.Net
                     return a != null && !a.IsDead && !a.PredictedDead && a.Target.IsAlive
                            && !a.Player.IsProtected && a.gameObject.activeInHierarchy;
                 }, 12f);
-                NetAvatar shooter = FindAvatar(world, null);
+                NetAvatar target = FindAvatar(world, null);
                 // A failed attempt still used up to 12 s of waiting.
-                if (shooter == null || world == null || !world.LocalAlive) continue;
-                for (int i = 0; i < 30 && !shooter.IsDead && !shooter.PredictedDead; i++)
+                if (target == null || world == null || !world.LocalAlive) continue;
+                for (int i = 0; i < 30 && !target.IsDead && !target.PredictedDead; i++)
                 {
-                    AimAt(rig, shooter);
+                    AimAt(rig, target);
                     yield return null;
                     // FirePressed and FireHeld both read _fire, so it is true for exactly one
                     // frame, at i == 3. That makes one shot. The other iterations only keep

@@ -27,8 +27,8 @@ namespace HeadPoper.Net
 
         public void Configure(GameContext ctx, int matchId)
         {
-            var host = ctx.Player != null && ctx.Player.Interactor != null ? ctx.Player.Interactor.Provider : null;
-            if (host == null || ctx.Arena == null) { return; }
+            var provider = ctx.Player != null && ctx.Player.Interactor != null ? ctx.Player.Interactor.Provider : null;
+            if (provider == null || ctx.Arena == null) { return; }
 
             if (!WavePickupLayouts.TryGet(ctx.ArenaDefinition != null ? ctx.ArenaDefinition.id : null, out var layout))
             {
@@ -56,7 +56,7 @@ namespace HeadPoper.Net
                 PickupBase p;
                 if (spec.Ammo)
                 {
-                    p = host.SpawnAmmo(pos, 0.5f, 1e6f);
+                    p = provider.SpawnAmmo(pos, 0.5f, 1e6f);
                 }
                 else
                 {
@@ -64,7 +64,7 @@ namespace HeadPoper.Net
                     // match 7, pads get entries 2, 0, 3, 1 and so on. An empty list gives "rifle".
                     string id = weapons.Count > 0 ? weapons[(matchId + wi * 3) % weapons.Count] : "rifle";
                     wi++;
-                    p = host.SpawnWeapon(id, pos, -1, -1, 1e6f);
+                    p = provider.SpawnWeapon(id, pos, -1, -1, 1e6f);
                 }
                 if (p == null) { continue; }
 

@@ -77,8 +77,8 @@ namespace HeadPoper.Core.Arena
             // Bounds takes the full size, not half extents. A 40 x 30 layout with 4 m walls spans
             // x -20..20, y 0..4 and z -15..15, which is the space inside the walls.
             var center = new Vector3(0f, height * 0.5f, 0f);
-            var extents = new Vector3(layout.size.x, height, layout.size.y);
-            var bounds = new Bounds(center, extents);
+            var size = new Vector3(layout.size.x, height, layout.size.y);
+            var bounds = new Bounds(center, size);
 
             // Yaw is in degrees about the up axis.
             var info = new ArenaInfo(

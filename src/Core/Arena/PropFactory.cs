@@ -158,11 +158,11 @@ namespace HeadPoper.Core.Arena
             var up = Quaternion.Euler(-90f, 0f, 0f);
             // Yaw 90 turns the cylinder axis from Z to X, so the rails run along the 2 m length,
             // over posts at x = -1, 0 and 1.
-            var alongZ = Quaternion.Euler(0f, 90f, 0f);
+            var alongX = Quaternion.Euler(0f, 90f, 0f);
             for (var i = 0; i <= 2; i++)
                 p.Cylinder(KitSlot.Metal, new Vector3(-1f + i, height * 0.5f, 0f), up, 0.032f, height, 8, 0f);
-            p.Cylinder(KitSlot.Metal, new Vector3(0f, height, 0f), alongZ, 0.04f, length, 10, 0f);
-            p.Cylinder(KitSlot.Metal, new Vector3(0f, height * 0.5f, 0f), alongZ, 0.022f, length, 8, 0f);
+            p.Cylinder(KitSlot.Metal, new Vector3(0f, height, 0f), alongX, 0.04f, length, 10, 0f);
+            p.Cylinder(KitSlot.Metal, new Vector3(0f, height * 0.5f, 0f), alongX, 0.022f, length, 8, 0f);
             p.Box(KitSlot.Accent, new Vector3(0f, height + 0.042f, 0f), new Vector3(length - 0.01f, 0.012f, 0.03f), 0f);
             // The blocker rises to 3.25 m, far above the 1.05 m rail.
             p.Collider(new Vector3(0f, 1.625f, 0f), new Vector3(length, 3.25f, 0.12f));

@@ -45,8 +45,8 @@ namespace HeadPoper.Core.Bootstrap
             var appRoot = CreateRoot("App", transform);
             var systemsRoot = CreateRoot("Systems", appRoot);
 
-            var renderingObject = CreateRoot("Rendering", appRoot).gameObject.AddComponent<RenderingService>();
-            renderingObject.Configure(_materials, null);
+            var rendering = CreateRoot("Rendering", appRoot).gameObject.AddComponent<RenderingService>();
+            rendering.Configure(_materials, null);
 
             _app = new AppServices
             {
@@ -54,7 +54,7 @@ namespace HeadPoper.Core.Bootstrap
                 SystemsRoot = systemsRoot,
                 Input = _input,
                 Materials = _materials,
-                Rendering = renderingObject,
+                Rendering = rendering,
                 Arenas = ArenaRegistry.CreateDefault(),
                 UiRoot = CreateAppCanvas(appRoot),
             };

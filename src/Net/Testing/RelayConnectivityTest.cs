@@ -151,8 +151,8 @@ namespace HeadPoper.Net.Testing
             // non-zero.
             if (report != null && report.Contains("FAILED")) _failures++;
 
-            var bft = (CloudflareRelayTransport)_provider.Transport;
-            Check(true, $"host: path to client {bft.GetPath(1ul)}, sent {bft.PacketsSent} packets ({bft.MessagesSent} WebSocket messages); relay keep-alive RTT {bft.RelayRttMs} ms; TURN offered {bft.HasTurn}");
+            var relayTransport = (CloudflareRelayTransport)_provider.Transport;
+            Check(true, $"host: path to client {relayTransport.GetPath(1ul)}, sent {relayTransport.PacketsSent} packets ({relayTransport.MessagesSent} WebSocket messages); relay keep-alive RTT {relayTransport.RelayRttMs} ms; TURN offered {relayTransport.HasTurn}");
             // Gives the transport a second to flush before shutting down.
             yield return new WaitForSecondsRealtime(1f);
             _nm.Shutdown();
@@ -196,14 +196,14 @@ namespace HeadPoper.Net.Testing
             var joinStart = Time.realtimeSinceStartup;
             var joinTask = _provider.JoinAsync(code);
             yield return Await(joinTask);
-            var path = (CloudflareRelayTransport)_provider.Transport;
+            var transport = (CloudflareRelayTransport)_provider.Transport;
             Check(joinTask.Status == TaskStatus.RanToCompletion,
-                $"joined {code} in {(Time.realtimeSinceStartup - joinStart) * 1000f:0} ms, path {path.Path} (WebRTC setup {path.RtcSetupMs} ms, TURN offered {path.HasTurn}, forced '{CloudflareRelayConfig.ForcedPath}')" +
+                $"joined {code} in {(Time.realtimeSinceStartup - joinStart) * 1000f:0} ms, path {transport.Path} (WebRTC setup {transport.RtcSetupMs} ms, TURN offered {transport.HasTurn}, forced '{CloudflareRelayConfig.ForcedPath}')" +
                 (joinTask.IsFaulted ? ": " + joinTask.Exception.GetBaseException().Message : ""));
             var expect = ArgValue("-hp-relaytest-expect");
             if (expect != null && joinTask.Status == TaskStatus.RanToCompletion)
-                Check(string.Equals(path.Path.ToString(), expect, StringComparison.OrdinalIgnoreCase),
-                    $"path is {path.Path} (expected {expect})");
+                Check(string.Equals(transport.Path.ToString(), expect, StringComparison.OrdinalIgnoreCase),
+                    $"path is {transport.Path} (expected {expect})");
             // If the join faulted we will never connect; bail out now and report the error above.
             if (joinTask.Status != TaskStatus.RanToCompletion) yield break;
             Check(_nm.StartClient(), "StartClient");
@@ -258,8 +258,8 @@ namespace HeadPoper.Net.Testing
                 double Pct(double p) => rtts[Math.Min(rtts.Count - 1, (int)(p * rtts.Count))];
             }
             Check(rtts.Count > 0, rtt);
-            var bft = (CloudflareRelayTransport)_provider.Transport;
-            Check(true, $"client: path {bft.Path} [{bft.RtcPair}], sent {bft.PacketsSent} packets ({bft.MessagesSent} WebSocket messages) over ~{seconds + 1.5f:0.0} s; relay keep-alive RTT {bft.RelayRttMs} ms; transport GetCurrentRtt {bft.GetCurrentRtt(NetworkManager.ServerClientId)} ms");
+            var relayTransport = (CloudflareRelayTransport)_provider.Transport;
+            Check(true, $"client: path {relayTransport.Path} [{relayTransport.RtcPair}], sent {relayTransport.PacketsSent} packets ({relayTransport.MessagesSent} WebSocket messages) over ~{seconds + 1.5f:0.0} s; relay keep-alive RTT {relayTransport.RelayRttMs} ms; transport GetCurrentRtt {relayTransport.GetCurrentRtt(NetworkManager.ServerClientId)} ms");
             // The host waits up to 90 s for this report and treats "FAILED" in it as a failure.
             probe.ReportRpc((_failures == 0 ? "PASSED" : "FAILED") + " | " + rtt);
             yield return new WaitForSecondsRealtime(1f);
