@@ -843,7 +843,7 @@ namespace HeadPoper.Bosses
             if (boss.Definition.Death == BossDeathKind.PlagueBurst)
             {
                 // Blast damage scales with the boss's damage multiplier.
-                BossWorld.Blast(boss.transform.position, 6.5f, 40f * boss.Scaling.Damage, 9f, 2.5f, 2.5f);
+                BossWorld.Blast(boss.transform.position, PlagueBurstRadius, 40f * boss.Scaling.Damage, 9f, 2.5f, 2.5f);
                 HazardZone.Spawn(_world, boss.transform.position, 5.525f, 4.5f, 16f, 3f, c, true, 77);
                 var scorch = c;
                 scorch.a = 0.8f;

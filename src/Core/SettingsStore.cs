@@ -14,10 +14,10 @@ namespace HeadPoper.Core
             // between them. The migration is forced here so the values read below are the migrated
             // ones.
             LegacyDataMigration.EnsureRun();
-            GameSettings.Sensitivity = PlayerPrefs.GetFloat(Prefix + "sens", 1f);
-            GameSettings.VerticalFieldOfView = PlayerPrefs.GetFloat(Prefix + "fov", 70f);
-            GameSettings.MasterVolume = PlayerPrefs.GetFloat(Prefix + "vol", 0.8f);
-            GameSettings.MouseDpi = PlayerPrefs.GetInt(Prefix + "dpi", 800);
+            GameSettings.Sensitivity = PlayerPrefs.GetFloat(Prefix + "sens", GameSettings.DefaultSensitivity);
+            GameSettings.VerticalFieldOfView = PlayerPrefs.GetFloat(Prefix + "fov", GameSettings.DefaultVerticalFov);
+            GameSettings.MasterVolume = PlayerPrefs.GetFloat(Prefix + "vol", GameSettings.DefaultMasterVolume);
+            GameSettings.MouseDpi = PlayerPrefs.GetInt(Prefix + "dpi", GameSettings.DefaultMouseDpi);
             GameSettings.SprintToggle = PlayerPrefs.GetInt(Prefix + "sprint.toggle", 0) != 0;
             GameSettings.ShowFps = PlayerPrefs.GetInt(Prefix + "fps.show", 0) != 0;
             // Stored enum values are clamped into range, so a stored fps.pos of 7 loads as 4.
@@ -34,12 +34,12 @@ namespace HeadPoper.Core
             // Missing keys take the values of a fresh CrosshairConfig, then clamp like the rest.
             crosshair.Style = (CrosshairStyle)Mathf.Clamp(PlayerPrefs.GetInt(Prefix + "xh.style",
                 (int)defaults.Style), 0, 2);
-            crosshair.Size = Mathf.Clamp(PlayerPrefs.GetFloat(Prefix + "xh.size", defaults.Size), 1f, 30f);
-            crosshair.Thickness = Mathf.Clamp(PlayerPrefs.GetFloat(Prefix + "xh.thick", defaults.Thickness), 1f, 8f);
-            crosshair.Gap = Mathf.Clamp(PlayerPrefs.GetFloat(Prefix + "xh.gap", defaults.Gap), 0f, 30f);
+            crosshair.Size = Mathf.Clamp(PlayerPrefs.GetFloat(Prefix + "xh.size", defaults.Size), CrosshairConfig.MinSize, CrosshairConfig.MaxSize);
+            crosshair.Thickness = Mathf.Clamp(PlayerPrefs.GetFloat(Prefix + "xh.thick", defaults.Thickness), CrosshairConfig.MinThickness, CrosshairConfig.MaxThickness);
+            crosshair.Gap = Mathf.Clamp(PlayerPrefs.GetFloat(Prefix + "xh.gap", defaults.Gap), CrosshairConfig.MinGap, CrosshairConfig.MaxGap);
             crosshair.Outline = PlayerPrefs.GetInt(Prefix + "xh.outline", defaults.Outline ? 1 : 0) != 0;
             crosshair.OutlineThickness = Mathf.Clamp(PlayerPrefs.GetFloat(Prefix + "xh.outlineT",
-                defaults.OutlineThickness), 0f, 4f);
+                defaults.OutlineThickness), 0f, CrosshairConfig.MaxOutline);
             crosshair.Dynamic = PlayerPrefs.GetInt(Prefix + "xh.dynamic", defaults.Dynamic ? 1 : 0) != 0;
             string hex = PlayerPrefs.GetString(Prefix + "xh.color", string.Empty);
             // An empty or unparsable color keeps the crosshair's current color. Save writes the

@@ -46,7 +46,7 @@ namespace HeadPoper.Net
 
         public Vector3 Eye => _rig != null && _rig.AimPivot != null
             ? _rig.AimPivot.position
-            : Feet + Vector3.up * 1.65f;
+            : Feet + Vector3.up * AvatarShape.EyeHeight;
 
         /// <summary>Derivative of feet position, smoothed.</summary>
         public Vector3 Velocity => _velocity;

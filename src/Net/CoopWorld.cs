@@ -643,7 +643,7 @@ namespace HeadPoper.Net
             _localDownAt = -1f;
             _spectating = null;
             // Revive reach is 2.5 m, measured flat.
-            _reviveTarget = NearestDowned(2.5f);
+            _reviveTarget = NearestDowned(CoopWavesMode.ReviveRange);
             if (_reviveTarget == null)
             {
                 return;

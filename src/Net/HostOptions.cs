@@ -11,7 +11,7 @@ namespace HeadPoper.Net
         /// <summary>
         /// These defaults apply when the caller sets nothing.
         /// </summary>
-        public ushort Port = 7777;
+        public ushort Port = LanTransportProvider.DefaultPort;
     }
 
     /// <summary>Outcome of an attempt to host.</summary>

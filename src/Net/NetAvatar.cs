@@ -22,7 +22,7 @@ namespace HeadPoper.Net
         private Hitbox _head;
         private Hitbox _body;
         private NetWorld _world;
-        private byte _weapon = 255;
+        private byte _weapon = NetWeapons.None;
         private float _drawBlend = 1f;
         private float _drawTime = 0.3f;
         private byte _shownColor = 255;

@@ -141,7 +141,7 @@ namespace HeadPoper.Net
                 NetAvatar av = pair.Value;
                 if (av == null || !av.gameObject.activeInHierarchy || av.IsDead || av.PredictedDead || !av.Target.IsAlive
                     || !av.Rig.HeadCollider.enabled) continue;
-                Vector3 head = av.transform.position + Vector3.up * 1.64f;
+                Vector3 head = av.transform.position + Vector3.up * AvatarShape.HeadCenterY;
                 float d = Vector3.Distance(eye, head);
                 // Distance is checked first, so only closer candidates pay for the line-of-sight
                 // cast.
@@ -166,7 +166,7 @@ namespace HeadPoper.Net
             if (t != _target) { _target = t; _acquiredAt = Time.time; }
             if (t == null) return;
             Vector3 eye = _rig.AimPivot.position;
-            Vector3 aim = t.transform.position + Vector3.up * 1.64f - eye;
+            Vector3 aim = t.transform.position + Vector3.up * AvatarShape.HeadCenterY - eye;
             float wantedYaw = Mathf.Atan2(aim.x, aim.z) * Mathf.Rad2Deg;
             // Negated, so a target above the eye gives a negative pitch.
             float wantedPitch = -Mathf.Atan2(aim.y, new Vector2(aim.x, aim.z).magnitude) * Mathf.Rad2Deg;

@@ -476,7 +476,7 @@ namespace HeadPoper.Net
         private static void AimAt(PlayerRig rig, NetAvatar a)
         {
             // Aims 1.64 above the target's feet, from AimPivot rather than the rig origin.
-            Vector3 to = a.transform.position + Vector3.up * 1.64f - rig.AimPivot.position;
+            Vector3 to = a.transform.position + Vector3.up * AvatarShape.HeadCenterY - rig.AimPivot.position;
             rig.Look.SetAngles(Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg,
                                -Mathf.Atan2(to.y, new Vector2(to.x, to.z).magnitude) * Mathf.Rad2Deg);
         }

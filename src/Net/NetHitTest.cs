@@ -9,7 +9,7 @@ namespace HeadPoper.Net
     public static class NetHitTest
     {
         // Same head height as the local rigs.
-        public static Vector3 HeadCenter(Vector3 feet) => feet + new Vector3(0f, 1.64f, 0f);
+        public static Vector3 HeadCenter(Vector3 feet) => feet + new Vector3(0f, AvatarShape.HeadCenterY, 0f);
 
         /// <summary>Nearest hit on a player avatar: head sphere first, then capsule body. Returns false on a clean miss.</summary>
         public static bool Raycast(Vector3 origin, Vector3 direction, Vector3 feet, float maxDistance,
@@ -20,13 +20,13 @@ namespace HeadPoper.Net
             bool any = false;
             var headCenter = HeadCenter(feet);
             // The head sphere has a 0.15 m radius centred 1.64 m above the feet.
-            float t = Sphere(origin, direction, headCenter, 0.15f);
+            float t = Sphere(origin, direction, headCenter, AvatarShape.HeadRadius);
             // The body replaces the head only when strictly closer, so an exact tie stays a
             // headshot.
             if (t >= 0 && t < distance) { distance = t; zone = HitZone.Head; normal = (origin + direction * t - headCenter).normalized; any = true; }
             // Segment ends sit at 0.3 m and 1.17 m, so the body spans 0 to 1.47 m and the head
             // 1.49 to 1.79 m.
-            float r = 0.3f, top = feet.y + r, bottom = feet.y + 1.47f - r;
+            float r = AvatarShape.BodyRadius, top = feet.y + r, bottom = feet.y + AvatarShape.BodyTop - r;
             t = Capsule(origin, direction, new Vector3(feet.x, top, feet.z), new Vector3(feet.x, bottom, feet.z), r);
             if (t >= 0 && t < distance)
             {

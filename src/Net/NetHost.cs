@@ -114,7 +114,7 @@ namespace HeadPoper.Net
                 // The player limit is kept between 2 (or the current head count, if higher) and 8.
                 // For example, asking for 3 with 5 players present stores 5.
                 int floor = Mathf.Max(2, NetPlayer.All.Count);
-                s.MaxPlayers.Value = (byte)Mathf.Clamp(maxPlayers, floor, 8);
+                s.MaxPlayers.Value = (byte)Mathf.Clamp(maxPlayers, floor, NetSession.MaxPlayersCap);
             }
             if (scoreLimit >= 0)
             {
@@ -432,13 +432,13 @@ namespace HeadPoper.Net
             p.Poses.Clear();
             // The pose history restarts at the spawn point, so a lag-compensated shot sampled just
             // after respawn sees the new position, not the old body.
-            p.Poses.Add(new PlayerSnapshot { Time = NetClock.HostNow, Position = position, Yaw = yaw, Life = life, Weapon = 255 });
+            p.Poses.Add(new PlayerSnapshot { Time = NetClock.HostNow, Position = position, Yaw = yaw, Life = life, Weapon = NetWeapons.None });
 
             p.SendRespawn(position, yaw, life);
 
             Vector3 forward = Quaternion.Euler(0f, yaw, 0f) * Vector3.forward;
             // The clearance trace only feeds the log line.
-            float clear = Physics.Raycast(position + Vector3.up * 1.65f, forward, out RaycastHit hit, 50f, Layers.WorldMask, QueryTriggerInteraction.Ignore) ? hit.distance : 50f;
+            float clear = Physics.Raycast(position + Vector3.up * AvatarShape.EyeHeight, forward, out RaycastHit hit, 50f, Layers.WorldMask, QueryTriggerInteraction.Ignore) ? hit.distance : 50f;
             NetLog.Test($"respawn client={p.OwnerClientId} life={life} pos={position.ToString("F1")} yaw={yaw.ToString("0")} clear={clear.ToString("0.0")}");
         }
 

@@ -127,7 +127,7 @@ namespace HeadPoper.Net
         /// favouring the direction toward <paramref name="center"/> and never facing a nearby wall.</summary>
         public static float SpawnYaw(Vector3 position, Vector3 center)
         {
-            var eye = position + Vector3.up * 1.65f;
+            var eye = position + Vector3.up * AvatarShape.EyeHeight;
             var toward = center - position; toward.y = 0f;
             // If the center is within 0.1 m horizontally, world forward stands in as the inward
             // heading.
@@ -183,7 +183,7 @@ namespace HeadPoper.Net
                     {
                         // The line runs from the opponent's eye to chest height at the point. A
                         // visible opponent 20 m away counts as 7 m.
-                        float seen = !Physics.Linecast(pos + Vector3.up * 1.65f, point + Vector3.up * 1.5f, Core.Layers.WorldMask, QueryTriggerInteraction.Ignore)
+                        float seen = !Physics.Linecast(pos + Vector3.up * AvatarShape.EyeHeight, point + Vector3.up * 1.5f, Core.Layers.WorldMask, QueryTriggerInteraction.Ignore)
                             ? d * 0.35f : d;
                         if (seen < nearest) nearest = seen;
                     }

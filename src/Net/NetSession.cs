@@ -246,7 +246,7 @@ namespace HeadPoper.Net
                 res = await provider.HostAsync(new HostOptions
                 {
                     MaxPlayers = Mathf.Clamp(settings.MaxPlayers, 2, MaxPlayersCap),
-                    Port = 7777,
+                    Port = LanTransportProvider.DefaultPort,
                     HostName = PlayerName,
                     GameVersion = Application.version,
                     ModeId = settings.ModeId,
@@ -282,7 +282,7 @@ namespace HeadPoper.Net
                 ResetOffline();
                 // LAN hosting binds UDP 7777, so a failure there usually means the port is taken.
                 return provider.Name == "LAN"
-                    ? "Could not open UDP port " + (ushort)7777 + ". Is another game already hosting on this computer?"
+                    ? "Could not open UDP port " + LanTransportProvider.DefaultPort + ". Is another game already hosting on this computer?"
                     : "Could not start hosting.";
             }
 
@@ -798,7 +798,7 @@ namespace HeadPoper.Net
                     arenaId = ms.Arena,
                     players = NetPlayer.All.Count,
                     maxPlayers = ms.MaxPlayers.Value,
-                    port = NetTransports.Lan != null ? NetTransports.Lan.HostPort : (ushort)7777,
+                    port = NetTransports.Lan != null ? NetTransports.Lan.HostPort : LanTransportProvider.DefaultPort,
                     phase = ms.CurrentPhase == NetPhase.Lobby ? "lobby" : "match",
                 };
             });

@@ -147,7 +147,7 @@ namespace HeadPoper.Net
             {
                 // At most 30 snapshots a second, about 33 ms apart. The next slot counts from now,
                 // so a slow frame does not cause a burst.
-                _nextSend = Time.unscaledTime + 1f / 30f;
+                _nextSend = Time.unscaledTime + 1f / NetClock.SendRate;
                 local.SendSnapshot(LocalSnapshot());
             }
 

@@ -86,8 +86,8 @@ namespace HeadPoper.Player
         private void Apply()
         {
             if (_camera == null) return;
-            float cfg = GameSettings.VerticalFieldOfView;
-            float fov = ZoomedFov(cfg, _zoom);
+            float baseFov = GameSettings.VerticalFieldOfView;
+            float fov = ZoomedFov(baseFov, _zoom);
             if (_appliedSprint > 0f && _motor != null)
             {
                 // Sprint FOV kick: scales with the user's FOV setting and with the sprint blend,
@@ -95,7 +95,7 @@ namespace HeadPoper.Player
                 float zoomOut = Mathf.Clamp01(1f - (_zoom - 1f) * 4f);
                 // Example: a 4.5 kick at a 90 degree setting and full blend adds 4.5 x 90/70,
                 // about 5.8 degrees.
-                fov += _motor.Settings.sprintFovKick * (cfg / 70f) * _appliedSprint * zoomOut;
+                fov += _motor.Settings.sprintFovKick * (baseFov / GameSettings.DefaultVerticalFov) * _appliedSprint * zoomOut;
             }
             // Sprint kick plus a wide user setting can push past 130, so it is capped.
             _camera.fieldOfView = Mathf.Min(fov, 130f);

@@ -292,13 +292,13 @@ namespace HeadPoper.Stats {
             Offer("session_one_taps", done.oneTaps, top);
             // Minimum samples keep tiny sessions out of the ratio records. Without them, 2 hits
             // from 2 shots would set 100% accuracy.
-            if (done.shots >= 30) Offer("session_accuracy", done.Accuracy, top);
-            if (done.kills >= 15) Offer("session_hs_pct", done.HeadshotKillPercent, top);
-            if (done.duration >= 60f) Offer("session_kpm", done.KillsPerMinute, top);
+            if (done.shots >= RecordCatalog.AccuracyMinShots) Offer("session_accuracy", done.Accuracy, top);
+            if (done.kills >= RecordCatalog.HeadshotPercentMinKills) Offer("session_hs_pct", done.HeadshotKillPercent, top);
+            if (done.duration >= RecordCatalog.KpmMinSeconds) Offer("session_kpm", done.KillsPerMinute, top);
             Offer("longest_session", done.duration, top);
 
             Data.history.Add(done);
-            while (Data.history.Count > 50) Data.history.RemoveAt(0);
+            while (Data.history.Count > PlayerStats.HistoryLimit) Data.history.RemoveAt(0);
             LastSession = done;
             _live = null;
             Dirty();
@@ -444,7 +444,7 @@ namespace HeadPoper.Stats {
             }
 
             // A kill right at the spawn does not count as the fastest kill.
-            if (k.SinceSpawn >= 0.12f) {
+            if (k.SinceSpawn >= RecordCatalog.FastestKillFloor) {
                 Offer("fastest_kill", k.SinceSpawn, k.WeaponId);
                 if (_live != null) {
                     // 0 means no fastest kill yet this session.

@@ -21,7 +21,7 @@ namespace HeadPoper.UI
     {
         int _mode;
         int _arena;
-        int _max = 8;
+        int _max = NetSession.MaxPlayersCap;
         /// <summary>
         /// Starts on whichever kill-limit index holds 25, not a fixed index.
         /// </summary>
@@ -88,7 +88,7 @@ namespace HeadPoper.UI
             MpUi.RowLabel(left, "Max players", 260f, 260f);
             // Unlike the other steppers this clamps instead of wrapping: 8 + 1 stays 8, and 2 - 1
             // stays 2.
-            _maxStep = MpUi.Stepper(left, ctl, 260f, ctlWidth, d => { _max = Mathf.Clamp(_max + d, 2, 8); Refresh(); }, "Max");
+            _maxStep = MpUi.Stepper(left, ctl, 260f, ctlWidth, d => { _max = Mathf.Clamp(_max + d, 2, NetSession.MaxPlayersCap); Refresh(); }, "Max");
 
             MpUi.RowLabel(left, "Kill limit", 340f, 260f);
             _killStep = MpUi.Stepper(left, ctl, 340f, ctlWidth, d => Step(ref _kills, d, MpUi.KillLimits.Length), "Kills");
@@ -198,7 +198,7 @@ namespace HeadPoper.UI
             _transportSeg.SetIndex(_transport);
             var provider = _providers.Count > 0 ? _providers[_transport] : null;
             _transportDesc.text = provider is LanTransportProvider
-                ? "Players on your network see this game in their Join list automatically. Anyone who can reach this computer can also join by IP on UDP port " + 7777 + "."
+                ? "Players on your network see this game in their Join list automatically. Anyone who can reach this computer can also join by IP on UDP port " + LanTransportProvider.DefaultPort + "."
                 : provider != null ? "Friends join from anywhere with the 6-character code shown in the lobby. Each player connects peer to peer when possible, else through a TURN server or the HeadPopper relay; the lobby shows each path. Your IP address is never shown." : "No transport available.";
             // With one provider, only that single transport is registered, and this note is added.
             if (_providers.Count == 1) _transportDesc.text += "\n\nOnline play is not available in this build.";

@@ -180,7 +180,7 @@ namespace HeadPoper.UI
         // -------------------------------------------------------------------- columns
 
         private static RectTransform Column(RectTransform page, string title, float x,
-            float width = 820f, float height = 660f)
+            float width = ColumnW, float height = 660f)
         {
             Image panel = UiKit.Panel(page, UiTheme.Panel, 16f, "Col_" + title);
             UiKit.TopLeft(panel.rectTransform, x, 0f, width, height);
@@ -282,9 +282,8 @@ namespace HeadPoper.UI
 
             // The slider keeps a sane manual range; the field accepts anything.
             RowLabel(left, "Sensitivity", "Degrees per count x 0.022", 0);
-            // The 5f upper bound must match SensSliderMax, which the refresher uses to clamp the
-            // slider position.
-            Slider sens = UiKit.Slider(left, 290f, 0.05f, 5f, "S_Sens");
+            // The refresher clamps the slider position to the same SensSliderMax.
+            Slider sens = UiKit.Slider(left, 290f, 0.05f, SensSliderMax, "S_Sens");
             ControlAt(left, (RectTransform)sens.transform, 0, 340f, 290f, 32f);
             InputField sensField = UiKit.Input(left, new Vector2(120f, 42f), InputField.ContentType.DecimalNumber, "F_Sens");
             ControlAt(left, (RectTransform)sensField.transform, 0, 664f, 120f, 42f);

@@ -13,11 +13,11 @@ namespace HeadPoper.Core.Arena
         public const float SurfaceOffset = 0.005f;
 
         /// <summary>
-        /// Indexed by (int)KitSlot, so every slot value must stay below 16. Slots that are never
-        /// set keep a null material and a UV scale of 0.
+        /// Indexed by (int)KitSlot, so every slot value must stay below KitSlot.Count. Slots that
+        /// are never set keep a null material and a UV scale of 0.
         /// </summary>
-        private readonly Material[] _materials = new Material[16];
-        private readonly float[] _uvScales = new float[16];
+        private readonly Material[] _materials = new Material[(int)KitSlot.Count];
+        private readonly float[] _uvScales = new float[(int)KitSlot.Count];
         private int _colliderSerial;
 
         public ArenaKit(MaterialLibrary library, ArenaTheme theme, Transform colliderRoot)

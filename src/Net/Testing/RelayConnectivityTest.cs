@@ -85,7 +85,7 @@ namespace HeadPoper.Net.Testing
             _nm.NetworkConfig.NetworkTransport = _provider.Transport;
 
             var registered = RelayProbe.Register(_nm);
-            Check(registered, "probe object registered (code-built, hash 0x" + 0x48505250u.ToString("X8") + ")");
+            Check(registered, "probe object registered (code-built, hash 0x" + RelayProbe.Hash.ToString("X8") + ")");
             // Still calls Finish so the process exits with a failure code.
             if (!registered) { Finish(); yield break; }
 

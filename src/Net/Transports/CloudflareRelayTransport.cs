@@ -27,7 +27,7 @@ namespace HeadPoper.Net.Transports
         /// <summary>Most WebSocket messages sent per second; packets in
         /// between are coalesced. Sets the relay quota use.</summary>
         [Tooltip("Most WebSocket messages sent per second; packets in between are coalesced. Sets the relay quota use.")]
-        [Range(10, 120)] public int MaxSendRate = 30;
+        [Range(10, 120)] public int MaxSendRate = CloudflareRelayConfig.DefaultMaxSendRate;
 
         /// <summary>Relay base URL; empty = CloudflareRelayConfig.Url
         /// (-relayUrl overrides the default).</summary>
@@ -113,7 +113,7 @@ namespace HeadPoper.Net.Transports
             // maxPlayers is clamped to 2..8: 1 becomes 2 and 12 becomes 8.
             string body = JsonUtility.ToJson(new CreateRequest
             {
-                version = version, maxPlayers = Mathf.Clamp(maxPlayers, 2, 8),
+                version = version, maxPlayers = Mathf.Clamp(maxPlayers, 2, NetSession.MaxPlayersCap),
             });
             CreateResponse room;
             // Errors here go through Fail without raising Failed; the caller gets them as a
@@ -229,9 +229,9 @@ namespace HeadPoper.Net.Transports
             byte[] json = Encoding.UTF8.GetBytes(JsonUtility.ToJson(m));
             // Signals bypass the batch: a 5-byte header (type Signal, id = recipient) and the
             // UTF-8 JSON are sent as one message right away.
-            var frame = new byte[5 + json.Length];
+            var frame = new byte[RelayProtocol.Header + json.Length];
             RelayProtocol.WriteHeader(frame, 0, RelayProtocol.Signal, to);
-            Buffer.BlockCopy(json, 0, frame, 5, json.Length);
+            Buffer.BlockCopy(json, 0, frame, RelayProtocol.Header, json.Length);
             _socket.Send(frame, frame.Length);
         }
 
@@ -312,9 +312,8 @@ namespace HeadPoper.Net.Transports
             // The client makes the offer; the host creates its peer when the offer arrives.
             StartCoroutine(peer.Offer());
 
-            // This is the 6-second deadline; the warning below repeats the number and must change
-            // with it.
-            float end = start + 6f;
+            // The warning below names the same deadline.
+            float end = start + CloudflareRelayConfig.RtcConnectTimeoutSeconds;
             // Signals are pumped here too, because PollEvent returns early until StartClient sets
             // _started.
             while (!peer.IsOpen && !peer.Failed && Time.realtimeSinceStartup < end && IsRelayConnected)
@@ -342,7 +341,7 @@ namespace HeadPoper.Net.Transports
             else
             {
                 Debug.LogWarning(string.Format(
-                    "[Relay] WebRTC did not connect in {0:0} s; using the WebSocket relay.", 6f));
+                    "[Relay] WebRTC did not connect in {0:0} s; using the WebSocket relay.", CloudflareRelayConfig.RtcConnectTimeoutSeconds));
                 SendSignal(0, new SignalMessage { t = "path", p = "ws" });
                 // The peer was never active, so dropping it queues no close.
                 DropPeer(0);
@@ -399,7 +398,7 @@ namespace HeadPoper.Net.Transports
         async Task ConnectAsync(Uri uri, bool host)
         {
             var socket = new RelaySocket();
-            try { await socket.ConnectAsync(uri, 10f); }
+            try { await socket.ConnectAsync(uri, CloudflareRelayConfig.ConnectTimeoutSeconds); }
             catch (RelayException e)
             {
                 // The socket is stored only once open; on failure it is disposed and the reset
@@ -548,10 +547,10 @@ namespace HeadPoper.Net.Transports
                 // housekeeping to once per frame.
                 _housekeepingFrame = Time.frameCount;
                 Flush(false);
-                _socket.KeepAlive(5f);
+                _socket.KeepAlive(CloudflareRelayConfig.KeepAliveSeconds);
                 // 15 s without any inbound message ends the session with Timeout; keepalives go
                 // out every 5 s.
-                if (_socket.IsOpen && _socket.MillisSinceReceive > 15000f)
+                if (_socket.IsOpen && _socket.MillisSinceReceive > CloudflareRelayConfig.ReceiveTimeoutSeconds * 1000f)
                 {
                     _socket.Dispose();
                     return LinkDown(RelayError.Timeout, RelayException.DefaultMessage(RelayError.Timeout), out clientId);
@@ -732,7 +731,7 @@ namespace HeadPoper.Net.Transports
         // ------------------------------------------------------------ batching
 
         // Inbox message type that marks the socket's close.
-        const byte SocketClosed = 255;
+        const byte SocketClosed = RelayInbound.ClosedType;
         // Length prefix of each frame inside a batch.
         const int FrameSizeBytes = 2;
 

@@ -297,12 +297,12 @@ namespace HeadPoper.Net.Transports
             uint peerId = RelayProtocol.ReadId(buf, offset);
             // The first 5 bytes of each frame are the type byte and the id read by ReadId. The
             // payload is copied because the receive buffer is reused for the next message.
-            var payload = new byte[length - 5];
-            Buffer.BlockCopy(buf, offset + 5, payload, 0, payload.Length);
+            var payload = new byte[length - RelayProtocol.Header];
+            Buffer.BlockCopy(buf, offset + RelayProtocol.Header, payload, 0, payload.Length);
 
             // Only the first type 4 frame is taken as the welcome; later type 4 frames go to Inbox
             // like any other.
-            if (type == 4 && !_welcome.Task.IsCompleted)
+            if (type == RelayProtocol.Welcome && !_welcome.Task.IsCompleted)
             {
                 // The one pre-welcome frame: never enqueue it.
                 RelayWelcome welcome = null;
@@ -320,7 +320,7 @@ namespace HeadPoper.Net.Transports
 
             var frame = new RelayInbound { Type = type, Id = peerId, Payload = payload, ReceiveTime = now };
             // Type 6 frames are signaling and go only to Signals; everything else goes to Inbox.
-            if (type == 6) Signals.Enqueue(frame);
+            if (type == RelayProtocol.Signal) Signals.Enqueue(frame);
             else Inbox.Enqueue(frame);
         }
 
@@ -337,7 +337,7 @@ namespace HeadPoper.Net.Transports
             _welcome.TrySetException(
                 new RelayException(error, Describe(error, CloseReason)));
             // Sentinel frame so the main thread notices the close.
-            Inbox.Enqueue(new RelayInbound { Type = 255, Id = 0 });
+            Inbox.Enqueue(new RelayInbound { Type = RelayInbound.ClosedType, Id = 0 });
             _cts.Cancel();
         }
 

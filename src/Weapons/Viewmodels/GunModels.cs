@@ -102,9 +102,8 @@ namespace HeadPoper.Weapons.Viewmodels
         }
 
         /// <summary>
-        /// The numeric order of these slots is relied on elsewhere. Weapon code selects submeshes
-        /// with bare literals, where 0 is Metal, 1 Polymer, 2 Accent and 3 Glow. Reordering or
-        /// inserting a slot would silently repaint those parts.
+        /// The numeric order of these slots is relied on elsewhere. Reordering or inserting a slot
+        /// would silently repaint parts.
         /// </summary>
         private enum Slot
         {
@@ -524,7 +523,7 @@ namespace HeadPoper.Weapons.Viewmodels
 
             MeshBuilder m = c.Body;
             // Frame: locking block, dust-cover rail, flat trigger guard, textured grip panel.
-            m.Submesh(1);
+            m.Submesh((int)Slot.Polymer);
             m.Box(new Vector3(0f, 0.006f, 0.058f), new Vector3(0.028f, 0.022f, 0.17f), 0.005f);
             m.Box(new Vector3(0f, -0.008f, 0.118f), new Vector3(0.022f, 0.012f, 0.060f), 0.003f);
             TriggerGuard(m, 0.070f, 0.015f, -0.033f);
@@ -533,16 +532,16 @@ namespace HeadPoper.Weapons.Viewmodels
             // below share the same top point.
             Grip(m, gripTop + Quaternion.Euler(16f, 0f, 0f) * new Vector3(0f, 0.0015f, 0f), 16f,
                  new Vector3(0.029f, 0.103f, 0.045f), 0.007f);
-            m.Submesh(2);
+            m.Submesh((int)Slot.Accent);
             GripPanel(m, gripTop, 16f, new Vector3(0.0305f, 0.060f, 0.030f));
-            m.Submesh(0).Cylinder(new Vector3(0f, 0.032f, 0.157f), Quaternion.identity, 0.007f, 0.01f, 10, true);
+            m.Submesh((int)Slot.Metal).Cylinder(new Vector3(0f, 0.032f, 0.157f), Quaternion.identity, 0.007f, 0.01f, 10, true);
             if (variant == 2)
             {
                 // Compensator block on the muzzle with a glowing stripe.
                 m.Box(new Vector3(0f, 0.032f, 0.176f), new Vector3(0.024f, 0.026f, 0.034f), 0.003f);
                 m.Submesh((int)Slot.Glow).Box(new Vector3(0f, 0.0452f, 0.176f),
                                               new Vector3(0.008f, 0.0012f, 0.020f));
-                m.Submesh(0);
+                m.Submesh((int)Slot.Metal);
             }
             if (variant > 0)
             {
@@ -632,7 +631,7 @@ namespace HeadPoper.Weapons.Viewmodels
             // The sight dot's height of 0.0636 equals the profile's sightHeight, so SightLine
             // changes nothing there.
             SightLine(r, new Vector3(0f, 0.0636f, -0.004f), new Vector3(0f, 0.0636f, 0.1855f + lengthen));
-            m.Submesh(0);
+            m.Submesh((int)Slot.Metal);
             TriggerGuard(m, 0.050f, 0f, -0.03f);
             Vector3 gripTop = new Vector3(0f, -0.002f, -0.012f);
             m.Submesh((int)Slot.Accent);
@@ -713,7 +712,7 @@ namespace HeadPoper.Weapons.Viewmodels
             };
 
             MeshBuilder m = c.Body;
-            m.Submesh(0);
+            m.Submesh((int)Slot.Metal);
             // Receiver block with a top rail and its cross slots.
             m.Box(new Vector3(0f, 0.026f, 0.060f), new Vector3(0.044f, 0.060f, 0.250f), 0.006f);
             m.Box(new Vector3(0f, 0.061f, 0.070f), new Vector3(0.022f, 0.009f, 0.200f), 0.002f);
@@ -722,7 +721,7 @@ namespace HeadPoper.Weapons.Viewmodels
                 m.Box(new Vector3(0f, 0.066f, -0.020f + i * 0.022f), new Vector3(0.024f, 0.003f, 0.008f));
             }
             // Lower receiver and an octagonal handguard with vents on both sides.
-            m.Submesh(1);
+            m.Submesh((int)Slot.Polymer);
             m.Box(new Vector3(0f, -0.012f, 0.072f), new Vector3(0.038f, 0.030f, 0.120f), 0.005f);
             m.Cylinder(new Vector3(0f, 0.030f, 0.302f), Quaternion.identity, 0.027f, 0.235f, 8, false, 0.004f, -1f, true, 22.5f);
             m.Submesh((int)Slot.Lens);
@@ -732,20 +731,20 @@ namespace HeadPoper.Weapons.Viewmodels
                 m.Box(new Vector3(-0.0255f, 0.030f, 0.230f + i * 0.045f), new Vector3(0.003f, 0.010f, 0.028f));
             }
             // Handguard end cap, barrel and muzzle device.
-            m.Submesh(2).Cylinder(new Vector3(0f, 0.030f, 0.405f), Quaternion.identity, 0.0285f, 0.012f, 8, false, 0f, -1f, true, 22.5f);
-            m.Submesh(0);
+            m.Submesh((int)Slot.Accent).Cylinder(new Vector3(0f, 0.030f, 0.405f), Quaternion.identity, 0.0285f, 0.012f, 8, false, 0f, -1f, true, 22.5f);
+            m.Submesh((int)Slot.Metal);
             m.Cylinder(new Vector3(0f, 0.030f, 0.510f), Quaternion.identity, 0.009f, 0.19f, 10, true);
             m.Cylinder(new Vector3(0f, 0.030f, 0.615f), Quaternion.identity, 0.015f, 0.050f, 8, false, 0.003f);
 
             // Stock, buttpad and cheek rest.
-            m.Submesh(1);
+            m.Submesh((int)Slot.Polymer);
             Stock(m, -0.065f, -0.325f, new Vector2(-0.004f, 0.052f), new Vector2(-0.078f, 0.056f), 0.036f, 0.042f);
-            m.Submesh(0).Box(new Vector3(0f, -0.011f, -0.331f), new Vector3(0.045f, 0.138f, 0.014f), 0.004f);
-            m.Submesh(1).Box(new Vector3(0f, 0.060f, -0.200f), new Vector3(0.030f, 0.010f, 0.130f), 0.003f);
+            m.Submesh((int)Slot.Metal).Box(new Vector3(0f, -0.011f, -0.331f), new Vector3(0.045f, 0.138f, 0.014f), 0.004f);
+            m.Submesh((int)Slot.Polymer).Box(new Vector3(0f, 0.060f, -0.200f), new Vector3(0.030f, 0.010f, 0.130f), 0.003f);
 
             // Angled pistol grip and its trigger guard.
             Vector3 gripTop = new Vector3(0f, -0.014f, -0.005f);
-            m.Submesh(1);
+            m.Submesh((int)Slot.Polymer);
             Grip(m, gripTop, 20f, new Vector3(0.030f, 0.090f, 0.042f), 0.007f);
             TriggerGuard(m, 0.060f, 0f, -0.045f);
 
@@ -774,15 +773,15 @@ namespace HeadPoper.Weapons.Viewmodels
 
             MeshBuilder m = c.Body;
             // Receiver, top rail, barrel block and barrel.
-            m.Submesh(1);
+            m.Submesh((int)Slot.Polymer);
             m.Box(new Vector3(0f, 0.030f, 0.070f), new Vector3(0.046f, 0.068f, 0.250f), 0.009f);
-            m.Submesh(0);
+            m.Submesh((int)Slot.Metal);
             m.Box(new Vector3(0f, 0.067f, 0.070f), new Vector3(0.020f, 0.008f, 0.210f), 0.002f);
             m.Box(new Vector3(0f, 0.036f, 0.222f), new Vector3(0.040f, 0.046f, 0.060f), 0.006f);
             m.Cylinder(new Vector3(0f, 0.036f, 0.268f), Quaternion.identity, 0.0095f, 0.042f, 10, true, 0.002f);
 
             // Glowing vent ribs on both sides of the barrel block and a side stripe.
-            m.Submesh(3);
+            m.Submesh((int)Slot.Glow);
             for (int i = 0; i < 3; i++)
             {
                 m.Box(new Vector3(0.0202f, 0.036f, 0.205f + i * 0.017f), new Vector3(0.001f, 0.022f, 0.008f));
@@ -791,8 +790,8 @@ namespace HeadPoper.Weapons.Viewmodels
             m.Box(new Vector3(0.0235f, 0.044f, 0.090f), new Vector3(0.001f, 0.006f, 0.080f));
 
             // Accent band along the lower receiver, then the rear sight and front sight post.
-            m.Submesh(2).Box(new Vector3(0f, 0.00175f, 0.070f), new Vector3(0.0465f, 0.0125f, 0.250f), 0.003f);
-            m.Submesh(0);
+            m.Submesh((int)Slot.Accent).Box(new Vector3(0f, 0.00175f, 0.070f), new Vector3(0.0465f, 0.0125f, 0.250f), 0.003f);
+            m.Submesh((int)Slot.Metal);
             m.Box(new Vector3(0f, 0.073f, -0.03f), new Vector3(0.016f, 0.005f, 0.008f), 0.001f);
             m.Box(new Vector3(-0.0056f, 0.0793f, -0.03f), new Vector3(0.0022f, 0.009f, 0.006f), 0.0005f);
             m.Box(new Vector3(0.0056f, 0.0793f, -0.03f), new Vector3(0.0022f, 0.009f, 0.006f), 0.0005f);
@@ -801,9 +800,9 @@ namespace HeadPoper.Weapons.Viewmodels
             m.Box(new Vector3(0f, 0.0755f, 0.180f), new Vector3(0.0022f, 0.0165f, 0.0035f));
             // The dot's height of 0.0838 is the top of the blade, and its z sits on the blade's
             // rear face, 0.17825.
-            m.Submesh(3).Box(new Vector3(0f, 0.0838f, 0.1778f), new Vector3(0.0024f, 0.0024f, 0.001f));
+            m.Submesh((int)Slot.Glow).Box(new Vector3(0f, 0.0838f, 0.1778f), new Vector3(0.0024f, 0.0024f, 0.001f));
             SightLine(r, new Vector3(0f, 0.0838f, -0.03f), new Vector3(0f, 0.0838f, 0.1778f));
-            m.Submesh(0);
+            m.Submesh((int)Slot.Metal);
 
             // Wire stock: three six-sided struts and a buttplate.
             m.CylinderBetween(new Vector3(0.012f, 0.045f, -0.050f), new Vector3(0.012f, 0.025f, -0.25f), 0.0045f, 6, true);
@@ -813,7 +812,7 @@ namespace HeadPoper.Weapons.Viewmodels
 
             // Pistol grip, trigger guard and an angled front grip ahead of the magazine.
             Vector3 gripTop = new Vector3(0f, -0.004f, -0.012f);
-            m.Submesh(1);
+            m.Submesh((int)Slot.Polymer);
             Grip(m, gripTop, 16f, new Vector3(0.028f, 0.088f, 0.040f), 0.007f);
             TriggerGuard(m, 0.055f, 0f, -0.035f);
             Vector3 frontGripTop = new Vector3(0f, -0.004f, 0.165f);
@@ -841,7 +840,7 @@ namespace HeadPoper.Weapons.Viewmodels
 
             MeshBuilder m = c.Body;
             // Receiver with a carry handle and a rear aperture sight.
-            m.Submesh(0);
+            m.Submesh((int)Slot.Metal);
             m.Box(new Vector3(0f, 0.026f, 0.050f), new Vector3(0.048f, 0.068f, 0.300f), 0.007f);
             m.Box(new Vector3(0f, 0.074f, -0.070f), new Vector3(0.018f, 0.030f, 0.022f), 0.003f);
             m.Box(new Vector3(0f, 0.074f, 0.100f), new Vector3(0.018f, 0.030f, 0.022f), 0.003f);
@@ -850,24 +849,24 @@ namespace HeadPoper.Weapons.Viewmodels
             m.Box(new Vector3(0.0048f, 0.1009f, -0.075f), new Vector3(0.0024f, 0.0075f, 0.007f), 0.0005f);
             m.Box(new Vector3(0f, 0.0995f, -0.075f), new Vector3(0.016f, 0.004f, 0.008f), 0.001f);
             // Tapered handguard.
-            m.Submesh(1);
+            m.Submesh((int)Slot.Polymer);
             m.Cylinder(new Vector3(0f, 0.030f, 0.300f), Quaternion.identity, 0.026f, 0.200f, 10, false, 0.004f, 0.024f, true, 18f);
             // Accent rings around the handguard.
-            m.Submesh(2);
+            m.Submesh((int)Slot.Accent);
             for (int i = 0; i < 3; i++)
             {
                 m.Cylinder(new Vector3(0f, 0.030f, 0.235f + i * 0.055f), Quaternion.identity,
                            0.0268f, 0.008f, 10, false, 0f, -1f, true, 18f);
             }
             // Barrel, muzzle device and front sight tower.
-            m.Submesh(0);
+            m.Submesh((int)Slot.Metal);
             m.Cylinder(new Vector3(0f, 0.030f, 0.47f), Quaternion.identity, 0.009f, 0.140f, 10, true);
             m.Cylinder(new Vector3(0f, 0.030f, 0.560f), Quaternion.identity, 0.013f, 0.045f, 6, false, 0.002f);
             m.Box(new Vector3(0f, 0.062f, 0.405f), new Vector3(0.012f, 0.060f, 0.014f), 0.002f);
             m.Box(new Vector3(0f, 0.0985f, 0.405f), new Vector3(0.0022f, 0.013f, 0.0028f));
             m.Box(new Vector3(0f, 0.034f, 0.405f), new Vector3(0.024f, 0.012f, 0.020f), 0.002f);
             // Front sight dot and glowing marks on the receiver side.
-            m.Submesh(3).Box(new Vector3(0f, 0.1046f, 0.4032f), new Vector3(0.0024f, 0.0024f, 0.001f));
+            m.Submesh((int)Slot.Glow).Box(new Vector3(0f, 0.1046f, 0.4032f), new Vector3(0.0024f, 0.0024f, 0.001f));
             // The sight line runs from the rear aperture at -0.075 to the dot on the tower blade's
             // rear face.
             SightLine(r, new Vector3(0f, 0.1046f, -0.075f), new Vector3(0f, 0.1046f, 0.4032f));
@@ -876,12 +875,12 @@ namespace HeadPoper.Weapons.Viewmodels
                 m.Box(new Vector3(0.0245f, 0.030f, -0.03f + i * 0.020f), new Vector3(0.0015f, 0.009f, 0.012f));
             }
             // Stock and buttpad.
-            m.Submesh(1);
+            m.Submesh((int)Slot.Polymer);
             Stock(m, -0.100f, -0.340f, new Vector2(-0.006f, 0.055f), new Vector2(-0.070f, 0.058f), 0.040f, 0.044f);
-            m.Submesh(0).Box(new Vector3(0f, -0.006f, -0.346f), new Vector3(0.046f, 0.130f, 0.014f), 0.004f);
+            m.Submesh((int)Slot.Metal).Box(new Vector3(0f, -0.006f, -0.346f), new Vector3(0.046f, 0.130f, 0.014f), 0.004f);
 
             Vector3 gripTop = new Vector3(0f, -0.007f, -0.020f);
-            m.Submesh(1);
+            m.Submesh((int)Slot.Polymer);
             Grip(m, gripTop, 20f, new Vector3(0.030f, 0.090f, 0.043f), 0.007f);
             TriggerGuard(m, 0.050f, -0.010f, -0.040f);
             Vector3 magTop = new Vector3(0f, -0.008f, 0.085f);
@@ -910,7 +909,7 @@ namespace HeadPoper.Weapons.Viewmodels
 
             MeshBuilder m = c.Body;
             // Receiver tube, tapered barrel and muzzle brake.
-            m.Submesh(0);
+            m.Submesh((int)Slot.Metal);
             m.Cylinder(new Vector3(0f, 0.028f, 0.040f), Quaternion.identity, 0.021f, 0.240f, 12, true, 0.003f);
             m.Cylinder(new Vector3(0f, 0.028f, 0.450f), Quaternion.identity, 0.0125f, 0.580f, 12, true, 0f, 0.0095f);
             m.Box(new Vector3(0f, 0.028f, 0.765f), new Vector3(0.032f, 0.024f, 0.050f), 0.004f);
@@ -922,21 +921,21 @@ namespace HeadPoper.Weapons.Viewmodels
                 m.Box(new Vector3(-0.0162f, 0.028f, 0.750f + i * 0.014f), new Vector3(0.001f, 0.014f, 0.007f));
             }
             // Chassis and fore-end with an accent band.
-            m.Submesh(1);
+            m.Submesh((int)Slot.Polymer);
             m.Box(new Vector3(0f, -0.004f, 0.070f), new Vector3(0.050f, 0.040f, 0.300f), 0.007f);
             m.Box(new Vector3(0f, 0.002f, 0.320f), new Vector3(0.048f, 0.044f, 0.200f), 0.008f);
-            m.Submesh(2).Box(new Vector3(0f, 0.002f, 0.320f), new Vector3(0.0485f, 0.008f, 0.190f));
+            m.Submesh((int)Slot.Accent).Box(new Vector3(0f, 0.002f, 0.320f), new Vector3(0.0485f, 0.008f, 0.190f));
 
             // Rails under the fore-end.
-            m.Submesh(0);
+            m.Submesh((int)Slot.Metal);
             m.Box(new Vector3(0.009f, -0.022f, 0.420f), new Vector3(0.006f, 0.006f, 0.160f), 0.001f);
             m.Box(new Vector3(-0.009f, -0.022f, 0.420f), new Vector3(0.006f, 0.006f, 0.160f), 0.001f);
 
             // Stock, cheek rest and buttpad.
-            m.Submesh(1);
+            m.Submesh((int)Slot.Polymer);
             Stock(m, -0.080f, -0.360f, new Vector2(-0.024f, 0.030f), new Vector2(-0.095f, 0.050f), 0.044f, 0.046f);
-            m.Submesh(1).Box(new Vector3(0f, 0.058f, -0.230f), new Vector3(0.034f, 0.016f, 0.150f), 0.004f);
-            m.Submesh(0).Box(new Vector3(0f, -0.022f, -0.366f), new Vector3(0.048f, 0.150f, 0.014f), 0.004f);
+            m.Submesh((int)Slot.Polymer).Box(new Vector3(0f, 0.058f, -0.230f), new Vector3(0.034f, 0.016f, 0.150f), 0.004f);
+            m.Submesh((int)Slot.Metal).Box(new Vector3(0f, -0.022f, -0.366f), new Vector3(0.048f, 0.150f, 0.014f), 0.004f);
 
             // Scope rings and their bases.
             m.Cylinder(new Vector3(0f, 0.071f, -0.010f), Quaternion.identity, 0.024f, 0.018f, 12, true);
@@ -958,7 +957,7 @@ namespace HeadPoper.Weapons.Viewmodels
                        0.012f, 0.022f, 10, true, 0.002f);
 
             // Turret caps and a ring on the objective bell.
-            m.Submesh(2);
+            m.Submesh((int)Slot.Accent);
             m.Cylinder(new Vector3(0f, 0.1325f, 0.060f), Quaternion.Euler(-90f, 0f, 0f),
                        0.0125f, 0.004f, 10, true);
             m.Cylinder(new Vector3(0.0405f, 0.092f, 0.060f), Quaternion.Euler(0f, 90f, 0f),
@@ -967,7 +966,7 @@ namespace HeadPoper.Weapons.Viewmodels
                        0.0335f, 0.006f, 14, true);
 
             // Glowing objective face and the dark eyepiece glass.
-            m.Submesh(3).Cylinder(new Vector3(0f, 0.092f, 0.3005f), Quaternion.identity,
+            m.Submesh((int)Slot.Glow).Cylinder(new Vector3(0f, 0.092f, 0.3005f), Quaternion.identity,
                                   0.028f, 0.002f, 14, true);
             // The sniper's eyepiece glass is baked into the body, so Rig.Eyepiece is never set for
             // this weapon.
@@ -975,7 +974,7 @@ namespace HeadPoper.Weapons.Viewmodels
                                                0.021f, 0.002f, 14, true);
 
             Vector3 gripTop = new Vector3(0f, -0.022f, -0.035f);
-            m.Submesh(1);
+            m.Submesh((int)Slot.Polymer);
             Grip(m, gripTop, 22f, new Vector3(0.030f, 0.088f, 0.044f), 0.008f);
             TriggerGuard(m, 0.040f, -0.020f, -0.052f);
 
@@ -1011,7 +1010,7 @@ namespace HeadPoper.Weapons.Viewmodels
 
             MeshBuilder m = c.Body;
             // Receiver, barrel and barrel rib.
-            m.Submesh(0);
+            m.Submesh((int)Slot.Metal);
             m.Box(new Vector3(0f, 0.026f, 0.030f), new Vector3(0.050f, 0.074f, 0.200f), 0.008f);
             m.Cylinder(new Vector3(0f, 0.041f, 0.378f), Quaternion.identity, 0.013f, 0.495f, 12, true, 0.002f);
             m.Box(new Vector3(0f, 0.056f, 0.378f), new Vector3(0.008f, 0.004f, 0.495f));
@@ -1021,12 +1020,12 @@ namespace HeadPoper.Weapons.Viewmodels
             // Barrel clamp joining barrel and tube.
             m.Box(new Vector3(0f, 0.024f, 0.550f), new Vector3(0.010f, 0.030f, 0.012f), 0.002f);
             // Glowing front bead.
-            m.Submesh(3).Sphere(new Vector3(0f, 0.0595f, 0.612f), 0.0032f, 8, 5);
+            m.Submesh((int)Slot.Glow).Sphere(new Vector3(0f, 0.0595f, 0.612f), 0.0032f, 8, 5);
             // Loading port and ejection port, then a side plate carrying four spare shells.
             m.Submesh((int)Slot.Lens).Box(new Vector3(0f, -0.0115f, 0.07f),
                                           new Vector3(0.024f, 0.002f, 0.07f));
             m.Box(new Vector3(0.0252f, 0.034f, 0.05f), new Vector3(0.001f, 0.022f, 0.07f));
-            m.Submesh(0).Box(new Vector3(-0.0275f, 0.030f, 0.030f), new Vector3(0.006f, 0.050f, 0.090f), 0.002f);
+            m.Submesh((int)Slot.Metal).Box(new Vector3(-0.0275f, 0.030f, 0.030f), new Vector3(0.006f, 0.050f, 0.090f), 0.002f);
             for (int i = 0; i < 4; i++)
             {
                 Vector3 cup = new Vector3(-0.038f, 0.030f, 0f + i * 0.020f);
@@ -1035,14 +1034,14 @@ namespace HeadPoper.Weapons.Viewmodels
                                                    0.009f, 0.006f, 10, true);
             }
 
-            m.Submesh(1);
+            m.Submesh((int)Slot.Polymer);
             Stock(m, -0.070f, -0.330f, new Vector2(-0.008f, 0.055f), new Vector2(-0.085f, 0.060f), 0.040f, 0.046f);
             // Recoil pad at the end of the stock.
             m.Submesh((int)Slot.Lens).Box(new Vector3(0f, -0.012f, -0.345f), new Vector3(0.048f, 0.150f, 0.030f), 0.008f);
 
             // Grip, trigger guard, sliding pump and a shell held for reloading.
             Vector3 gripTop = new Vector3(0f, -0.012f, -0.045f);
-            m.Submesh(1);
+            m.Submesh((int)Slot.Polymer);
             Grip(m, gripTop, 22f, new Vector3(0.031f, 0.090f, 0.044f), 0.008f);
             TriggerGuard(m, 0.040f, -0.020f, -0.042f);
             // The pump sits at z 0.335, the same point as the support hand contact below, so the
@@ -1148,7 +1147,7 @@ namespace HeadPoper.Weapons.Viewmodels
                                   Vector2 mounts)
         {
             MeshBuilder m = c.Body;
-            m.Submesh(0);
+            m.Submesh((int)Slot.Metal);
             // Mount blocks below the tube.
             float rail = axisY - tubeRadius - 0.006f;
             // The blocks are centred 0.006 below the tube's underside, so they overlap the rings.
@@ -1172,11 +1171,11 @@ namespace HeadPoper.Weapons.Viewmodels
             m.Tube(new Vector3(0f, axisY, rear + 0.015f), Quaternion.identity,
                    bellRadius, bellRadius - 0.0018f, 0.030f, 16, true, tubeRadius, tubeRadius - 0.0018f);
             // Accent rims on both ends, a glowing ring inside the objective and the reticle dot.
-            m.Submesh(2).Tube(new Vector3(0f, axisY, front - 0.008f + 0.0095f * 0.5f), Quaternion.identity,
+            m.Submesh((int)Slot.Accent).Tube(new Vector3(0f, axisY, front - 0.008f + 0.0095f * 0.5f), Quaternion.identity,
                    bellRadius + 0.0008f, bellRadius - 0.0018f, 0.0095f, 16, true);
             m.Tube(new Vector3(0f, axisY, rear - 0.0015f + 0.003f * 0.5f), Quaternion.identity,
                    bellRadius + 0.0006f, bellRadius - 0.0018f, 0.003f, 16, true);
-            m.Submesh(3).Tube(new Vector3(0f, axisY, front - 0.0095f), Quaternion.identity,
+            m.Submesh((int)Slot.Glow).Tube(new Vector3(0f, axisY, front - 0.0095f), Quaternion.identity,
                    bellRadius + 0.0009f, bellRadius + 0.0001f, 0.0015f, 16, true);
             // The reticle dot and the front end of the sight line share z at front minus 0.0075,
             // so aiming lines up on the dot.
