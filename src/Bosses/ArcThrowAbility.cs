@@ -156,7 +156,7 @@ namespace HeadPoper.Bosses
             }
             // Debris is marked in plain danger colour. A glob's marker is blended 55% toward the
             // boss's accent.
-            Color mark = Debris ? (Color)Danger
+            Color mark = Debris ? Danger
                 : Color.Lerp(Danger, Boss.Definition.Accent, 0.55f);
             TelegraphDecal marker = World.Telegraphs.Circle(spot, Def.radius, mark, Def.flightTime);
             // These values are copied into locals, so the impact callback uses the numbers in

@@ -238,11 +238,10 @@ namespace HeadPoper.Bosses
                 if (part != null && part.Kind == BossPartKind.WeakSpot)
                 {
                     float amount = bodyDamage * Definition.WeakSpotMultiplier;
-                    var kind = BossHitKind.WeakSpot;
                     if (Definition.WeakSpotHealth > 0f && part.Absorb(amount))
                         amount += Definition.WeakSpotBurstBonus;
                     damage = amount;
-                    BossEvents.RaiseHit(this, damage, kind, point);
+                    BossEvents.RaiseHit(this, damage, BossHitKind.WeakSpot, point);
                     return damage;
                 }
 

@@ -389,8 +389,7 @@ namespace HeadPoper.Modes
 
         public void Install(GameContext context)
         {
-            var rules = context.CreateSystemObject("ModeManager").AddComponent<ModeManager>();
-            rules.Initialize(context);
+            context.CreateSystemObject("ModeManager").AddComponent<ModeManager>().Initialize(context);
         }
     }
 }

@@ -74,8 +74,7 @@ namespace HeadPoper.Net
                 return;
             }
 
-            var hit = CoopHit.Read(r);
-            ApplyHit(hit);
+            ApplyHit(CoopHit.Read(r));
         }
 
         /// <summary>

@@ -12,8 +12,7 @@ namespace HeadPoper.Net
         {
             // Stamped with host time to three decimals, so lines from the host and from clients
             // can be lined up.
-            string text = "[MPTEST] t=" + NetClock.HostNow.ToString("0.000") + " " + line;
-            Debug.Log(text);
+            Debug.Log("[MPTEST] t=" + NetClock.HostNow.ToString("0.000") + " " + line);
         }
     }
 }

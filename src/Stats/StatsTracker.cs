@@ -293,7 +293,7 @@ namespace HeadPoper.Stats
             {
                 Mode = mode.Id,
                 Arena = ArenaId,
-                Challenge = (mode as Modes.Challenges.ChallengeMode) is Modes.Challenges.ChallengeMode c ? c.Definition?.id : null,
+                Challenge = mode is Modes.Challenges.ChallengeMode c ? c.Definition?.id : null,
                 Loadout = Loadout(),
             });
         }
@@ -319,15 +319,14 @@ namespace HeadPoper.Stats
             // mode then records QUIT and no new best.
             bool scored = _modes.SessionEnded;
 
-            float duration = _modes.Stats.Elapsed(_modes.Now);
-            var info = new SessionEndInfo { Duration = duration };
+            var info = new SessionEndInfo { Duration = _modes.Stats.Elapsed(_modes.Now) };
 
             // Challenges that run waves report their wave too, and defense is read only when no
             // waves mode is found.
             if (CurrentWaves(mode) is { } waves) info.Wave = waves.Wave;
-            else if (mode as Modes.Defense.DefenseMode is { } defense) info.Wave = defense.Wave;
+            else if (mode is Modes.Defense.DefenseMode defense) info.Wave = defense.Wave;
 
-            if (mode as Modes.Challenges.ChallengeMode is { } ch)
+            if (mode is Modes.Challenges.ChallengeMode ch)
             {
                 var o = ch.Outcome;
                 info.Stars = o != null ? o.Stars : 0;

@@ -7,7 +7,6 @@ using HeadPoper.Modes.Challenges;
 using HeadPoper.Stats;
 using UnityEngine;
 using UnityEngine.UI;
-using UnityEngine.Events;
 
 namespace HeadPoper.UI
 {
@@ -158,16 +157,16 @@ namespace HeadPoper.UI
 
             var actions = new Vector2(0.5f, 0);
             var retry = UiKit.Button(t, "Retry", ButtonStyle.Primary, new Vector2(240f, 56f),
-                new UnityAction(() => GameFlow.Retry()), 19, "Retry");
+                () => GameFlow.Retry(), 19, "Retry");
             UiFactory.Place((RectTransform)retry.transform, actions, actions, new Vector2(-260f, 56f), new Vector2(240f, 56f));
 
             _next = UiKit.Button(t, "Next Challenge", ButtonStyle.Secondary, new Vector2(260f, 56f),
-                new UnityAction(OnNext), 17, "Next");
+                OnNext, 17, "Next");
             UiFactory.Place((RectTransform)_next.transform, actions, actions, new Vector2(0f, 56f), new Vector2(260f, 56f));
             _nextLabel = _next.GetComponent<UiButtonFx>().label;
 
             var menu = UiKit.Button(t, "Menu", ButtonStyle.Secondary, new Vector2(240f, 56f),
-                new UnityAction(() => GameFlow.ReturnToMenu()), 17, "Menu");
+                () => GameFlow.ReturnToMenu(), 17, "Menu");
             UiFactory.Place((RectTransform)menu.transform, actions, actions, new Vector2(260f, 56f), new Vector2(240f, 56f));
 
             _nextNote = UiFactory.Label("NextNote", t, string.Empty, 20, s.dimTextColor, TextAnchor.MiddleCenter, FontStyle.Normal);

@@ -401,10 +401,9 @@ namespace HeadPoper.UI
             // The hint is rewritten only when the phase changes, not every frame.
             if (phase == _lastPhase) return;
             _lastPhase = phase;
-            var hint = phase == ChallengePhase.Waiting
+            _hint.text = phase == ChallengePhase.Waiting
                 ? (_mode.Spec.Waves != null ? "GET READY" : "CLICK TO BEGIN")
                 : string.Empty;
-            _hint.text = hint;
         }
 
         private void RefreshProgress()

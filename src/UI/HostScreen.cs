@@ -259,7 +259,7 @@ namespace HeadPoper.UI
             UiAudio.Play(UiSound.Start, 1f, 1f);
             // Pushes only if this screen is still on top. Otherwise the lobby route is shown
             // unless the lobby is already on top.
-            if (Nav.Top == (MenuScreen)this) Nav.Push(Nav.Lobby, true);
+            if (Nav.Top == this) Nav.Push(Nav.Lobby, true);
             else if (Nav.Top != Nav.Lobby) Nav.ShowRoute(MenuRoute.Lobby);
         }
     }

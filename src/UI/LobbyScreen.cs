@@ -236,7 +236,7 @@ namespace HeadPoper.UI
             NetSession.Current?.Leave();
             // Pop only when this screen is on top. If the armory was pushed over it, the stack
             // stays as it is.
-            if (Nav.Top == (MenuScreen)this)
+            if (Nav.Top == this)
                 Nav.PopTo(Nav.Multiplayer);
         }
 
@@ -267,7 +267,7 @@ namespace HeadPoper.UI
             if (session == null || session.Status == NetStatus.Offline)
             {
                 // Torn down out from under the lobby — kicked, or the host closed it.
-                if (Nav.Top == (MenuScreen)this)
+                if (Nav.Top == this)
                     Nav.PopTo(Nav.Multiplayer);
                 return;
             }

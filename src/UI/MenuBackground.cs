@@ -57,8 +57,7 @@ namespace HeadPoper.UI
             for (int i = 0; i < SlashCount; i++)
             {
                 float alpha = 0.035f + (float)rng.NextDouble() * 0.07f;
-                var slashImage = UiKit.Fill(_rt, UiTheme.WithAlpha(i % 3 == 0 ? Color.white : UiTheme.Accent, alpha), "Slash" + i);
-                var slash = slashImage.rectTransform;
+                var slash = UiKit.Fill(_rt, UiTheme.WithAlpha(i % 3 == 0 ? Color.white : UiTheme.Accent, alpha), "Slash" + i).rectTransform;
                 slash.anchorMin = slash.anchorMax = new Vector2(0f, 0.5f);
                 slash.pivot = new Vector2(0.5f, 0.5f);
                 // Even slashes are 2–5 px wide and odd ones 2–36 px. The 2600 height keeps a slash

@@ -107,7 +107,7 @@ namespace HeadPoper.UI
             var session = NetSession.Current;
             // Pushes only while this screen is on top, so a show that happens under another screen
             // never stacks the lobby over it.
-            if (session != null && session.Status == NetStatus.Online && Nav.Top == (MenuScreen)this) Nav.Push(Nav.Lobby, false);
+            if (session != null && session.Status == NetStatus.Online && Nav.Top == this) Nav.Push(Nav.Lobby, false);
         }
     }
 }

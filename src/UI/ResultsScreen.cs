@@ -5,7 +5,6 @@ using HeadPoper.Modes;
 using HeadPoper.Modes.Challenges;
 using HeadPoper.Stats;
 using UnityEngine;
-using UnityEngine.Events;
 using UnityEngine.UI;
 
 namespace HeadPoper.UI
@@ -130,15 +129,15 @@ namespace HeadPoper.UI
 
             var actions = new Vector2(0.5f, 0f);
             _retry = UiKit.Button(t, "Retry", ButtonStyle.Primary, new Vector2(240f, 56f),
-                new UnityAction(() => GameFlow.Retry()), 19, "Retry");
+                () => GameFlow.Retry(), 19, "Retry");
             UiFactory.Place((RectTransform)_retry.transform, actions, actions, new Vector2(-260f, 56f), new Vector2(240f, 56f));
 
             _loadout = UiKit.Button(t, "Change Loadout", ButtonStyle.Secondary, new Vector2(260f, 56f),
-                new UnityAction(OnLoadout), 17, "Loadout");
+                OnLoadout, 17, "Loadout");
             UiFactory.Place((RectTransform)_loadout.transform, actions, actions, new Vector2(0f, 56f), new Vector2(260f, 56f));
 
             _menu = UiKit.Button(t, "Main Menu", ButtonStyle.Secondary, new Vector2(240f, 56f),
-                new UnityAction(OnMenu), 17, "Menu");
+                OnMenu, 17, "Menu");
             UiFactory.Place((RectTransform)_menu.transform, actions, actions, new Vector2(260f, 56f), new Vector2(240f, 56f));
             _menuLabel = _menu.GetComponent<UiButtonFx>().label;
 

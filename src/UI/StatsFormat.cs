@@ -121,8 +121,7 @@ namespace HeadPoper.UI
         {
             if (e == null || !e.set) return "Not set yet";
             // A set record with no stamp predates date tracking.
-            var date = e.date > 0 ? Date(e.date) : "Before tracking";
-            var s = date;
+            var s = e.date > 0 ? Date(e.date) : "Before tracking";
             if (!string.IsNullOrEmpty(e.mode)) s += "  ·  " + ModeName(e.mode);
             if (!string.IsNullOrEmpty(e.arena)) s += "  ·  " + ArenaName(e.arena);
             if (!string.IsNullOrEmpty(e.weapon)) s += "  ·  " + WeaponName(e.weapon);

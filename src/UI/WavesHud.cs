@@ -36,7 +36,7 @@ namespace HeadPoper.UI
         /// <summary>
         /// A set Remote always takes precedence over the local mode.
         /// </summary>
-        private IWaveView V => Remote ?? (IWaveView)_waves;
+        private IWaveView V => Remote ?? _waves;
 
         private Image _healthFill;
         private Text  _healthText;

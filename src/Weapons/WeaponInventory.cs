@@ -159,8 +159,7 @@ namespace HeadPoper.Weapons
         public bool SwapToOther()
         {
             // From Secondary, or with nothing active (-1), this goes to Primary.
-            var other = _active == 0 ? (int)WeaponSlot.Secondary : (int)WeaponSlot.Primary;
-            return Select((WeaponSlot)other);
+            return Select(_active == 0 ? WeaponSlot.Secondary : WeaponSlot.Primary);
         }
 
         /// <summary>

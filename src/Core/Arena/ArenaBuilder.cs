@@ -81,7 +81,7 @@ namespace HeadPoper.Core.Arena
             var bounds = new Bounds(center, size);
 
             // Yaw is in degrees about the up axis.
-            var info = new ArenaInfo(
+            return new ArenaInfo(
                 bounds,
                 layout.playerSpawn,
                 Quaternion.Euler(0f, layout.playerSpawnYaw, 0f),
@@ -90,8 +90,6 @@ namespace HeadPoper.Core.Arena
                 definition,
                 root
             );
-
-            return info;
         }
 
         /// <summary>

@@ -14,8 +14,7 @@ namespace HeadPoper.Modes.Defense
         /// </summary>
         static Color TowerColor(string id)
         {
-            var settings = new DefenseSettings();
-            var def = settings.Tower(id);
+            var def = new DefenseSettings().Tower(id);
             return def != null ? def.color : Color.white;
         }
 

@@ -156,8 +156,7 @@ namespace HeadPoper.Modes.Defense
                 {
                     GameObject go = new GameObject("Chevron");
                     go.transform.SetParent(parent, false);
-                    var nm = go.AddComponent<MeshFilter>();
-                    nm.sharedMesh = chevMesh;
+                    go.AddComponent<MeshFilter>().sharedMesh = chevMesh;
                     var r = go.AddComponent<MeshRenderer>();
                     r.sharedMaterial = _on;
                     r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;

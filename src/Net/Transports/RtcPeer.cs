@@ -126,12 +126,11 @@ namespace HeadPoper.Net.Transports
             // With no usable servers, fall back to plain STUN.
             if (ice.Count == 0) ice.Add(new RTCIceServer { urls = new[] { "stun:stun.cloudflare.com:3478" } });
 
-            var config = new RTCConfiguration
+            return new RTCConfiguration
             {
                 iceServers = ice.ToArray(),
                 iceTransportPolicy = relayOnly ? RTCIceTransportPolicy.Relay : RTCIceTransportPolicy.All,
             };
-            return config;
         }
 
         void Wire(RTCDataChannel ch)

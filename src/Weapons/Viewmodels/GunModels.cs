@@ -238,11 +238,10 @@ namespace HeadPoper.Weapons.Viewmodels
                 // the part was built at.
                 Rig.MagRestPosition = top;
                 Rig.MagRestRotation = rot;
-                Quaternion r = rot;
                 // The reload hand waits 0.045 below the magazine's bottom along the magazine's own
                 // tilt. For a straight magazine with a length of 0.10 at the top point, that is
                 // 0.145 down the tilted axis, shifted 0.012 to the left.
-                Rig.LeftHandReloadPosition = top + r * new Vector3(-0.012f, -size.y - 0.045f, 0f);
+                Rig.LeftHandReloadPosition = top + rot * new Vector3(-0.012f, -size.y - 0.045f, 0f);
                 Rig.LeftHandReloadRotation = Quaternion.Euler(0f, 0f, -20f);
                 Rig.MagInHandOffset = new Vector3(0.012f, 0.05f, 0f);
             }
