@@ -677,7 +677,7 @@ namespace HeadPoper.UI
         }
 
         /// <summary>
-        /// SubregistrationRegistration runs before scene load, resetting statics that survive play
+        /// SubsystemRegistration runs before scene load, resetting statics that survive play
         /// sessions when domain reload is disabled.
         /// </summary>
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]

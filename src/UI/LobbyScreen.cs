@@ -99,8 +99,8 @@ namespace HeadPoper.UI
             UiKit.FitLine(_settingsNote, 9);
             Stagger(settings, new Vector2(40f, 0f), 1f);
 
-            const float code = 680f;
-            RectTransform card = MpUi.Card(Root, "Join code", right, code, HalfWidth, HalfHeight);
+            const float codeY = 680f;
+            RectTransform card = MpUi.Card(Root, "Join code", right, codeY, HalfWidth, HalfHeight);
             const float split = HalfWidth * 0.55f;
 
             _code = UiKit.Text(card, string.Empty, 40, UiFont.Black, UiTheme.Accent, TextAnchor.MiddleLeft, 8f, "Code");

@@ -193,7 +193,7 @@ namespace HeadPoper.UI
         }
 
         /// <summary>
-        /// Multiplayer is not a SetupData mode so it routes to the Multiplayer screen instead of
+        /// Multiplayer is not a PlaySetup mode so it routes to the Multiplayer screen instead of
         /// appending to the arena setup chain.
         /// </summary>
         void Pick(string modeId)

@@ -182,7 +182,7 @@ namespace HeadPoper.Modes.Waves
 
     // Wave-mode ammo and weapon economy: a fixed set of pads per arena (cleared
     // waves restock the consumed ones) plus husk drops. Talks to the rest of the
-    // game through the provider/inventory contracts. Driven by WaveModeDirector.
+    // game through the provider/inventory contracts. Driven by WavesMode.
     public sealed class WavePickups : MonoBehaviour
     {
         private readonly List<Pad> _pads = new List<Pad>(8);
