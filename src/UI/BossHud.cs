@@ -444,9 +444,9 @@ namespace HeadPoper.UI
         private void LateUpdate()
         {
             // Bars and banner run on unscaled time; the rest follows game time.
-            var world = Time.unscaledTime;
-            RefreshBars(world);
-            RefreshBanner(world);
+            var unscaledNow = Time.unscaledTime;
+            RefreshBars(unscaledNow);
+            RefreshBanner(unscaledNow);
             // The kill card, callout, numbers and distortion run on game time.
             var now = Time.time;
             RefreshKill(now);
@@ -565,8 +565,8 @@ namespace HeadPoper.UI
             var line = 1f - (1f - Mathf.Clamp01(p / 0.15f)) * (1f - Mathf.Clamp01(p / 0.15f));
             _bannerTop.rectTransform.localScale = new Vector3(line, 1f, 1f);
             _bannerBottom.rectTransform.localScale = new Vector3(line, 1f, 1f);
-            var name = p < 0.1f ? Mathf.Lerp(1.4f, 1f, p / 0.1f) : 1f;
-            _bannerName.rectTransform.localScale = new Vector3(name, name, 1f);
+            var nameScale = p < 0.1f ? Mathf.Lerp(1.4f, 1f, p / 0.1f) : 1f;
+            _bannerName.rectTransform.localScale = new Vector3(nameScale, nameScale, 1f);
             var pulse = UiTheme.Headshot;
             // The caption alpha pulses between 0.55 and 1, repeating about every 0.52 s.
             pulse.a = 0.55f + 0.45f * Mathf.Abs(Mathf.Sin(now * 6f));
