@@ -919,7 +919,6 @@ namespace HeadPoper.Net
 
         static string TruncateUtf8(string s, int maxBytes)
         {
-            s = s ?? string.Empty;
             while (s.Length > 0 && Encoding.UTF8.GetByteCount(s) > maxBytes)
             {
                 int cut = s.Length - 1;

@@ -258,8 +258,7 @@ namespace HeadPoper.Net.Testing
                 double Pct(double p) => rtts[Math.Min(rtts.Count - 1, (int)(p * rtts.Count))];
             }
             Check(rtts.Count > 0, rtt);
-            var relayTransport = (CloudflareRelayTransport)_provider.Transport;
-            Check(true, $"client: path {relayTransport.Path} [{relayTransport.RtcPair}], sent {relayTransport.PacketsSent} packets ({relayTransport.MessagesSent} WebSocket messages) over ~{seconds + 1.5f:0.0} s; relay keep-alive RTT {relayTransport.RelayRttMs} ms; transport GetCurrentRtt {relayTransport.GetCurrentRtt(NetworkManager.ServerClientId)} ms");
+            Check(true, $"client: path {transport.Path} [{transport.RtcPair}], sent {transport.PacketsSent} packets ({transport.MessagesSent} WebSocket messages) over ~{seconds + 1.5f:0.0} s; relay keep-alive RTT {transport.RelayRttMs} ms; transport GetCurrentRtt {transport.GetCurrentRtt(NetworkManager.ServerClientId)} ms");
             // The host waits up to 90 s for this report and treats "FAILED" in it as a failure.
             probe.ReportRpc((_failures == 0 ? "PASSED" : "FAILED") + " | " + rtt);
             yield return new WaitForSecondsRealtime(1f);
