@@ -127,6 +127,29 @@ namespace HeadPoper.Tests
         }
 
         [Fact]
+        public void HoldingFInBuildModeRepairsBothTowersTheRaidersHit()
+        {
+            // A turret on pad 5; once a raider hits it, a second on pad 4, nearer the lane start, where the next raider turns.
+            var arena = DefenseCanalArena.Create();
+            Vector3 eye = arena.layout.playerSpawn + Vector3.up * 1.65f;
+            Vector2 Look(int pad)
+            {
+                Vector3 to = arena.defense.pads[pad].position - eye;
+                return new Vector2(Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg - arena.layout.playerSpawnYaw, Mathf.Atan2(to.y, new Vector2(to.x, to.z).magnitude) * Mathf.Rad2Deg) / 0.022f;
+            }
+            Vector2 first = Look(5), second = Look(4) - first;
+            // Raiders come in a shuffled order, so a run can end before two towers are hit at once; that run is played again.
+            string[] s = null;
+            for (int attempt = 0; attempt < 2 && (s == null || !s[0].Contains("REPAIR ALL [hold F]")); attempt++)
+                s = Screens(Play("defense@defense_canal",
+                    $"press Tab\nwait 0.1s\nmouse {first.x:0} {first.y:0}\nwait 0.2s\nmouseclick 0\nwait 0.2s\npress G\nuntil 60 TOWER UNDER ATTACK\n"
+                    + $"mouse {second.x:0} {second.y:0}\nwait 0.2s\nmouseclick 0\nuntil 60 REPAIR ALL [hold F]\nprint\nhold F\nwait 0.65s\nprint\nrelease F",
+                    "--dt", "0.05", "-hp-wave", "14"));
+            Assert.Contains("REPAIR ALL [hold F]", s[0]);
+            Assert.DoesNotContain("REPAIR ALL [hold F]", s[1]);
+        }
+
+        [Fact]
         public void ABossWaveCountsItsBossInWhatIsLeft()
         {
             // Wave 10 on the canal: 16 husks and the boss.

@@ -96,6 +96,7 @@ namespace HeadPoper.Modes.Defense
             {
                 if (BuildMode) SetBuildMode(false);
                 ClearLook();
+                _holdF = 0f;
                 Ungate();
                 return;
             }
@@ -300,7 +301,6 @@ namespace HeadPoper.Modes.Defense
             LookTower = null;
             PanelOpen = false;
             _holdE = 0f;
-            _holdF = 0f;
         }
 
         void Gate()
