@@ -43,8 +43,11 @@ namespace HeadPoper.Weapons.Pickups
                 return null;
             }
 
-            // The pickup always starts from a fresh pickup copy of the definition.
+            // The pickup starts from a fresh pickup copy of the definition; a mag or reserve of 0
+            // or more replaces its ammo.
             WeaponInstance instance = WeaponInstance.CreatePickup(definition);
+            if (mag >= 0) instance.Mag = Mathf.Min(mag, definition.magSize);
+            if (reserve >= 0) instance.Reserve = reserve;
             WeaponPickup pickup = CreateWeapon(instance, position);
             pickup.RespawnSeconds = respawnSeconds;
             _placed.Add(pickup);
