@@ -97,18 +97,24 @@ namespace HeadPoper.Tests
             Assert.Equal(Int(last, "score"), Best(run, "waves"));
         }
 
+        /// <summary>The mouse counts that turn the view from the canal spawn onto a pad (sensitivity 1: 0.022 degrees a count).</summary>
+        static Vector2 MouseToPad(int pad)
+        {
+            var arena = DefenseCanalArena.Create();
+            Vector3 to = arena.defense.pads[pad].position - (arena.layout.playerSpawn + Vector3.up * 1.65f);
+            float yaw = Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg - arena.layout.playerSpawnYaw;
+            float pitch = Mathf.Atan2(to.y, new Vector2(to.x, to.z).magnitude) * Mathf.Rad2Deg;
+            return new Vector2(yaw / 0.022f, pitch / 0.022f);
+        }
+
         [Fact]
         public void DefenseTowersAreBuiltUpgradedSoldAndRepairedWhileTheWaveWalksTheLaneToTheBase()
         {
-            // The mouse counts that turn the view from the spawn onto pad 9 (sensitivity 1: 0.022 degrees a count).
-            var arena = DefenseCanalArena.Create();
-            Vector3 to = arena.defense.pads[9].position - (arena.layout.playerSpawn + Vector3.up * 1.65f);
-            float yaw = Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg - arena.layout.playerSpawnYaw;
-            float pitch = Mathf.Atan2(to.y, new Vector2(to.x, to.z).magnitude) * Mathf.Rad2Deg;
+            Vector2 pad9 = MouseToPad(9);
             const string tower = "aim Tower_turret\nwait 0.2s\n";
             string repair = string.Concat(Enumerable.Repeat("wait 2s\n" + tower + "print\npress F\nwait 0.1s\nprint\n", 22));
             var run = Play("defense@defense_canal",
-                $"press Tab\nwait 0.1s\nmouse {yaw / 0.022f:0} {pitch / 0.022f:0}\nwait 0.2s\nmouseclick 0\nwait 0.2s\nprint\npress Tab\nwait 0.2s\n"
+                $"press Tab\nwait 0.1s\nmouse {pad9.x:0} {pad9.y:0}\nwait 0.2s\nmouseclick 0\nwait 0.2s\nprint\npress Tab\nwait 0.2s\n"
                 + tower + "hold E\nwait 0.4s\nmouseclick 0\nwait 0.2s\nprint\nmouseclick 1\nwait 0.2s\nrelease E\nprint\n"
                 + "press Tab\nwait 0.2s\nmouseclick 0\nwait 0.2s\npress Tab\nprint\npress G\n" + repair + "wait 20s\nprint",
                 "--dt", "0.05", "-hp-wave", "8");
@@ -130,14 +136,7 @@ namespace HeadPoper.Tests
         public void HoldingFInBuildModeRepairsBothTowersTheRaidersHit()
         {
             // A turret on pad 5; once a raider hits it, a second on pad 4, nearer the lane start, where the next raider turns.
-            var arena = DefenseCanalArena.Create();
-            Vector3 eye = arena.layout.playerSpawn + Vector3.up * 1.65f;
-            Vector2 Look(int pad)
-            {
-                Vector3 to = arena.defense.pads[pad].position - eye;
-                return new Vector2(Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg - arena.layout.playerSpawnYaw, Mathf.Atan2(to.y, new Vector2(to.x, to.z).magnitude) * Mathf.Rad2Deg) / 0.022f;
-            }
-            Vector2 first = Look(5), second = Look(4) - first;
+            Vector2 first = MouseToPad(5), second = MouseToPad(4) - first;
             // Raiders come in a shuffled order, so a run can end before two towers are hit at once; that run is played again.
             string[] s = null;
             for (int attempt = 0; attempt < 2 && (s == null || !s[0].Contains("REPAIR ALL [hold F]")); attempt++)
