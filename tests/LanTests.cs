@@ -137,14 +137,14 @@ namespace HeadPoper.Tests
         [Fact]
         public void TwoBotsPlayAnFfaMatchToTheKillLimitAndGoBackToTheLobby()
         {
-            // Both bots roam and shoot, so they meet even when one is stuck behind cover a while (mostly within seconds, now and
-            // then after a minute); the test waits for the lobby.
+            // Both bots roam and shoot. On the tight rooftop they meet within seconds even under load; in the yard the joining bot
+            // spawns beside a peek wall and a straight-line roam can stay wedged there for minutes. The test waits for the lobby.
             using var host = new Game("--seconds", "180", "-hp-mp-host", "-hp-mp-autostart", "2", "-hp-mp-kills", "1", "-hp-mp-time", "150",
-                "-hp-mp-results", "4", "-hp-mp-bot", "roam");
+                "-hp-mp-results", "4", "-hp-mp-bot", "roam", "-hp-mp-arena", "rooftop");
             using var client = new Game("--seconds", "180", "-hp-mp-join", "127.0.0.1", "-hp-mp-bot", "roam");
             Assert.True(host.WaitFor("phase Results->Lobby match=1", 175) && client.WaitFor("phase Results->Lobby match=1", 10), host.Log + client.Log);
             string h = host.Log, c = client.Log;
-            Assert.Contains("match-start id=1 mode=mp_ffa arena=yard players=2 kills=1", h);
+            Assert.Contains("match-start id=1 mode=mp_ffa arena=rooftop players=2 kills=1", h);
             var hit = Regex.Match(h, @"hit shooter=(\d) victim=(\d) shot=(\d+) zone=\w+ dmg=\d+ hp=0 killed=True");
             Assert.True(hit.Success, h);
             Assert.Contains("match-end id=1 winner=" + hit.Groups[1].Value, h);
